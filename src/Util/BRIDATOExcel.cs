@@ -1,0 +1,31 @@
+using Microsoft.Office.Interop.Excel;
+using System.Runtime.InteropServices;
+using System.IO;
+namespace BRIDATO.Util
+{
+    public class BRIDATOExcel
+    {
+        private Microsoft.Office.Interop.Excel.Application _excelApp = null;
+        public BRIDATOExcel()
+        {
+            _excelApp = new Microsoft.Office.Interop.Excel.ApplicationClass();
+            _excelApp.DisplayAlerts = false;
+        }
+        public bool PossedeMacro(FileInfo file)
+        {
+            var excelApps = _excelApp.Workbooks;
+            var workBook = excelApps.Open(file.FullName);
+            var hasVba = workBook.HasVBProject;
+            excelApps.Close();
+            Marshal.ReleaseComObject(workBook);
+            Marshal.ReleaseComObject(excelApps);
+            return hasVba;
+        }
+        public bool Quit()
+        {
+            _excelApp.Quit();
+            Marshal.ReleaseComObject(_excelApp);
+            return true;
+        }
+    }
+}
