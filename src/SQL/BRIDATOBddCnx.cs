@@ -1,10 +1,7 @@
 using System;
 using System.Linq;
 using System.Data;
-using ACSECU.Securite;
-using BRIDATO.Utilitaire;
 using BRIDATO.Util;
-using MySql.Data.MySqlClient;
 
 
 namespace BRIDATO.SQL

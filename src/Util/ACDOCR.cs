@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
-using ACDSECU;
 using System.Net;
 using System;
 using System.Xml.Serialization;

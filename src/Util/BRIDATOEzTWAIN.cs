@@ -1,4 +1,3 @@
-using BRIDATO.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,5 +1,4 @@
 using BRIDATO.Log;
-using ACDSECU.BALService;
 using MimeKit;
 using MimeKit.Utils;
 using System;
@@ -8,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using static BRIDATO.ACDBAL;
 using static BRIDATO.BRIDATOEnvoiEmail;
 
 namespace BRIDATO.Util

@@ -1,0 +1,9 @@
+namespace BRIDATO.Util.Cls
+{
+    /// <summary>
+    /// Enregistrement de paramètre manipulé par IACDParametres
+    /// </summary>
+    public interface IACDEnrParametre
+    {
+    }
+}
