@@ -4,7 +4,7 @@
 set -eu
 cd "$(dirname "$0")/.."
 
-paquets="mono-complete mariadb-server python3-aiosmtpd poppler-utils libgdiplus gcc make"
+paquets="mono-complete mariadb-server python3-aiosmtpd poppler-utils libgdiplus gcc make libtiff-dev libjpeg-dev"
 manquants=""
 for p in $paquets; do dpkg -s "$p" >/dev/null 2>&1 || manquants="$manquants $p"; done
 if [ -n "$manquants" ]; then
