@@ -1118,43 +1118,4 @@ namespace BRIDATO.SQL
 
     }
 
-    #region classes outils
-
-    /// <summary>
-    /// classe mere des outils databases
-    /// </summary>
-    internal abstract class BRIDATOOutilBDD:IDisposable
-    {
-        /// <summary>
-        /// permet de sauvegarder une base de données MySQL
-        /// </summary>
-        /// <param name="filtre">le filtre</param>
-        /// <returns>vrai si la sauvegarde a réussi</returns>
-        public abstract bool Sauvegarde(BRIDATOOutilsMySqlFiltreSauvegarde filtre);
-        /// <summary>
-        /// Permet de restaurer une base de données MySQl
-        /// </summary>
-        /// <param name="filtre">le filtre</param>
-        /// <returns>vrai si la restauration a réussi</returns>
-        public abstract bool Restauration(BRIDATOOutilsMySqlFiltreRestauration filtre);
-        /// <summary>
-        /// Vérifie l'existence d'une database sur le serveur
-        /// </summary>
-        /// <param name="sNombase">le nom de la base de données</param>
-        /// <returns>vrai si la base existe</returns>
-        public abstract bool IsBaseExiste(string sNombase);
-        /// <summary>
-        /// Permet de supprimer une Database du serveur
-        /// </summary>
-        /// <param name="sNombase">le nom de la base de données à supprimer</param>
-        /// <returns>vrai si la base est supprimée</returns>
-        public abstract bool SuppressionBase(string sNombase);
-        /// <summary>
-        /// mèthode de classe mère implémentant IDisposable
-        /// </summary>
-        public abstract void Dispose();
-
-
-    }
-    #endregion
 }
