@@ -1,0 +1,109 @@
+using System;
+using BRIDATO.SQL;
+
+namespace BRIDATO.Tests.SQL
+{
+    /// <summary>
+    /// Enregistrements et tables déclarés comme le ferait un appelant : CLIENT, COMMANDE (clé externe vers CLIENT), PAYS (clé chaîne)
+    /// </summary>
+    public static class TablesDeTest
+    {
+        public const string Creation =
+            "DROP TABLE IF EXISTS COMMANDE, CLIENT, PAYS;" +
+            "CREATE TABLE CLIENT (CLI_ID bigint auto_increment PRIMARY KEY, CLI_NOM varchar(50), CLI_VILLE varchar(50));" +
+            "CREATE TABLE COMMANDE (CMD_ID bigint auto_increment PRIMARY KEY, CMD_LIBELLE varchar(50), CLI_ID bigint);" +
+            "CREATE TABLE PAYS (PAYS_CODE varchar(3) PRIMARY KEY, PAYS_NOM varchar(50));";
+    }
+
+    [BRIDATOAttributTableBdd("CLIENT", false, true)]
+    public class ClientEnr : BRIDATOEnr
+    {
+        [BRIDATOAttributRubriqueBdd("CLI_ID", true, null, true, false, 0, 0)]
+        public long idId;
+
+        [BRIDATOAttributRubriqueBdd("CLI_NOM", false, null, true, false, 0, 0)]
+        public string sNom;
+
+        [BRIDATOAttributRubriqueBdd("CLI_VILLE", false, null, true, false, 0, 0)]
+        public string sVille;
+
+        public override Type getTypeBRIDATOTable()
+        {
+            return typeof(ClientTable);
+        }
+    }
+
+    public class ClientTable : BRIDATOTable<ClientEnr>
+    {
+        public ClientTable(BRIDATOBddCnx cnx) : base(cnx)
+        {
+        }
+
+        protected override Type getTypeEnregistrement()
+        {
+            return typeof(ClientEnr);
+        }
+
+        public ClientEnr[] getClientsDeLaVille(string sVille, string sLimite = "")
+        {
+            return SelectEnregistrements("CLIENT.CLI_VILLE=" + outilSQL.Quote(sVille), "", "CLIENT.CLI_NOM DESC", sLimite);
+        }
+    }
+
+    [BRIDATOAttributTableBdd("COMMANDE", false, true)]
+    public class CommandeEnr : BRIDATOEnr
+    {
+        [BRIDATOAttributRubriqueBdd("CMD_ID", true, null, true, false, 0, 0)]
+        public long idId;
+
+        [BRIDATOAttributRubriqueBdd("CMD_LIBELLE", false, null, true, false, 0, 0)]
+        public string sLibelle;
+
+        [BRIDATOAttributCleExterneBdd("COMMANDE.CLI_ID", "CLIENT.CLI_ID")]
+        public ClientEnr client;
+
+        public override Type getTypeBRIDATOTable()
+        {
+            return typeof(CommandeTable);
+        }
+    }
+
+    public class CommandeTable : BRIDATOTable<CommandeEnr>
+    {
+        public CommandeTable(BRIDATOBddCnx cnx) : base(cnx)
+        {
+        }
+
+        protected override Type getTypeEnregistrement()
+        {
+            return typeof(CommandeEnr);
+        }
+    }
+
+    [BRIDATOAttributTableBdd("PAYS", false, true)]
+    public class PaysEnr : BRIDATOEnr
+    {
+        [BRIDATOAttributRubriqueBdd("PAYS_CODE", true, null, true, false, 0, 0)]
+        public string sCode;
+
+        [BRIDATOAttributRubriqueBdd("PAYS_NOM", false, null, true, false, 0, 0)]
+        public string sNom;
+
+        public override Type getTypeBRIDATOTable()
+        {
+            return typeof(PaysTable);
+        }
+    }
+
+    public class PaysTable : BRIDATOTable<PaysEnr>
+    {
+        public PaysTable(BRIDATOBddCnx cnx) : base(cnx)
+        {
+        }
+
+        protected override Type getTypeEnregistrement()
+        {
+            return typeof(PaysEnr);
+        }
+    }
+}
