@@ -29,5 +29,5 @@ fi
 export MONO_IOMAP=all
 dotnet test BRIDATO.slnx 2>&1 | tee /tmp/bridato-tests.log
 statut=${PIPESTATUS[0]}
-grep -E "^(Passed|Failed)!" /tmp/bridato-tests.log | sed -E 's/.*Failed: *([0-9]+), Passed: *([0-9]+).*/\2 passed, \1 failed/' | tail -n 1
+grep -aE "^(Passed|Failed)!" /tmp/bridato-tests.log | sed -E 's/.*Failed: *([0-9]+), Passed: *([0-9]+).*/\2 passed, \1 failed/' | tail -n 1
 exit "$statut"
