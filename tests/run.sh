@@ -13,21 +13,21 @@ if [ -n "$manquants" ]; then
 fi
 
 # MariaDB on 127.0.0.1, root without password (test machine only), base modele_acdpaie
-if ! mariadb-admin --protocol=tcp -h 127.0.0.1 -uroot ping >/dev/null 2>&1; then
+if ! mariadb-admin -uroot ping >/dev/null 2>&1; then
   [ -d /var/lib/mysql/mysql ] || mariadb-install-db --user=mysql --datadir=/var/lib/mysql >/dev/null
   mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld
   (mariadbd --user=mysql --datadir=/var/lib/mysql --bind-address=127.0.0.1 --port=3306 \
     --max-allowed-packet=16M >/tmp/mariadb.log 2>&1 &)
   for i in $(seq 1 60); do mariadb-admin -uroot ping >/dev/null 2>&1 && break; sleep 1; done
-  mariadb -uroot -e "ALTER USER 'root'@'localhost' IDENTIFIED VIA mysql_native_password USING PASSWORD('') OR unix_socket;
-    CREATE USER IF NOT EXISTS 'root'@'127.0.0.1' IDENTIFIED BY ''; GRANT ALL ON *.* TO 'root'@'127.0.0.1' WITH GRANT OPTION;
-    CREATE DATABASE IF NOT EXISTS modele_acdpaie; FLUSH PRIVILEGES;"
 fi
+mariadb -uroot -e "ALTER USER 'root'@'localhost' IDENTIFIED VIA mysql_native_password USING PASSWORD('');
+  CREATE DATABASE IF NOT EXISTS modele_acdpaie; FLUSH PRIVILEGES;"
 
 [ ! -f stubs/Makefile ] || make -s -C stubs
 
 export MONO_IOMAP=all
-dotnet test BRIDATO.slnx 2>&1 | tee /tmp/bridato-tests.log
+journal=$(mktemp)
+dotnet test BRIDATO.slnx 2>&1 | tee "$journal"
 statut=${PIPESTATUS[0]}
-grep -aE "^(Passed|Failed)!" /tmp/bridato-tests.log | sed -E 's/.*Failed: *([0-9]+), Passed: *([0-9]+).*/\2 passed, \1 failed/' | tail -n 1
+grep -aE "^(Passed|Failed)!" "$journal" | sed -E 's/.*Failed: *([0-9]+), Passed: *([0-9]+).*/\2 passed, \1 failed/' | tail -n 1
 exit "$statut"

@@ -216,7 +216,6 @@ namespace BRIDATO.SQL
 
                     case 1045:
                     case 0x414: //1044:
-                    case 1698: // MariaDB : mot de passe refusé quand le compte admet aussi unix_socket
                         BRIDATOLog.Log(BRIDATOEnumLogMetier.SQL, BRIDATOEnumLogClasse.General, "MYSQL : Connexion MySQL Ko : User/Password Invalide : " + mex.Message);
                         throw new BRIDATOMySQLAuthentificationException("Connexion impossible, authentification invalide.", erreur);
 
