@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using BRIDATO.SQL;
 using BRIDATO.Util;
 using Xunit;
 
@@ -12,6 +13,16 @@ namespace BRIDATO.Tests.Util
             Assert.Equal("127.0.0.1", ACDDNS.GetIpv4ByName("localhost"));
             Assert.Equal("127.0.0.2", ACDDNS.GetIpv4ByName("127.0.0.2"));
             Assert.Throws<SocketException>(() => ACDDNS.GetIpv4ByName("hote-inexistant.invalid"));
+        }
+
+        [Fact]
+        public void Connect_NomDHote_ResoluParACDDNS()
+        {
+            BRIDATOBddMySQLCnx cnx = new BRIDATOBddMySQLCnx();
+
+            Assert.True(cnx.Connect("root", "", "localhost:3306", "modele_acdpaie"));
+            Assert.Equal("127.0.0.1", cnx.ipserveur);
+            cnx.Deconnect();
         }
     }
 }
