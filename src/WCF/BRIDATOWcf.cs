@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.ServiceModel;
 using BRIDATO.SQL;
 using BRIDATO.Util;
@@ -18,7 +19,7 @@ namespace BRIDATO.WCF
         {
             this.cnx = new BRIDATOBddMySQLCnx();
 
-            if (this.cnx.Connect("root", "", "192.168.0.7", "modele_acdpaie") == false)
+            if (this.cnx.Connect("root", "", ConfigurationManager.AppSettings["BRIDATOWcfServeur"] ?? "192.168.0.7", "modele_acdpaie") == false)
             {
                 throw new BRIDATOException(this.cnx.err_DernierMsgErreur);
             }
