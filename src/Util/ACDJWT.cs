@@ -16,7 +16,7 @@ namespace BRIDATO.Util
             Func<string, Dictionary<string, object>> fromBase64 = (base64) =>
             {
                 var valeurDecode = base64.Length % 4 == 0 ? base64 : base64.PadRight(base64.Length + (base64.Length * 3) % 4, '=');
-                var valeurDecodeBytes = Convert.FromBase64String(valeurDecode);
+                var valeurDecodeBytes = Convert.FromBase64String(valeurDecode.Replace("_", "/").Replace("-", "+"));
                 return JsonConvert.DeserializeObject<Dictionary<string, object>>(Encoding.UTF8.GetString(valeurDecodeBytes));
             };
             var jsonWebToken = new JsonWebTokenHandler().ReadJsonWebToken(token);

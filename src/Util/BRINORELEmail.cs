@@ -83,7 +83,7 @@ namespace BRIDATO.Util
 
                         return new BRIDATOEmailPieceJointe
                         {
-                            Nom = attachment.ContentDisposition.FileName,
+                            Nom = filename,
                             MimeType = attachment.ContentType.MimeType,
                             Bytes = fileBytes
                         };
@@ -126,9 +126,9 @@ namespace BRIDATO.Util
                         "$1Windows-1252$3")
                     : mm.TextBody;
 
-                if (mm.Body is MultipartRelated multipart)
+                if (mm.Body is Multipart)
                 {
-                    var partsByCid = multipart
+                    var partsByCid = mm.BodyParts
                                         .OfType<MimePart>()
                                         .Where(p => !string.IsNullOrEmpty(p.ContentId))
                                         .GroupBy(p => p.ContentId)

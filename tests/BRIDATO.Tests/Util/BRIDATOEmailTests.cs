@@ -1,0 +1,111 @@
+using BRIDATO.Util;
+using MimeKit;
+using System;
+using System.IO;
+using System.Text;
+using Xunit;
+using static BRIDATO.BRIDATOEnvoiEmail;
+
+namespace BRIDATO.Tests.Util
+{
+    public class BRIDATOEmailTests : IDisposable
+    {
+        private static readonly byte[] Image = { 137, 80, 78, 71, 13, 10, 26, 10, 0, 1, 2, 3 };
+        private readonly string _dossier = Path.Combine(Path.GetTempPath(), "bridato_email_" + Guid.NewGuid().ToString("N"));
+
+        public BRIDATOEmailTests() => Directory.CreateDirectory(_dossier);
+
+        public void Dispose() => Directory.Delete(_dossier, true);
+
+        private static MimePart PieceJointe(string type, string sousType, string contenu) => new MimePart(type, sousType)
+        {
+            Content = new MimeContent(new MemoryStream(Encoding.UTF8.GetBytes(contenu))),
+            ContentDisposition = new ContentDisposition(ContentDisposition.Attachment),
+            ContentTransferEncoding = ContentEncoding.Base64
+        };
+
+        [Fact]
+        public void EmlEnregistre_DonneCorpsPiecesJointesEtParametres()
+        {
+            var facture = PieceJointe("application", "pdf", "%PDF facture");
+            facture.ContentDisposition.FileName = "facture.pdf";
+            // nom seulement dans le Content-Type
+            var releve = PieceJointe("text", "csv", "date;montant");
+            releve.ContentType.Name = "releve.csv";
+            var image = new MimePart("image", "png") { Content = new MimeContent(new MemoryStream(Image)), ContentId = "logo", ContentTransferEncoding = ContentEncoding.Base64 };
+            var mm = new MimeMessage();
+            mm.From.Add(MailboxAddress.Parse("compta@exemple.fr"));
+            mm.To.Add(MailboxAddress.Parse("client1@exemple.fr"));
+            mm.To.Add(MailboxAddress.Parse("client2@exemple.fr"));
+            mm.Cc.Add(MailboxAddress.Parse("copie@exemple.fr"));
+            mm.Subject = "Votre facture";
+            mm.Body = new Multipart("mixed")
+            {
+                new MultipartAlternative
+                {
+                    new TextPart("plain") { Text = "Bonjour" },
+                    new MultipartRelated { new TextPart("html") { Text = "<html><head><meta charset=\"utf-8\"></head><body><p>Bonjour</p><img src=\"cid:logo\"></body></html>" }, image }
+                },
+                facture,
+                releve
+            };
+            string eml = Path.Combine(_dossier, "message.eml");
+            mm.WriteTo(eml);
+
+            Assert.Contains("<p>Bonjour</p>", BRIDATOEmail.RecupererCorps(eml));
+
+            var pieces = BRIDATOEmail.RecupererPiecesJointes(eml);
+            Assert.Equal(2, pieces.Count);
+            Assert.Equal((short)0, pieces[0].Identifiant);
+            Assert.Equal("facture.pdf", pieces[0].Nom);
+            Assert.Equal(12, pieces[0].Taille);
+
+            var telechargee = BRIDATOEmail.TelechargerPieceJointe(eml, 1);
+            Assert.Equal("releve.csv", telechargee.Nom);
+            Assert.Equal("text/csv", telechargee.MimeType);
+            Assert.Equal("date;montant", Encoding.UTF8.GetString(telechargee.Bytes));
+
+            string dossierPJ = Path.Combine(_dossier, "pj");
+            BRIDATOParamEmail param = BRIDATOEmail.RecupererEmail(eml, dossierPJ);
+            Assert.Equal("compta@exemple.fr", param.expediteur);
+            Assert.Equal(new[] { "client1@exemple.fr", "client2@exemple.fr" }, param.destinataires);
+            Assert.Equal(new[] { "copie@exemple.fr" }, param.CC);
+            Assert.Equal("Votre facture", param.sujet);
+            Assert.Equal("Bonjour", param.body);
+            Assert.Contains("src=\"data:image/png;base64," + Convert.ToBase64String(Image), param.bodyHTML);
+            Assert.Contains("charset=\"Windows-1252\"", param.bodyHTML);
+            Assert.Equal(new[] { "facture.pdf", null }, Array.ConvertAll(param.piecesJointes, p => p.nom));
+            Assert.Equal("%PDF facture", File.ReadAllText(Path.Combine(dossierPJ, "facture.pdf")));
+            Assert.Equal("date;montant", File.ReadAllText(Path.Combine(dossierPJ, "releve.csv")));
+        }
+
+        [Fact]
+        public void ParametresSauvegardesEnEml_SontRelusAvecImageEtPieceJointe()
+        {
+            string fichier = Path.Combine(_dossier, "annexe.txt");
+            File.WriteAllText(fichier, "contenu de l'annexe");
+            string image = Convert.ToBase64String(Image);
+            var param = new BRIDATOParamEmail
+            {
+                expediteur = "compta@exemple.fr",
+                destinataires = new[] { "client@exemple.fr" },
+                CC = new[] { "copie@exemple.fr" },
+                sujet = "Relance é",
+                bodyHTML = $"<p>Veuillez trouver <b>l'annexe</b></p><img src=\"data:image/png;base64,{image}\" />",
+                piecesJointes = new[] { new BRIDATOPieceJointe { nom = "annexe.txt", fichier = fichier } }
+            };
+
+            BRIDATOEmail.SauvegarderEmailEML(param, _dossier, "relance");
+
+            string eml = Assert.Single(Directory.GetFiles(_dossier, "relance_*.eml"));
+            BRIDATOParamEmail relu = BRIDATOEmail.RecupererEmail(eml, Path.Combine(_dossier, "pj"));
+            Assert.Equal("Relance é", relu.sujet);
+            Assert.Equal(new[] { "client@exemple.fr" }, relu.destinataires);
+            Assert.Equal(new[] { "copie@exemple.fr" }, relu.CC);
+            Assert.Contains("Veuillez trouver l'annexe", relu.body);
+            Assert.Contains("src=\"data:image/png;base64," + image, relu.bodyHTML);
+            Assert.Equal("annexe.txt", Assert.Single(relu.piecesJointes).nom);
+            Assert.Equal("contenu de l'annexe", File.ReadAllText(Path.Combine(_dossier, "pj", "annexe.txt")));
+        }
+    }
+}
