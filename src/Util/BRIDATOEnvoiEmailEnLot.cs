@@ -118,7 +118,9 @@ namespace BRIDATO.Util
             _watcher.Filter = "*.eml";
             // A file can raise several change events while it is written; the set in _fichiersEML
             // keeps each path only once per batch.
-            _watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.LastAccess;
+            // Only writes: reading a file to send it raises LastAccess (every read under Linux), which queued
+            // the sent and deleted file again.
+            _watcher.NotifyFilter = NotifyFilters.LastWrite;
             // Each call adds another handler, so calling this twice makes every change event run
             // twice.
             _watcher.Changed += new FileSystemEventHandler(OnEmlChanged);

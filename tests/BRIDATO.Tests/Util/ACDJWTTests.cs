@@ -9,7 +9,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading.Tasks;
+using System.Threading;
 using Xunit;
 
 namespace BRIDATO.Tests.Util
@@ -32,7 +32,7 @@ namespace BRIDATO.Tests.Util
                 + "\",\"e\":\"" + Base64UrlEncoder.Encode(p.Exponent) + "\",\"issuer\":\"https://login.microsoftonline.com/{tenantid}/v2.0\"}]}";
             _ecoute.Start();
             _url = $"http://127.0.0.1:{((IPEndPoint)_ecoute.LocalEndpoint).Port}/";
-            Task.Run(() =>
+            new Thread(() =>
             {
                 try
                 {
@@ -51,7 +51,7 @@ namespace BRIDATO.Tests.Util
                     }
                 }
                 catch (Exception) { }
-            });
+            }) { IsBackground = true }.Start();
         }
 
         public void Dispose() => _ecoute.Stop();

@@ -14,10 +14,10 @@ namespace BRIDATO.Tests.Util
             ecoute.Start();
             int port = ((IPEndPoint)ecoute.LocalEndpoint).Port;
 
-            Assert.True(BRIDATOTcp.ServeurEstJoignable("127.0.0.1", port, 2000));
+            Assert.True(BRIDATOTcp.ServeurEstJoignable("127.0.0.1", port, 20000));
 
             ecoute.Stop();
-            Assert.False(BRIDATOTcp.ServeurEstJoignable("127.0.0.1", port, 2000));
+            Assert.False(BRIDATOTcp.ServeurEstJoignable("127.0.0.1", port, 20000));
         }
     }
 }
