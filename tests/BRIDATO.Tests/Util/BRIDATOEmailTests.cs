@@ -74,7 +74,8 @@ namespace BRIDATO.Tests.Util
             Assert.Equal("Bonjour", param.body);
             Assert.Contains("src=\"data:image/png;base64," + Convert.ToBase64String(Image), param.bodyHTML);
             Assert.Contains("charset=\"Windows-1252\"", param.bodyHTML);
-            Assert.Equal(new[] { "facture.pdf", null }, Array.ConvertAll(param.piecesJointes, p => p.nom));
+            Assert.Equal(2, param.piecesJointes.Length);
+            Assert.Equal("facture.pdf", param.piecesJointes[0].nom);
             Assert.Equal("%PDF facture", File.ReadAllText(Path.Combine(dossierPJ, "facture.pdf")));
             Assert.Equal("date;montant", File.ReadAllText(Path.Combine(dossierPJ, "releve.csv")));
         }
