@@ -9,8 +9,8 @@ using System.Web;
 namespace BRIDATO.Util.OpenId.Client
 {
     /// <summary>
-    /// Base class BRIDATOOpenId is not shown; RecupererOIDCConfiguration, the message generators
-    /// and validators used below come from it.
+    /// RecupererOIDCConfiguration, the message generators and validators used below come from
+    /// the base class BRIDATOOpenId.
     /// </summary>
     public class BRIDATOOpenIdClient : BRIDATOOpenId
     {
