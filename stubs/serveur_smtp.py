@@ -67,8 +67,12 @@ def main():
     exiger = a.utilisateur is not None or a.jetons is not None
 
     def fabrique():
-        return SMTP(Gestionnaire(a.dossier, next(sessions), a.jetons), hostname="127.0.0.1",
+        smtp = SMTP(Gestionnaire(a.dossier, next(sessions), a.jetons), hostname="127.0.0.1",
                     authenticator=verifier, auth_required=exiger, auth_require_tls=False)
+        # RFC 4954: an AUTH line may pass the 512 octets of other commands (XOAUTH2 carries a whole
+        # token); 1000 stays within the reader's line limit
+        smtp.command_size_limits["AUTH"] = 1000
+        return smtp
 
     boucle = asyncio.new_event_loop()
     serveur = boucle.run_until_complete(boucle.create_server(fabrique, "127.0.0.1", 0))
