@@ -23,7 +23,6 @@ namespace BRIDATO.Stubs
         public const string Email = "utilisateur@bridato.test";
         private const int DureeJetons = 3600;
 
-        private static readonly RSACryptoServiceProvider Rsa = new RSACryptoServiceProvider(2048);
         private readonly HttpListener _ecoute = new HttpListener();
         private readonly RSAParameters _cle;
         private readonly ConcurrentDictionary<string, Dictionary<string, string>> _codes = new ConcurrentDictionary<string, Dictionary<string, string>>();
@@ -35,13 +34,17 @@ namespace BRIDATO.Stubs
         /// <summary>Clé qui signe les jetons émis (celle publiée dans le JWKS au départ)</summary>
         public SigningCredentials Signature { get; set; }
 
+        /// <summary>Levé à chaque jeton d'accès émis (pour le faire accepter par un autre serveur de test)</summary>
+        public event Action<string> JetonAccesEmis;
+
         /// <summary>Nombre de requêtes reçues (découverte et JWKS compris)</summary>
         public int NombreRequetes;
 
         public FournisseurOpenId()
         {
-            _cle = Rsa.ExportParameters(false);
-            Signature = new SigningCredentials(new RsaSecurityKey(Rsa) { KeyId = "cle-tests" }, SecurityAlgorithms.RsaSha256);
+            RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048);
+            _cle = rsa.ExportParameters(false);
+            Signature = new SigningCredentials(new RsaSecurityKey(rsa) { KeyId = "cle-tests" }, SecurityAlgorithms.RsaSha256);
 
             TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
             libre.Start();
@@ -175,13 +178,15 @@ namespace BRIDATO.Stubs
             }
 
             string sRafraichissement = Aleatoire();
+            string sAcces = Jeton(null);
             _jetonsRafraichissement[sRafraichissement] = true;
+            JetonAccesEmis?.Invoke(sAcces);
             Ecrire(reponse, 200, new
             {
                 token_type = "Bearer",
                 expires_in = DureeJetons,
                 id_token = Jeton(sNonce),
-                access_token = Jeton(null),
+                access_token = sAcces,
                 refresh_token = sRafraichissement
             });
         }
@@ -203,11 +208,7 @@ namespace BRIDATO.Stubs
                 contenu["nonce"] = sNonce;
             }
 
-            // La clé est partagée par les fournisseurs de tests qui tournent en parallèle
-            lock (Rsa)
-            {
-                return new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(new JwtHeader(Signature), contenu));
-            }
+            return new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(new JwtHeader(Signature), contenu));
         }
 
         private static string Empreinte(string sVerificateur)

@@ -10,11 +10,18 @@ using Xunit;
 
 namespace BRIDATO.Tests.Util.OpenId
 {
-    public class BRIDATOOpenIdClientTests : IDisposable
+    public sealed class FournisseurOpenIdFixture : IDisposable
     {
-        private readonly FournisseurOpenId _fournisseur = new FournisseurOpenId();
+        public readonly FournisseurOpenId Fournisseur = new FournisseurOpenId();
 
-        public void Dispose() => _fournisseur.Dispose();
+        public void Dispose() => Fournisseur.Dispose();
+    }
+
+    public class BRIDATOOpenIdClientTests : IClassFixture<FournisseurOpenIdFixture>
+    {
+        private readonly FournisseurOpenId _fournisseur;
+
+        public BRIDATOOpenIdClientTests(FournisseurOpenIdFixture fixture) => _fournisseur = fixture.Fournisseur;
 
         [Fact]
         public async Task LoginAsync_Interactif_ConnecteParCodeEtPkce()
@@ -60,9 +67,11 @@ namespace BRIDATO.Tests.Util.OpenId
         [Fact]
         public async Task LoginAsync_JetonSigneParUneAutreCle_Refuse()
         {
+            SigningCredentials signature = _fournisseur.Signature;
             _fournisseur.Signature = new SigningCredentials(new RsaSecurityKey(new RSACryptoServiceProvider(2048)) { KeyId = "cle-tests" }, SecurityAlgorithms.RsaSha256);
 
             BRIDATOOpenIdResult resultat = await new ClientOpenIdTest(_fournisseur).LoginAsync(null, true);
+            _fournisseur.Signature = signature;
 
             Assert.False(resultat.Success);
             Assert.Contains("Signature validation failed", resultat.ErrorMessage);

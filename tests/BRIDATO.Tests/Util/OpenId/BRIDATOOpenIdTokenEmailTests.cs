@@ -1,5 +1,6 @@
 using BRIDATO.Stubs;
 using BRIDATO.Util;
+using BRIDATO.Util.OpenId.Client;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -13,7 +14,9 @@ namespace BRIDATO.Tests.Util.OpenId
             BRIDATOOpenIdTokenEmail jeton;
             using (FournisseurOpenId fournisseur = new FournisseurOpenId())
             {
-                jeton = new BRIDATOOpenIdTokenEmail(await new ClientOpenIdTest(fournisseur).LoginAsync(null, true));
+                BRIDATOOpenIdResult connexion = await new ClientOpenIdTest(fournisseur).LoginAsync(null, true);
+                Assert.True(connexion.Success, connexion.ErrorMessage);
+                jeton = new BRIDATOOpenIdTokenEmail(connexion);
             }
 
             string sJson = jeton.GenererJson();
