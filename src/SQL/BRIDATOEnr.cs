@@ -32,7 +32,8 @@ namespace BRIDATO.SQL
                     _gestionEnr.enregistrement = this;
                 return _gestionEnr;
             }
-            set
+            // interne : la copie d'un enregistrement dans un autre (propriétés à accesseur public) ne prend pas sa gestion
+            internal set
             {
                 _gestionEnr = value;
                 if (value != null)

@@ -1827,6 +1827,9 @@ namespace BRIDATO.SQL
         private void copieEnrToEnr(BRIDATOEnr enregistrementReference, BRIDATOAttributTableBdd schemaReferenceAUtiliser,
             BRIDATOEnr enregistrement, BRIDATOAttributTableBdd schemaEnregistrement, BRIDATOBddCnx cnxAUtiliser)
         {
+            //les rubriques des enregistrements sont des champs
+            foreach (BRIDATOAttributRubriqueBdd rubrique in schemaEnregistrement.tabRubrique)
+                rubrique.property.SetValue(enregistrementReference, rubrique.property.GetValue(enregistrement));
             foreach (PropertyInfo pinfo in enregistrementReference.GetType().GetProperties().Where(a => a.GetSetMethod() != null))
             {
                 object oelement = pinfo.GetValue((object)enregistrement, null);

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Text;
 using BRIDATO.SQL;
 using MySqlConnector;
 
@@ -41,6 +43,30 @@ namespace BRIDATO.Tests.SQL
                 using (MySqlCommand cmd = new MySqlCommand(sRequete, cnx))
                 {
                     return cmd.ExecuteScalar();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Charge dans la base le schéma livré avec la bibliothèque (SQL/BRIDATO.sql), en suivant ses DELIMITER comme le client mariadb
+        /// </summary>
+        public void ChargeSchema()
+        {
+            string sDelimiteur = ";";
+            StringBuilder requete = new StringBuilder();
+            foreach (string sLigne in File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SQL", "BRIDATO.sql")))
+            {
+                if (sLigne.StartsWith("DELIMITER "))
+                {
+                    sDelimiteur = sLigne.Substring(10).Trim();
+                    continue;
+                }
+                requete.AppendLine(sLigne);
+                string sTexte = requete.ToString().TrimEnd();
+                if (sTexte.EndsWith(sDelimiteur))
+                {
+                    Execute(sTexte.Substring(0, sTexte.Length - sDelimiteur.Length));
+                    requete.Clear();
                 }
             }
         }
