@@ -621,6 +621,10 @@ namespace BRIDATO.SQL
             {
                 prequete += " WHERE " + BRIDATOBddCnx.transformeNomTableEnAlias(shemaAUtiliser, psCondition);
             }
+            if (psOrderBy != "")
+            {
+                prequete += " ORDER BY " + BRIDATOBddCnx.transformeNomTableEnAlias(shemaAUtiliser, psOrderBy);
+            }
             return prequete;
         }
 
