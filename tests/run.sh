@@ -22,6 +22,8 @@ if ! mariadb-admin -uroot ping >/dev/null 2>&1; then
 fi
 mariadb -uroot -e "ALTER USER 'root'@'localhost' IDENTIFIED VIA mysql_native_password USING PASSWORD('');
   CREATE DATABASE IF NOT EXISTS modele_acdpaie; FLUSH PRIVILEGES;"
+# the library's schema (parametre, nomade log tables, AZUUID), created where missing
+mariadb -uroot modele_acdpaie < src/SQL/BRIDATO.sql
 
 [ ! -f stubs/Makefile ] || make -s -C stubs
 

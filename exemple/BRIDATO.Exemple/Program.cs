@@ -65,8 +65,8 @@ namespace BRIDATO.Exemple
                 return 2;
             }
 
-            // Le driver écrit sur la console chaque erreur SQL qu'il rencontre (ici la recherche de la version
-            // de la base dans une table parametre absente) : ces traces vont sur la sortie d'erreur
+            // Le driver écrit sur la console chaque erreur SQL qu'il rencontre (par exemple la recherche de la version
+            // de la base dans une table parametre absente, sans le schéma SQL/BRIDATO.sql) : ces traces vont sur la sortie d'erreur
             TextWriter sortie = Console.Out;
             Console.SetOut(Console.Error);
 
