@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
@@ -29,14 +28,9 @@ namespace BRIDATO.Tests.WCF
     /// </summary>
     public class ServiceDeTest : BRIDATOWcf, IServiceDeTest, IDisposable
     {
-        public static string sBase;
-
         public ServiceDeTest()
         {
-            if (sBase != null)
-            {
-                cnx.mySQlCnx.ChangeDatabase(sBase);
-            }
+            cnx.mySQlCnx.ChangeDatabase((string)AppDomain.CurrentDomain.GetData("sBase"));
         }
 
         public bool getConnecte()
@@ -60,67 +54,73 @@ namespace BRIDATO.Tests.WCF
         }
     }
 
-    public class BRIDATOWcfTests : IClassFixture<MariaDBFixture>, IDisposable
+    public class BRIDATOWcfTests : IClassFixture<MariaDBFixture>
     {
-        private readonly HoteDeTest hote;
-        private readonly IServiceDeTest client;
+        private readonly MariaDBFixture bdd;
 
         public BRIDATOWcfTests(MariaDBFixture bdd)
         {
-            // app.config des tests : BRIDATOWcf se connecte à 127.0.0.1, jamais à l'adresse écrite dans le code
-            Assert.Equal("127.0.0.1", ConfigurationManager.AppSettings["BRIDATOWcfServeur"]);
+            this.bdd = bdd;
             bdd.Execute(TablesDeTest.Creation + "INSERT INTO CLIENT (CLI_NOM, CLI_VILLE) VALUES ('Alice', 'Lyon'), ('Bob', 'Paris'), ('Carla', 'Lyon');");
-            ServiceDeTest.sBase = bdd.sNomBase;
-            hote = new HoteDeTest(typeof(ServiceDeTest), typeof(IServiceDeTest));
-            client = HoteDeTest.Client<IServiceDeTest>(hote.sAdresse);
         }
 
-        public void Dispose()
+        /// <summary>
+        /// Héberge le service dans un domaine à part dont le fichier de configuration (celui des tests) donne sServeur
+        /// comme réglage BRIDATOWcfServeur. Sous Mono, la première utilisation de System.Web (HttpUtility, par le client
+        /// OpenId) remplace la configuration du domaine courant, dont les appSettings deviennent vides.
+        /// </summary>
+        private void Heberger(string sServeur, Action<IServiceDeTest> test)
         {
-            hote.Dispose();
+            XDocument config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            config.Descendants("add").Single(a => (string)a.Attribute("key") == "BRIDATOWcfServeur").SetAttributeValue("value", sServeur);
+            string sFichier = Path.GetTempFileName();
+            config.Save(sFichier);
+            AppDomain domaine = AppDomain.CreateDomain("Service", null,
+                new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = sFichier });
+            try
+            {
+                domaine.SetData("sBase", bdd.sNomBase);
+                var hote = (HoteDeTest)domaine.CreateInstanceAndUnwrap(typeof(HoteDeTest).Assembly.FullName, typeof(HoteDeTest).FullName,
+                    false, 0, null, new object[] { typeof(ServiceDeTest), typeof(IServiceDeTest) }, null, null);
+                test(HoteDeTest.Client<IServiceDeTest>(hote.sAdresse));
+                hote.Dispose();
+            }
+            finally
+            {
+                // Pas d'AppDomain.Unload : sous Mono, décharger un domaine qui a hébergé un service fait planter le processus
+                File.Delete(sFichier);
+            }
         }
 
         [Fact]
         public void Service_LitUneTableSurSaConnexion()
         {
-            Assert.True(client.getConnecte());
-            Assert.Equal(new[] { "Carla", "Alice" }, client.getClientsDeLaVille("Lyon"));
+            Heberger("127.0.0.1", client =>
+            {
+                Assert.True(client.getConnecte());
+                Assert.Equal(new[] { "Carla", "Alice" }, client.getClientsDeLaVille("Lyon"));
+            });
         }
 
         [Fact]
         public void FaultException_ArriveAuClientAvecLeMessage()
         {
-            var faute = Assert.Throws<FaultException<BRIDATOErrorException>>(() => client.echoue("Dossier verrouillé"));
+            Heberger("127.0.0.1", client =>
+            {
+                var faute = Assert.Throws<FaultException<BRIDATOErrorException>>(() => client.echoue("Dossier verrouillé"));
 
-            Assert.Equal("Dossier verrouillé", faute.Detail.sMessage);
+                Assert.Equal("Dossier verrouillé", faute.Detail.sMessage);
+            });
         }
 
         [Fact]
         public void BaseInjoignable_LaCreationDuServiceEchoueAvecLeMessageDeLaConnexion()
         {
-            // Le réglage est lu dans le fichier de configuration du domaine : un domaine à part dont le fichier
-            // pointe vers un port fermé héberge le service
-            XDocument config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
-            config.Descendants("add").Single(a => (string)a.Attribute("key") == "BRIDATOWcfServeur")
-                .SetAttributeValue("value", "127.0.0.1:" + HoteDeTest.PortLibre());
-            string sFichier = Path.GetTempFileName();
-            config.Save(sFichier);
-            AppDomain domaine = AppDomain.CreateDomain("SansBase", null,
-                new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = sFichier });
-            try
+            Heberger("127.0.0.1:" + HoteDeTest.PortLibre(), client =>
             {
-                var hoteSansBase = (HoteDeTest)domaine.CreateInstanceAndUnwrap(typeof(HoteDeTest).Assembly.FullName, typeof(HoteDeTest).FullName,
-                    false, 0, null, new object[] { typeof(ServiceDeTest), typeof(IServiceDeTest) }, null, null);
-
-                var faute = Assert.ThrowsAny<FaultException>(() => HoteDeTest.Client<IServiceDeTest>(hoteSansBase.sAdresse).getConnecte());
+                var faute = Assert.ThrowsAny<FaultException>(() => client.getConnecte());
                 Assert.Equal("Connexion impossible, le serveur de base de données est momentanément injoignable.", faute.Message);
-                hoteSansBase.Dispose();
-            }
-            finally
-            {
-                AppDomain.Unload(domaine);
-                File.Delete(sFichier);
-            }
+            });
         }
     }
 }
