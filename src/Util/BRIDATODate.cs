@@ -345,15 +345,13 @@ namespace BRIDATO.Util
                         if (sDate.Length < 12)
                             return false;
                         date = DateChaineVersDateTime(sDate, Format.AAAAMMJJHHMM);
-                        // Returns here, while the AAAAMMJJHHMMSS case below breaks and then
-                        // overwrites date with its day-only value at the final parse.
                         return true;
 
                     case (Format.AAAAMMJJHHMMSS):
                         if (sDate.Length < 14)
                             return false;
                         date = DateChaineVersDateTime(sDate, Format.AAAAMMJJHHMMSS);
-                        break;
+                        return true;
 
                     case (Format.JJMMAAAA):
                         // Reorders day-month-year into year-month-day, e.g. "31122023" becomes

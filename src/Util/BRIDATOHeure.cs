@@ -116,9 +116,7 @@ namespace BRIDATO.Util {
             switch (format) {
                 case Format.HHMM: return datetime.ToString("HHmm");
                 case Format.HHMMSS: return datetime.ToString("HHmmss");
-                // In a .NET format string "cc" is not a hundredths specifier, so this output need
-                // not hold centiseconds.
-                case Format.HHMMSSCC: return datetime.ToString("HHmmsscc");
+                case Format.HHMMSSCC: return datetime.ToString("HHmmssff");
                 default: return "";
             }
         }

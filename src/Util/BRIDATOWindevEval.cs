@@ -103,7 +103,7 @@ namespace BRIDATO.Util {
 					// Tested before the ternary pattern, so a line starting with one of these
 					// words becomes return, continue or break whatever follows; only "renvoyer"
 					// keeps its expression.
-					var m = Regex.Match(code, @"(?:(retour\s?)|(renvoyer\s)|(continuer\s?)|(sortir\s?))(.*)?", RegexOptions.IgnoreCase);
+					var m = Regex.Match(code, @"^(?:(retour\s?)|(renvoyer\s)|(continuer\s?)|(sortir\s?))(.*)?", RegexOptions.IgnoreCase);
 					if (m.Success) {
 						if (!string.IsNullOrEmpty(m.Groups[1].Value))
 							CodeFinal = "return";
@@ -155,7 +155,7 @@ namespace BRIDATO.Util {
 							if (string.IsNullOrEmpty(bloc.Condition))
 								sb.Append("{" + bloc.RecupererCodeDotNet() + "}");
 							else
-								sb.Append("(" + bloc.Condition + ") {" + bloc.RecupererCodeDotNet() + "}");
+								sb.Append("if (" + bloc.Condition + ") {" + bloc.RecupererCodeDotNet() + "}");
 							break;
 						case BlocType.Selon:
 							sb.Append($"switch ({ bloc.Condition}) {{{ bloc.RecupererCodeDotNet()}}}"); break;
@@ -358,7 +358,7 @@ namespace BRIDATO.Util {
 			/// <param name="lines"></param>
 			/// <returns></returns>
 			private bool AjouterSinon(string[] lines) {
-				var m = Regex.Match(lines[_iLine], @"(?:ELSE\s?(?:\s+IF\s+)?|(?:SINON\s?(?:\s+SI\s+)?))(.+)?", RegexOptions.IgnoreCase);
+				var m = Regex.Match(lines[_iLine], @"(?:ELSE\s??(?:\s+IF\s+)?|(?:SINON\s??(?:\s+SI\s+)?))(.+)?", RegexOptions.IgnoreCase);
 				if (m.Success && m.Index == 0) {
 					_iLine++;
 					var bloc = new WDBloc(LireBloc(lines, "SINON\\s?|ELSE\\s?"), BlocType.Sinon, this);//Sinon/ ... / FIN ou SINON/ ...sinon .../FIN ou SINON SI X=Y /.../SINON/..../FIN
