@@ -5,68 +5,52 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using BRIDATO.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace BRIDATO.Stubs
 {
-    public class EspaceClientStub : IDisposable
+    public class EspaceClientStub : ServeurHttpStub
     {
         public const string Service = "/v1/espace-client";
-        private readonly HttpListener _ecoute = new HttpListener();
         private readonly JObject _donnees;
 
         /// <summary>
         /// Adresse du serveur, par exemple http://127.0.0.1:41234
         /// </summary>
-        public string UrlServeur { get; }
+        public string UrlServeur => sAdresse;
 
         public EspaceClientStub()
         {
             using (StreamReader donnees = new StreamReader(typeof(EspaceClientStub).Assembly.GetManifestResourceStream("BRIDATO.Stubs.EspaceClient.json")))
                 _donnees = JObject.Parse(donnees.ReadToEnd());
-            TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            UrlServeur = "http://127.0.0.1:" + ((IPEndPoint)libre.LocalEndpoint).Port;
-            libre.Stop();
-            _ecoute.Prefixes.Add(UrlServeur + "/");
-            _ecoute.Start();
-            new Thread(Ecouter) { IsBackground = true }.Start();
         }
 
-        private void Ecouter()
+        protected override void Traiter(HttpListenerContext contexte)
         {
-            while (_ecoute.IsListening)
+            int iStatut = 200;
+            string sReponse;
+            try
             {
-                HttpListenerContext contexte;
-                try { contexte = _ecoute.GetContext(); }
-                catch (Exception) { return; }
-                int iStatut = 200;
-                string sReponse;
-                try
+                string sCorps = new StreamReader(contexte.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                sReponse = Repondre(contexte.Request.HttpMethod, contexte.Request.Url.AbsolutePath, contexte.Request.QueryString, sCorps);
+                if (sReponse == null)
                 {
-                    string sCorps = new StreamReader(contexte.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                    sReponse = Repondre(contexte.Request.HttpMethod, contexte.Request.Url.AbsolutePath, contexte.Request.QueryString, sCorps);
-                    if (sReponse == null)
-                    {
-                        iStatut = 404;
-                        sReponse = "introuvable";
-                    }
+                    iStatut = 404;
+                    sReponse = "introuvable";
                 }
-                catch (Exception e)
-                {
-                    iStatut = 400;
-                    sReponse = e.Message;
-                }
-                byte[] octets = Encoding.UTF8.GetBytes(sReponse);
-                contexte.Response.StatusCode = iStatut;
-                contexte.Response.OutputStream.Write(octets, 0, octets.Length);
-                contexte.Response.Close();
             }
+            catch (Exception e)
+            {
+                iStatut = 400;
+                sReponse = e.Message;
+            }
+            byte[] octets = Encoding.UTF8.GetBytes(sReponse);
+            contexte.Response.StatusCode = iStatut;
+            contexte.Response.OutputStream.Write(octets, 0, octets.Length);
+            contexte.Response.Close();
         }
 
         /// <summary>
@@ -122,10 +106,5 @@ namespace BRIDATO.Stubs
             ["version"] = version.ToString(),
             ["lienTelechargement"] = programme["lienTelechargement"]
         };
-
-        public void Dispose()
-        {
-            _ecoute.Close();
-        }
     }
 }

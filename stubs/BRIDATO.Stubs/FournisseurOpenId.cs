@@ -9,27 +9,25 @@ using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 
 namespace BRIDATO.Stubs
 {
-    public sealed class FournisseurOpenId : IDisposable
+    public sealed class FournisseurOpenId : ServeurHttpStub
     {
         public const string ClientId = "bridato-tests";
         public const string ClientSecret = "secret-tests";
         public const string Email = "utilisateur@bridato.test";
         private const int DureeJetons = 3600;
 
-        private readonly HttpListener _ecoute = new HttpListener();
         private readonly RSAParameters _cle;
         private readonly ConcurrentDictionary<string, Dictionary<string, string>> _codes = new ConcurrentDictionary<string, Dictionary<string, string>>();
         private readonly ConcurrentDictionary<string, bool> _jetonsRafraichissement = new ConcurrentDictionary<string, bool>();
 
         /// <summary>Adresse de l'autorité (issuer), port libre choisi au lancement</summary>
-        public string Authority { get; }
+        public string Authority => sAdresse;
 
         /// <summary>Clé qui signe les jetons émis (celle publiée dans le JWKS au départ)</summary>
         public SigningCredentials Signature { get; set; }
@@ -45,40 +43,18 @@ namespace BRIDATO.Stubs
             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048);
             _cle = rsa.ExportParameters(false);
             Signature = new SigningCredentials(new RsaSecurityKey(rsa) { KeyId = "cle-tests" }, SecurityAlgorithms.RsaSha256);
-
-            TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            int iPort = ((IPEndPoint)libre.LocalEndpoint).Port;
-            libre.Stop();
-
-            Authority = $"http://127.0.0.1:{iPort}";
-            _ecoute.Prefixes.Add(Authority + "/");
-            _ecoute.Start();
-            Task.Run(Ecouter);
         }
 
-        private async Task Ecouter()
+        protected override void Traiter(HttpListenerContext contexte)
         {
-            while (_ecoute.IsListening)
+            System.Threading.Interlocked.Increment(ref NombreRequetes);
+            try
             {
-                HttpListenerContext contexte;
-                try
-                {
-                    contexte = await _ecoute.GetContextAsync();
-                }
-                catch (Exception)
-                {
-                    return;
-                }
-                System.Threading.Interlocked.Increment(ref NombreRequetes);
-                try
-                {
-                    Repondre(contexte);
-                }
-                catch (Exception ex)
-                {
-                    Ecrire(contexte.Response, 500, ex.Message);
-                }
+                Repondre(contexte);
+            }
+            catch (Exception ex)
+            {
+                Ecrire(contexte.Response, 500, ex.Message);
             }
         }
 
@@ -240,11 +216,6 @@ namespace BRIDATO.Stubs
             reponse.ContentType = "application/json";
             reponse.OutputStream.Write(octets, 0, octets.Length);
             reponse.Close();
-        }
-
-        public void Dispose()
-        {
-            _ecoute.Close();
         }
     }
 }

@@ -9,27 +9,24 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Runtime.Serialization.Json;
 using System.Text;
-using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
 using BRIDATO.Util;
 
 namespace BRIDATO.Stubs
 {
-    public class OCRStub : IDisposable
+    public class OCRStub : ServeurHttpStub
     {
         // Les positions sont rendues en pixels d'une image à 150 points par pouce, comme un OCR
         private const double Echelle = 150.0 / 72.0;
         private static readonly XNamespace Xhtml = "http://www.w3.org/1999/xhtml";
-        private readonly HttpListener _ecoute = new HttpListener();
 
         /// <summary>
         /// Adresse à donner à ACDOCR, par exemple 127.0.0.1:41234
         /// </summary>
-        public string URL { get; }
+        public string URL => sAdresse.Substring("http://".Length);
 
         /// <summary>
         /// Fichiers reçus par /ACDOCR/Update, par siren.
@@ -38,48 +35,35 @@ namespace BRIDATO.Stubs
 
         public OCRStub()
         {
-            TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            URL = "127.0.0.1:" + ((IPEndPoint)libre.LocalEndpoint).Port;
-            libre.Stop();
-            _ecoute.Prefixes.Add("http://" + URL + "/");
-            _ecoute.Start();
-            new Thread(Ecouter) { IsBackground = true }.Start();
         }
 
-        private void Ecouter()
+        protected override void Traiter(HttpListenerContext contexte)
         {
-            while (_ecoute.IsListening)
+            byte[] reponse;
+            try
             {
-                HttpListenerContext contexte;
-                try { contexte = _ecoute.GetContext(); }
-                catch (Exception) { return; }
-                byte[] reponse;
-                try
+                string[] chemin = contexte.Request.Url.AbsolutePath.Split('/');
+                byte[] fichier = LireFichierEnvoye(contexte.Request);
+                if (chemin.Length == 4 && chemin[1] == "ACDOCR" && chemin[2] == "Ocerise")
+                    reponse = Ocerise(fichier);
+                else if (chemin.Length == 4 && chemin[1] == "ACDOCR" && chemin[2] == "Update")
                 {
-                    string[] chemin = contexte.Request.Url.AbsolutePath.Split('/');
-                    byte[] fichier = LireFichierEnvoye(contexte.Request);
-                    if (chemin.Length == 4 && chemin[1] == "ACDOCR" && chemin[2] == "Ocerise")
-                        reponse = Ocerise(fichier);
-                    else if (chemin.Length == 4 && chemin[1] == "ACDOCR" && chemin[2] == "Update")
-                    {
-                        MisesAJour[Uri.UnescapeDataString(chemin[3])] = fichier;
-                        reponse = new byte[0];
-                    }
-                    else
-                    {
-                        contexte.Response.StatusCode = 404;
-                        reponse = new byte[0];
-                    }
+                    MisesAJour[Uri.UnescapeDataString(chemin[3])] = fichier;
+                    reponse = new byte[0];
                 }
-                catch (Exception e)
+                else
                 {
-                    contexte.Response.StatusCode = 500;
-                    reponse = Encoding.UTF8.GetBytes(e.Message);
+                    contexte.Response.StatusCode = 404;
+                    reponse = new byte[0];
                 }
-                contexte.Response.OutputStream.Write(reponse, 0, reponse.Length);
-                contexte.Response.Close();
             }
+            catch (Exception e)
+            {
+                contexte.Response.StatusCode = 500;
+                reponse = Encoding.UTF8.GetBytes(e.Message);
+            }
+            contexte.Response.OutputStream.Write(reponse, 0, reponse.Length);
+            contexte.Response.Close();
         }
 
         /// <summary>
@@ -160,10 +144,5 @@ namespace BRIDATO.Stubs
         private static double Points(XElement element, string sAttribut) => double.Parse(element.Attribute(sAttribut).Value, CultureInfo.InvariantCulture);
 
         private static int Pixels(XElement element, string sAttribut) => (int)Math.Round(Points(element, sAttribut) * Echelle);
-
-        public void Dispose()
-        {
-            _ecoute.Close();
-        }
     }
 }
