@@ -48,5 +48,17 @@ namespace BRIDATO.Util
                 return mesure.Length;
             }
         }
+
+        /// <summary>
+        /// Taille (en octets) du message contenu dans une pièce jointe message/rfc822
+        /// </summary>
+        public static long CalculerTaillePieceJointe(MessagePart piece)
+        {
+            using (var mesure = new MeasuringStream())
+            {
+                piece.Message.WriteTo(mesure);
+                return mesure.Length;
+            }
+        }
     }
 }

@@ -43,7 +43,8 @@ namespace BRIDATO.Util
                 {
                     Identifiant = i,
                     Nom = attachment.ContentDisposition.FileName,
-                    Taille = BRIDATOEmailVisiteurVisualisationHTML.CalculerTaillePieceJointe((MimePart)attachment),
+                    Taille = attachment is MessagePart messagePart ? BRIDATOEmailVisiteurVisualisationHTML.CalculerTaillePieceJointe(messagePart)
+                                                                   : BRIDATOEmailVisiteurVisualisationHTML.CalculerTaillePieceJointe((MimePart)attachment),
                 });
                 i++;
             }

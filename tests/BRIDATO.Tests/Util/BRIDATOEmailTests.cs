@@ -81,6 +81,24 @@ namespace BRIDATO.Tests.Util
         }
 
         [Fact]
+        public void MessageJoint_EstListeAvecLaTailleDuMessage()
+        {
+            var transfere = new MimeMessage { Subject = "Transféré", Body = new TextPart("plain") { Text = "Message d'origine" } };
+            var facture = PieceJointe("application", "pdf", "%PDF facture");
+            facture.ContentDisposition.FileName = "facture.pdf";
+            var mm = new MimeMessage { Body = new Multipart("mixed") { new TextPart("plain") { Text = "Bonjour" },
+                new MessagePart { Message = transfere, ContentDisposition = new ContentDisposition(ContentDisposition.Attachment) { FileName = "origine.eml" } }, facture } };
+            string eml = Path.Combine(_dossier, "transfert.eml");
+            mm.WriteTo(eml);
+
+            var pieces = BRIDATOEmail.RecupererPiecesJointes(eml);
+            Assert.Equal(new short[] { 0, 1 }, new[] { pieces[0].Identifiant, pieces[1].Identifiant });
+            Assert.Equal(new[] { "origine.eml", "facture.pdf" }, new[] { pieces[0].Nom, pieces[1].Nom });
+            Assert.Equal(BRIDATOEmail.TelechargerPieceJointe(eml, 0).Bytes.Length, pieces[0].Taille);
+            Assert.Equal(12, pieces[1].Taille);
+        }
+
+        [Fact]
         public void ParametresSauvegardesEnEml_SontRelusAvecImageEtPieceJointe()
         {
             string fichier = Path.Combine(_dossier, "annexe.txt");
