@@ -289,6 +289,7 @@ namespace BRIDATO.Util
                 }
                 catch (TimeoutException te)
                 {
+                    _client.Disconnect(false);
                     nbTentatives++;
 
                     if (nbTentatives == _nombreEchecConnexionSmtpMax)
@@ -302,6 +303,7 @@ namespace BRIDATO.Util
                 }
                 catch (Exception e)
                 {
+                    _client.Disconnect(false);
                     OnEnvoiEnLot?.Invoke(CodeStatut.ErreurSMTP, e.Message, 0, 0);
                     return false;
                 }

@@ -93,6 +93,23 @@ namespace BRIDATO.Tests.Util
         }
 
         [Fact]
+        public void ApresUnEchecDAuthentification_LeLotSuivantSeReconnecteEtEnvoie()
+        {
+            using (var serveur = new ServeurSmtpTest("facturation", "secret"))
+            {
+                var config = new BRIDATOSmtpConfig { host = "127.0.0.1", port = serveur.Port, username = "facturation", password = "faux" };
+                var envoi = Demarrer(new BRIDATOEnvoiEmailEnLot(config), 10);
+                Deposer(6, 60);
+                envoi.ArreterEnvoiEnLot();
+                config.password = "secret";
+                envoi.ArreterEnvoiEnLot();
+
+                Assert.Equal(new[] { CodeStatut.ErreurSMTP, CodeStatut.Succes }, _retours.Select(r => r.code).ToArray());
+                Assert.Single(serveur.Messages);
+            }
+        }
+
+        [Fact]
         public void MessageNonEnvoyable_LaisseUnFichierErrRelu()
         {
             using (var serveur = new ServeurSmtpTest())
