@@ -322,13 +322,12 @@ namespace BRIDATO.Util
                     // writeMirFile stores the array position here, so after a save and a reload
                     // nbocr equals the index.
                     carac.nbocr = int.Parse(tabMirKey[0]);
-                    // A byte cast to char can only give U+0000 to U+00FF, so '€' (U+20AC) could
-                    // never come out of the cast and is matched first. Only the first byte of the
-                    // field is kept.
+                    // The field is already text, decoded with the encoding writeMirFile uses, so
+                    // its first character is kept as written, '€' and accented letters included.
                     if (tabMirKey[1] == "€")
                         carac.text = '€';
                     else
-                        carac.text = (char)System.Text.Encoding.Default.GetBytes(tabMirKey[1])[0];
+                        carac.text = tabMirKey[1][0];
 
                     carac.left = int.Parse(tabMirKey[2]);
                     carac.top = int.Parse(tabMirKey[3]);

@@ -112,6 +112,15 @@ namespace BRIDATO.Tests.Util
         }
 
         [Fact]
+        public void ChargeMir_RendLesLettresAccentueesEcrites()
+        {
+            FileInfo mir = new FileInfo(Path.Combine(_rep.FullName, "facture_0001.mir"));
+            Page(1, "Réglée è à ç €").writeMirFile(mir);
+
+            Assert.Equal("Réglée è à ç €", ACDOCR.getText(ACDOCR.ChargeMir(mir).caracteres));
+        }
+
+        [Fact]
         public void GetText_PointDInterrogationEtBoiteNulleSontDesRetoursALaLigne()
         {
             OCRCaractere[] caracts = { new OCRCaractere(0, 1, 2, 1, 2, 'A', false), new OCRCaractere(1, 0, 0, 0, 0, 'x', false),
