@@ -808,11 +808,11 @@ namespace BRIDATO.SQL
         internal virtual string construitRequeteFonction(string snomfonction, object[] parametre)
         {
             string req = "SELECT " + snomfonction + " (";
-            foreach (object cle in parametre)
+            foreach (object cle in parametre ?? new object[0])
             {
                 req += getValeurPourRq(cle) + ",";
             }
-            req = req.Substring(0, req.Length - 1) + ");";
+            req = (req.EndsWith(",") ? req.Substring(0, req.Length - 1) : req) + ");";
 
             return req;
         }
@@ -826,11 +826,11 @@ namespace BRIDATO.SQL
         internal virtual string construitRequeteProcedure(string snomfonction, object[] parametre)
         {
             string req = "CALL " + snomfonction + " (";
-            foreach (object cle in parametre)
+            foreach (object cle in parametre ?? new object[0])
             {
                 req += getValeurPourRq(cle) + ",";
             }
-            req = req.Substring(0, req.Length - 1) + ");";
+            req = (req.EndsWith(",") ? req.Substring(0, req.Length - 1) : req) + ");";
 
             return req;
         }

@@ -72,6 +72,18 @@ namespace BRIDATO.Tests.SQL
         }
 
         [Fact]
+        public void FonctionEtProcedureSansParametre()
+        {
+            bdd.Execute("DROP FUNCTION IF EXISTS NB_CLIENTS; CREATE FUNCTION NB_CLIENTS() RETURNS int RETURN (SELECT COUNT(*) FROM CLIENT);" +
+                "DROP PROCEDURE IF EXISTS CLIENTS_TOUS; CREATE PROCEDURE CLIENTS_TOUS() SELECT CLI_NOM FROM CLIENT ORDER BY CLI_NOM");
+            ClientOutilsTable table = new ClientOutilsTable(cnx);
+            table.commande("INSERT INTO CLIENT (CLI_NOM) VALUES ('Bob'), ('Alice')");
+
+            Assert.Equal(new object[] { 2 }, table.fonction("NB_CLIENTS").Single());
+            Assert.Equal(new[] { "Alice", "Bob" }, table.procedure("CLIENTS_TOUS", null).Select(a => a[0]));
+        }
+
+        [Fact]
         public void Prepareblob_CreeLaTableDepuisLeModeleEtLaPrend()
         {
             ClientOutilsTable table = new ClientOutilsTable(cnx);
