@@ -2238,7 +2238,10 @@ namespace BRIDATO.SQL
                 using (FileStream fichierdecrypte = fichierResultat.Create())
                 {
                     //Copie dans le fichier du document décrypté            
-                    BRIDATOCryptographie.BRIDATODecrypteDezipDocumentGed(stream, fichierdecrypte);
+                    if (!BRIDATOCryptographie.BRIDATODecrypteDezipDocumentGed(stream, fichierdecrypte))
+                    {
+                        return false;
+                    }
                 }
                 fichierResultat.Refresh();
             }

@@ -198,5 +198,13 @@ namespace BRIDATO.Tests.SQL
             Assert.Equal("", table.codeDeloc(1));
             Assert.Equal("https://partage.example/d/123", table.codePartage(3));
         }
+
+        [Fact]
+        public void DocumentCrypte_BlobEnClairNonDecrypte()
+        {
+            DocBlobTable table = new DocBlobTable(cnx);
+            table.ajoute(1, Encoding.UTF8.GetBytes("Bulletin de paie en clair"));
+            Assert.False(table.litDecrypte(1, fichier()));
+        }
     }
 }
