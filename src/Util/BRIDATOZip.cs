@@ -194,6 +194,7 @@ namespace BRIDATO.Util
                 {
                     using (ICSharpCode.SharpZipLib.Zip.ZipFile inputZipFile = new ICSharpCode.SharpZipLib.Zip.ZipFile(fs))
                     {
+                        if (!string.IsNullOrEmpty(password)) inputZipFile.Password = password;
                         // Création du fichier Zip en écriture
                         using (FileStream newFs = File.Create(tempZip)) // Output stream.
                         {

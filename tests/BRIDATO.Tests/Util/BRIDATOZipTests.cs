@@ -44,6 +44,28 @@ namespace BRIDATO.Tests.Util
         }
 
         [Fact]
+        public void AjoutDansUneArchiveAvecMotDePasse_GardeLesAnciennesEntrees()
+        {
+            var fichierZip = new FileInfo(Path.Combine(racine.FullName, "archive.zip"));
+            var zip = new BRIDATOZip(fichierZip);
+            zip.addFile(Fichier("a.txt", "contenu a"));
+            zip.addPassword("secret");
+            zip.saveZip();
+
+            var existante = new BRIDATOZip(fichierZip);
+            existante.addPassword("secret");
+            existante.addFile(Fichier("b.txt", "contenu b"));
+            existante.saveZip();
+
+            var relu = new BRIDATOZip(fichierZip);
+            relu.addPassword("secret");
+            var cible = new DirectoryInfo(Path.Combine(racine.FullName, "tout"));
+            relu.decompresseAll(cible);
+            Assert.Equal("contenu a", File.ReadAllText(Path.Combine(cible.FullName, "a.txt")));
+            Assert.Equal("contenu b", File.ReadAllText(Path.Combine(cible.FullName, "b.txt")));
+        }
+
+        [Fact]
         public void AjoutASauvegarderDansUneArchiveExistante_RemplaceEtAjoute_PuisDecompresseUnFichier()
         {
             var fichierZip = new FileInfo(Path.Combine(racine.FullName, "archive.zip"));
