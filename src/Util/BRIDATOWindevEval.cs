@@ -142,6 +142,7 @@ namespace BRIDATO.Util {
 						// Convert gives "True"/"False", lowered here to the C# keywords true and
 						// false.
 						case TypeCode.Boolean: sb.Append($"{variable.Valeur};".ToLower()); break;
+						case TypeCode.Decimal: sb.Append($"{variable.Valeur}m;"); break;
 						default: sb.Append($"{variable.Valeur};"); break;
 					}
 				}

@@ -66,6 +66,12 @@ renvoyer total";
         }
 
         [Fact]
+        public void EvalWindev_MonetaireAvecDecimales()
+        {
+            Assert.Equal(12.5m, BRIDATOWindevEval.EvalWindev<decimal>("montantRetour est un monétaire = 12.5\nRENVOYER montantRetour", "using System; public class C {{ public static decimal F() {{ {0} }} }}", "C", "F"));
+        }
+
+        [Fact]
         public void EvalDotNet_ExecuteOuDonneLErreurDeCompilation()
         {
             Assert.Equal("ab", BRIDATOWindevEval.EvalDotNet<string>("namespace N { public class C { public static string F(string a, string b) { return a + b; } } }", "N.C", "F", "a", "b"));
