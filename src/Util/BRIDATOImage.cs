@@ -93,8 +93,8 @@ namespace BRIDATO.Util
                 return new Bitmap(bitmapInitial);
             }
             bitmapInitial.UnlockBits(bitmapData);
-            var bitmapWidth = rightMost - leftMost;
-            var bitmapHeight = bottomMost - topMost;
+            var bitmapWidth = rightMost - leftMost + 1;
+            var bitmapHeight = bottomMost - topMost + 1;
 
             var bitmapFinal = new Bitmap(bitmapWidth, bitmapHeight);
             var rectanglePourFinalBitmap = new Rectangle(leftMost, topMost, bitmapWidth, bitmapHeight);

@@ -35,5 +35,12 @@ namespace BRIDATO.Tests.Util
                 Assert.Equal(new Size(300, 200), gif.Size);
             }
         }
+
+        [Fact]
+        public void CreerMiniature_GardeLaDerniereColonneEtLaDerniereLigneDuDessin()
+        {
+            using (var miniature = BRIDATOImage.CreerMiniature(Image(ImageFormat.Png)))
+                Assert.Equal(300, miniature.Width);
+        }
     }
 }
