@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
@@ -8,6 +9,7 @@ namespace BRIDATO.Log
     public class BRIDATOLog
     {
         private static string sCheminFichierLog;
+        private static readonly object verrouFichierLog = new object();
 
         public delegate void ecritLog(BRIDATOEnumLogMetier metier, BRIDATOEnumLogClasse classe, string message);
 
@@ -49,6 +51,7 @@ namespace BRIDATO.Log
             {
                 var metier = metierLog ?? BRIDATOEnumLogMetier.General;
                 var classe = classeLog ?? BRIDATOEnumLogClasse.Information;
+                if (!string.IsNullOrEmpty(sCheminFichierLog)) lock (verrouFichierLog) File.AppendAllText(sCheminFichierLog, DateTime.Now.ToString("dd/MM/yy - HH:mm:ss:ff") + " : " + metier + " : " + classe + " : " + message + Environment.NewLine);
                 callbackLog?.DynamicInvoke(metier, classe, message);
                 var uuid = UuidEnCours.Value ?? string.Empty;
                 if (callbackLogParUuid != null && callbackLogParUuid.TryGetValue(uuid, out var callbackLogUuid))

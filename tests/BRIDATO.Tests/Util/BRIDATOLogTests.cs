@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
 using BRIDATO.Log;
 using Xunit;
 
@@ -42,6 +44,30 @@ namespace BRIDATO.Tests.Util
                 $"General/Information/{marque} callback en erreur",
             }, global);
             Assert.Equal(new[] { $"SQL/Information/{marque} métier", $"Util/Requete/{marque} complet" }, parUuid);
+        }
+
+        [Fact]
+        public void Log_AvecUnCheminDeFichier_AjouteUneLigneParAppel()
+        {
+            string marque = Guid.NewGuid().ToString("N");
+            string fichier = Path.Combine(Path.GetTempPath(), marque + ".log");
+            try
+            {
+                BRIDATOLog.setCheminFichierLog(fichier);
+                BRIDATOLog.Log(BRIDATOEnumLogMetier.SQL, BRIDATOEnumLogClasse.Requete, marque + " un");
+                BRIDATOLog.Log(marque + " deux");
+                BRIDATOLog.setCheminFichierLog(null);
+                BRIDATOLog.Log(marque + " sans fichier");
+                var lignes = File.ReadAllLines(fichier).Where(l => l.Contains(marque)).ToArray();
+                Assert.Equal(2, lignes.Length);
+                Assert.EndsWith($" : SQL : Requete : {marque} un", lignes[0]);
+                Assert.EndsWith($" : General : Information : {marque} deux", lignes[1]);
+            }
+            finally
+            {
+                BRIDATOLog.setCheminFichierLog(null);
+                File.Delete(fichier);
+            }
         }
     }
 }
