@@ -55,7 +55,7 @@ namespace BRIDATO.Util {
             switch (format) {
                 case Format.HHMM: ptime = new TimeSpan(h, m, 0); break;
                 case Format.HHMMSS: case Format.HHMMSSCC: sec = Convert.ToInt32(sval.Substring(4, 2));
-                    ptime = new TimeSpan(h, m, sec); break;
+                    ptime = new TimeSpan(0, h, m, sec, format == Format.HHMMSSCC ? Convert.ToInt32(sval.Substring(6, 2)) * 10 : 0); break;
                 // HHHMM reads a three-digit hour, so the two-digit h and m read above are
                 // overwritten.
                 case Format.HHHMM: h = Convert.ToInt32(sval.Substring(0, 3));
@@ -134,18 +134,18 @@ namespace BRIDATO.Util {
                         throw new BRIDATOException("Format d'heure HHMM incorrect (" + heure + ")");
                     }
                 case Format.HHMMSS:
+                case Format.HHMMSSCC:
                     try {
                         var hh = Convert.ToInt32(heure.Substring(0, 2));
                         var mn = Convert.ToInt32(heure.Substring(2, 2));
                         var sc = Convert.ToInt32(heure.Substring(4, 2));
-                        return new DateTime(2000, 1, 1, hh, mn, sc);
+                        return new DateTime(2000, 1, 1, hh, mn, sc, format == Format.HHMMSSCC ? Convert.ToInt32(heure.Substring(6, 2)) * 10 : 0);
                     }
                     catch {
                         throw new BRIDATOException("Format d'heure HHMM incorrect (" + heure + ")");
                     }
                 default:
-                    // HHMMSSCC and HHHMM are not parsed and yield DateTime.MinValue, not an
-                    // exception.
+                    // HHHMM is not parsed and yields DateTime.MinValue, not an exception.
                     return DateTime.MinValue;
             }
         }

@@ -63,9 +63,16 @@ namespace BRIDATO.Tests.Util
             Assert.Equal("14300512", BRIDATOHeure.DateTimeToHeure(heure, Format.HHMMSSCC));
             Assert.Equal(new DateTime(2000, 1, 1, 14, 30, 0), BRIDATOHeure.HeuretoDateTime("1430"));
             Assert.Equal(new DateTime(2000, 1, 1, 14, 30, 5), BRIDATOHeure.HeuretoDateTime("143005", Format.HHMMSS));
-            Assert.Equal(DateTime.MinValue, BRIDATOHeure.HeuretoDateTime("14300512", Format.HHMMSSCC));
             Assert.Throws<BRIDATOException>(() => BRIDATOHeure.HeuretoDateTime("2561"));
             Assert.Throws<BRIDATOException>(() => BRIDATOHeure.HeuretoDateTime("14", Format.HHMMSS));
+        }
+
+        [Fact]
+        public void HHMMSSCC_GardeLesCentiemes()
+        {
+            Assert.Equal(new DateTime(2000, 1, 1, 8, 5, 9, 470), BRIDATOHeure.HeuretoDateTime("08050947", Format.HHMMSSCC));
+            Assert.Equal(new TimeSpan(0, 14, 30, 15, 750), BRIDATOHeure.HeureToTimeSpan("14301575", Format.HHMMSSCC));
+            Assert.Throws<BRIDATOException>(() => BRIDATOHeure.HeuretoDateTime("25050947", Format.HHMMSSCC));
         }
     }
 }
