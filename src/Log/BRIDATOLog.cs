@@ -51,7 +51,13 @@ namespace BRIDATO.Log
             {
                 var metier = metierLog ?? BRIDATOEnumLogMetier.General;
                 var classe = classeLog ?? BRIDATOEnumLogClasse.Information;
-                if (!string.IsNullOrEmpty(sCheminFichierLog)) lock (verrouFichierLog) File.AppendAllText(sCheminFichierLog, DateTime.Now.ToString("dd/MM/yy - HH:mm:ss:ff") + " : " + metier + " : " + classe + " : " + message + Environment.NewLine);
+                if (!string.IsNullOrEmpty(sCheminFichierLog))
+                {
+                    lock (verrouFichierLog)
+                    {
+                        File.AppendAllText(sCheminFichierLog, DateTime.Now.ToString("dd/MM/yy - HH:mm:ss:ff") + " : " + metier + " : " + classe + " : " + message + Environment.NewLine);
+                    }
+                }
                 callbackLog?.DynamicInvoke(metier, classe, message);
                 var uuid = UuidEnCours.Value ?? string.Empty;
                 if (callbackLogParUuid != null && callbackLogParUuid.TryGetValue(uuid, out var callbackLogUuid))
