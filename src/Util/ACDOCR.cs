@@ -324,10 +324,7 @@ namespace BRIDATO.Util
                     carac.nbocr = int.Parse(tabMirKey[0]);
                     // The field is already text, decoded with the encoding writeMirFile uses, so
                     // its first character is kept as written, '€' and accented letters included.
-                    if (tabMirKey[1] == "€")
-                        carac.text = '€';
-                    else
-                        carac.text = tabMirKey[1][0];
+                    carac.text = tabMirKey[1][0];
 
                     carac.left = int.Parse(tabMirKey[2]);
                     carac.top = int.Parse(tabMirKey[3]);
