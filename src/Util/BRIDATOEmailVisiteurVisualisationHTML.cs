@@ -33,30 +33,20 @@ namespace BRIDATO.Util
         }
 
         /// <summary>
-        /// Taille décodée (en octets) du contenu d'une pièce jointe
+        /// Taille (en octets) d'une pièce jointe : contenu décodé, ou message contenu pour un message/rfc822
         /// </summary>
-        public static long CalculerTaillePieceJointe(MimePart piece)
-        {
-            if (piece?.Content == null)
-            {
-                return 0;
-            }
-
-            using (var mesure = new MeasuringStream())
-            {
-                piece.Content.DecodeTo(mesure);
-                return mesure.Length;
-            }
-        }
-
-        /// <summary>
-        /// Taille (en octets) du message contenu dans une pièce jointe message/rfc822
-        /// </summary>
-        public static long CalculerTaillePieceJointe(MessagePart piece)
+        public static long CalculerTaillePieceJointe(MimeEntity piece)
         {
             using (var mesure = new MeasuringStream())
             {
-                piece.Message.WriteTo(mesure);
+                if (piece is MessagePart messagePart)
+                {
+                    messagePart.Message.WriteTo(mesure);
+                }
+                else if (piece is MimePart mimePart && mimePart.Content != null)
+                {
+                    mimePart.Content.DecodeTo(mesure);
+                }
                 return mesure.Length;
             }
         }

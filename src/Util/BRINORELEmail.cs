@@ -43,8 +43,7 @@ namespace BRIDATO.Util
                 {
                     Identifiant = i,
                     Nom = attachment.ContentDisposition.FileName,
-                    Taille = attachment is MessagePart messagePart ? BRIDATOEmailVisiteurVisualisationHTML.CalculerTaillePieceJointe(messagePart)
-                                                                   : BRIDATOEmailVisiteurVisualisationHTML.CalculerTaillePieceJointe((MimePart)attachment),
+                    Taille = BRIDATOEmailVisiteurVisualisationHTML.CalculerTaillePieceJointe(attachment),
                 });
                 i++;
             }
