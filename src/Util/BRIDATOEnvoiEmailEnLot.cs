@@ -121,8 +121,7 @@ namespace BRIDATO.Util
             // Only writes: reading a file to send it raises LastAccess (every read under Linux), which queued
             // the sent and deleted file again.
             _watcher.NotifyFilter = NotifyFilters.LastWrite;
-            // Each call adds another handler, so calling this twice makes every change event run
-            // twice.
+            _watcher.Changed -= new FileSystemEventHandler(OnEmlChanged);
             _watcher.Changed += new FileSystemEventHandler(OnEmlChanged);
             _watcher.EnableRaisingEvents = true;
 

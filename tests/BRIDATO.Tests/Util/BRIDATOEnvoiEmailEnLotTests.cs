@@ -72,6 +72,26 @@ namespace BRIDATO.Tests.Util
         }
 
         [Fact]
+        public void RedemarreApresArret_ChaqueEmlEstEnvoyeUneSeuleFois()
+        {
+            using (var serveur = new ServeurSmtpTest())
+            {
+                var envoi = Demarrer(new BRIDATOEnvoiEmailEnLot(new BRIDATOSmtpConfig { host = "127.0.0.1", port = serveur.Port }), 1);
+                envoi.ArreterEnvoiEnLot();
+                envoi.DemarrerEnvoiEnLot(_dossier, 1);
+
+                Deposer(302, 8);
+                Attendre(() => serveur.Messages.Length == 1 && Directory.GetFiles(_dossier, "*.eml").Length == 0);
+                Thread.Sleep(500);
+                envoi.ArreterEnvoiEnLot();
+
+                Assert.Equal(new[] { (CodeStatut.Succes, 302L, 8L) }, _retours.Select(r => (r.code, r.factId, r.corId)));
+                Assert.Empty(envoi.RecupererListeErreurs());
+                Assert.Empty(Directory.GetFiles(_dossier));
+            }
+        }
+
+        [Fact]
         public void ConnexionRefuseeOuServeurInjoignable_DonneErreurSMTPSansSupprimer()
         {
             var libre = new TcpListener(IPAddress.Loopback, 0);
