@@ -19,21 +19,25 @@ namespace BRIDATO.Util {
         public static bool HeureValide(string sVal, Format format = Format.HHMM) {
             if (string.IsNullOrEmpty(sVal))
                 return false;
-            // The length check covers only HHMM, HHMMSS and HHMMSSCC; an HHHMM string reaches the
-            // digit checks unchecked, so its first two digits are read as the hour.
             switch (format) {
                 case Format.HHMM: if (sVal.Length != 4) return false; break;
                 case Format.HHMMSS: if (sVal.Length != 6) return false; break;
                 case Format.HHMMSSCC: if (sVal.Length != 8) return false; break;
+                case Format.HHHMM: if (sVal.Length != 5) return false; break;
             }
+            // que des chiffres, centièmes compris
+            foreach (char c in sVal)
+                if (c < '0' || c > '9') return false;
+            // HHHMM est une durée : heure sur trois chiffres sans limite, seules les minutes sont vérifiées
+            if (format == Format.HHHMM)
+                return Convert.ToInt16(sVal.Substring(3, 2)) <= 59;
             // valider heure
             if (Convert.ToInt16(sVal.Substring(0, 2)) < 0 || Convert.ToInt16(sVal.Substring(0, 2)) > 23)
                 return false;
             // valider minute
             if (Convert.ToInt16(sVal.Substring(2, 2)) < 0 || Convert.ToInt16(sVal.Substring(2, 2)) > 59)
                 return false;
-            // Only the seconds pair is checked; for HHMMSSCC the last two digits are never
-            // checked.
+            // Only the seconds pair is range-checked; the HHMMSSCC hundredths may be any two digits.
             if (sVal.Length > 4) {
                 // valider
                 var isec = Convert.ToInt16(sVal.Substring(4, 2));
@@ -65,8 +69,8 @@ namespace BRIDATO.Util {
             return ptime;
         }
         public static TimeSpan HeureToTimeSpan(string sval, Format format) {
-            // Validates as a clock time first, so durations past 23:59 are refused here but
-            // accepted by DureeToTimeSpan.
+            // Validates as a clock time first (HHHMM as a duration), so in the other formats
+            // durations past 23:59 are refused here but accepted by DureeToTimeSpan.
             if (!HeureValide(sval, format))
                 throw new BRIDATOException("Format heure invalide " + sval);
             return DureeToTimeSpan(sval, format);

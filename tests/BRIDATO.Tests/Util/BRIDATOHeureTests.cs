@@ -16,6 +16,11 @@ namespace BRIDATO.Tests.Util
         [InlineData("143059", Format.HHMMSS, true)]
         [InlineData("143060", Format.HHMMSS, false)]
         [InlineData("14305999", Format.HHMMSSCC, true)]
+        [InlineData("143059x9", Format.HHMMSSCC, false)]
+        [InlineData("14a0", Format.HHMM, false)]
+        [InlineData("12030", Format.HHHMM, true)]
+        [InlineData("02360", Format.HHHMM, false)]
+        [InlineData("120", Format.HHHMM, false)]
         [InlineData("", Format.HHMM, false)]
         public void HeureValide_DansChaqueFormat(string sHeure, Format format, bool attendu)
         {
