@@ -329,8 +329,7 @@ namespace BRIDATO.Util
                     case (Format.HHMM):
                         if (sDate.Length != 4)
                             return false;
-                        // The result is discarded; this only checks that the time parses.
-                        DateChaineVersDateTime(sDate, Format.HHMM);
+                        date = DateChaineVersDateTime(sDate, Format.HHMM);
                         return true;
 
                     case (Format.HHMMSS):
@@ -338,7 +337,7 @@ namespace BRIDATO.Util
                             return false;
                         // HHMMSS is validated through a fixed 1970-01-01 date because the parser
                         // has no HHMMSS case.
-                        DateChaineVersDateTime("19700101" + sDate, Format.AAAAMMJJHHMMSS);
+                        date = DateChaineVersDateTime("19700101" + sDate, Format.AAAAMMJJHHMMSS);
                         return true;
 
                     case (Format.AAAAMMJJHHMM):
@@ -359,8 +358,11 @@ namespace BRIDATO.Util
                         sDate = sDate.Substring(4, 4) + sDate.Substring(2, 2) + sDate.Substring(0, 2);
                         break;
 
+                    case (Format.AAMMJJ):
+                    case (Format.AAAAMMJJHH):
                     case (Format.JJMMAA):
-                        date = DateChaineVersDateTime(sDate, Format.JJMMAA);
+                    case (Format.MMAAAA):
+                        date = DateChaineVersDateTime(sDate, format);
                         return true;
                 }
                 date = DateChaineVersDateTime(sDate, Format.AAAAMMJJ);

@@ -78,6 +78,9 @@ namespace BRIDATO.Tests.Util
         [InlineData("20231231140509", Format.AAAAMMJJHHMMSS, true)]
         [InlineData("31122023", Format.JJMMAAAA, true)]
         [InlineData("311223", Format.JJMMAA, true)]
+        [InlineData("231231", Format.AAMMJJ, true)]
+        [InlineData("122023", Format.MMAAAA, true)]
+        [InlineData("2023123125", Format.AAAAMMJJHH, false)]
         public void DateValide_DansChaqueFormat(string sDate, Format format, bool attendu)
         {
             Assert.Equal(attendu, BRIDATODate.DateValide(sDate, format));
@@ -90,6 +93,8 @@ namespace BRIDATO.Tests.Util
             Assert.Equal(new DateTime(2023, 12, 31, 14, 5, 9), date);
             Assert.True(BRIDATODate.DateValide("31122023", out date, Format.JJMMAAAA));
             Assert.Equal(new DateTime(2023, 12, 31), date);
+            Assert.True(BRIDATODate.DateValide("1405", out date, Format.HHMM));
+            Assert.Equal(new DateTime(1970, 1, 1, 14, 5, 0), date);
         }
 
         [Fact]
