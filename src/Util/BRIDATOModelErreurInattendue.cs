@@ -62,9 +62,8 @@ namespace BRIDATO.Util
         // override object.GetHashCode
         public override int GetHashCode()
         {
-            // Reference-based hash, so two reports that are Equal can still hash differently in
-            // sets and dictionaries.
-            return base.GetHashCode();
+            // Same fields as Equals, so equal reports hash alike in sets and dictionaries.
+            return (Programme, Version, NomCabinet, Origine, CodeDossier, Message, Collaborateur).GetHashCode();
         }
     }
 }

@@ -29,6 +29,14 @@ namespace BRIDATO.Tests.Util
         }
 
         [Fact]
+        public void RapportsEgaux_MemeHachage()
+        {
+            Func<BRIDATOModelErreurInattendue> rapport = () => new BRIDATOModelErreurInattendue { Version = "1.2", NomCabinet = "Cabinet", Message = "Erreur" };
+
+            Assert.Contains(rapport(), new HashSet<BRIDATOModelErreurInattendue> { rapport() });
+        }
+
+        [Fact]
         public async Task EnvoyerErreurInattendue_PosteLeRapportChiffre_EssaieTroisFois()
         {
             var requetes = new ConcurrentQueue<(string chemin, string corps)>();
