@@ -29,17 +29,16 @@ namespace BRIDATO.Util
 		{
 			foreach (string arg in e.Args)
 			{
-				// Split clef/value
-				string[] pair = arg.Split('=');
+				// Split clef/value au premier "=" : la valeur garde les suivants
+				string[] pair = arg.Split(new[] { '=' }, 2);
 				// Every dash is removed, including dashes inside the key. Example: "--log-level=x"
 				// gives the key "loglevel".
 				string key = pair[0].Replace("-", "");
-				// An argument without "=" throws IndexOutOfRangeException. A value that contains
-				// "=" is cut at the second "=".
-				string value = pair[1];
+				// Un argument sans "=" (simple drapeau) a une valeur vide
+				string value = pair.Length > 1 ? pair[1] : "";
 
-				// Ajouter une clef
-				_arguments.Add(key, value);
+				// Ajouter une clef (une clef répétée garde la dernière valeur)
+				_arguments[key] = value;
 			}
 		}
 
