@@ -185,9 +185,8 @@ namespace BRIDATO.Util
                 {
                     nav_iterator.Current.SetValue(value);
                 }
-                // Returns true even when no node matched; false only when the path or SetValue
-                // throws.
-                return true;
+                // false when no node matched, or when the path or SetValue throws.
+                return result;
             }
             catch { }
             return false;

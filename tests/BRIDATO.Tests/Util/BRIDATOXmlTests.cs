@@ -29,6 +29,7 @@ namespace BRIDATO.Tests.Util
             Assert.True(xml.setvalue("/dossier/salarie/nom", "Martin", 1));
             Assert.Contains("<salarie><nom>Durand</nom></salarie><salarie><nom>Martin</nom></salarie>", xml.getXml());
             Assert.False(xml.setvalue("/dossier/[", "x"));
+            Assert.False(xml.setvalue("/dossier/absent", "x"));
         }
 
         [Fact]
