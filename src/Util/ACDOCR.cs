@@ -62,7 +62,7 @@ namespace BRIDATO.Util
                     Byte[] bits;
                     bits = System.Convert.FromBase64String(fileBase64);
 
-                    FileStream s = Out.OpenWrite();
+                    FileStream s = Out.Open(FileMode.Create);
 
                     s.Write(bits, 0, bits.Length);
 

@@ -52,6 +52,8 @@ namespace BRIDATO.Tests.Util
         {
             FileInfo pdf = EcrirePdf("facture.pdf", "Facture 2024", "Total 12");
             FileInfo pdfModifie = new FileInfo(Path.Combine(_rep.FullName, "facture_ocr.pdf"));
+            // Un fichier de sortie plus long existe déjà : il est remplacé, non recouvert
+            File.WriteAllBytes(pdfModifie.FullName, new byte[10000]);
             OCRDocument doc;
             using (OCRStub ocr = new OCRStub())
                 doc = ACDOCR.OCRise(ocr.URL, pdf, pdfModifie);
