@@ -102,7 +102,8 @@ namespace BRIDATO.Util
                                 tokenValidationParameters = new TokenValidationParameters()
                                 {
                                     ValidateIssuer = false,
-                                    ValidateAudience = false,
+                                    ValidateAudience = parametres.ClientId != null,
+                                    ValidAudience = parametres.ClientId,
                                     ValidateIssuerSigningKey = true,
                                     IssuerSigningKey = securityKey
                                 };

@@ -92,6 +92,8 @@ namespace BRIDATO.Tests.Util
             string autreAudience = Jeton(_cle, "autre-app", "https://accounts.google.com");
             Assert.False(ACDJWT.ValiderJetonOauth2(new ParametresValidationJetonGoogle("client-app", autreAudience) { UrlClef = _url + "certs" }, out logs));
             Assert.EndsWith("Validation du jeton;Jeton invalide;", logs);
+            Assert.False(ACDJWT.ValiderJetonOauth2(new ParametresValidationJetonRCA(autreAudience, _url + "keys") { ClientId = "client-app" }, out logs));
+            Assert.EndsWith("Validation du jeton;Jeton invalide;", logs);
         }
     }
 }
