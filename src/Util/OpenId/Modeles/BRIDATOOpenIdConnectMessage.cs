@@ -47,10 +47,10 @@ namespace BRIDATO.Util.OpenId.Modeles
         }
 
         /// <summary>
-        /// Default 128 bytes gives a 171-character base64url string (ceil(128*4/3) without
-        /// padding).
+        /// Default 32 bytes gives a 43-character base64url string (ceil(32*4/3) without
+        /// padding), within the 43 to 128 characters allowed for a code verifier.
         /// </summary>
-        public static string GenerateRandomCodeVerifier(int entropyBytes = 128)
+        public static string GenerateRandomCodeVerifier(int entropyBytes = 32)
         {
             var bytes = new byte[entropyBytes];
 

@@ -34,6 +34,8 @@ namespace BRIDATO.Tests.Util.OpenId
             Assert.Equal(FournisseurOpenId.Email, resultat.IdToken.Claims.First(c => c.Type == "email").Value);
             Assert.Equal(_fournisseur.Authority, resultat.AccessToken.Issuer);
             Assert.False(string.IsNullOrEmpty(resultat.Reponse.RefreshToken));
+            // Le code_verifier compte de 43 à 128 caractères (RFC 7636)
+            Assert.InRange(BRIDATOOpenIdConnectMessage.GenerateRandomCodeVerifier().Length, 43, 128);
         }
 
         [Fact]
