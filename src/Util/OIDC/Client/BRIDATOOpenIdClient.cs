@@ -76,8 +76,8 @@ namespace BRIDATO.Util.OIDC.Client
                 //Si on a un token rafraichissable, on l'utilise pour récupérer un nouveau token
                 if (bridatoToken != null && !string.IsNullOrEmpty(bridatoToken.RefreshToken))
                 {
-                    // A failed refresh throws, so the catch below returns the error and the
-                    // interactive fallback is not reached.
+                    // A rejected refresh returns Success false with the server body as
+                    // ErrorMessage, so the interactive fallback below is still reached.
                     result = await RecupererTokenAvecRefresh(config, httpClient, bridatoToken.RefreshToken, cancellationToken);
                 }
 
@@ -122,11 +122,11 @@ namespace BRIDATO.Util.OIDC.Client
             HttpResponseMessage httpResponse = await httpClient.PostAsync(config.TokenEndpoint, GenererPostDataRefresh(refreshToken), cancellationToken);
 
             // The body is read before the status check so that an error response becomes the
-            // exception message.
+            // error message.
             string respoonseStr = await httpResponse.Content.ReadAsStringAsync();
 
             if (!httpResponse.IsSuccessStatusCode)
-                throw new Exception(respoonseStr);
+                return new BRIDATOOpenIdResult() { Success = false, ErrorMessage = respoonseStr };
 
 
             // On success the body is the token endpoint JSON, parsed as a message for validation.
