@@ -76,7 +76,7 @@ namespace BRIDATO.Util
                     var nomFichier = nomDuFichier;
                     if (string.IsNullOrWhiteSpace(nomFichier))
                     {
-                        nomFichier = fichier.FullName;
+                        nomFichier = fichier.Name;
                     }
                     if (!string.IsNullOrWhiteSpace(nomFichier))
                     {
@@ -301,6 +301,7 @@ namespace BRIDATO.Util
         private async Task DownloadSingleFileAsync(HttpClient httpClient, string url, string destination,
             ConcurrentDictionary<string, Exception> erreurParUrl)
         {
+            var fichierCree = false;
             try
             {
                 using var reponseHttp = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
@@ -313,6 +314,7 @@ namespace BRIDATO.Util
                 using var fluxEntree = await reponseHttp.Content.ReadAsStreamAsync();
                 using var fluxSortie = new FileStream(destination, FileMode.Create, FileAccess.Write,
                     FileShare.None, tailleTampon, true);
+                fichierCree = true;
 
                 var tampon = new byte[tailleTampon];
                 long tailleTotaleLue = 0;
@@ -328,6 +330,10 @@ namespace BRIDATO.Util
             catch (Exception ex)
             {
                 erreurParUrl[url] = ex;
+                if (fichierCree)
+                {
+                    TryDeleteFile(destination);
+                }
             }
         }
 

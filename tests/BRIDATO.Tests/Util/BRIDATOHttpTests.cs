@@ -121,7 +121,7 @@ namespace BRIDATO.Tests.Util
             string corps = Assert.Single(corpsRecus);
             Assert.StartsWith("multipart/form-data; boundary=", corps);
             Assert.Contains("Content-Disposition: form-data; name=\"champ\"\r\n\r\nvaleur é\r\n", corps);
-            Assert.Contains($"name=\"piece\"; filename=\"{fichier}\"\r\nContent-Type: application/octet-stream\r\n\r\ncontenu de la pièce\r\n", corps);
+            Assert.Contains("name=\"piece\"; filename=\"piece.txt\"\r\nContent-Type: application/octet-stream\r\n\r\ncontenu de la pièce\r\n", corps);
         }
 
         [Fact]
