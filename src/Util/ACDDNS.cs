@@ -156,7 +156,12 @@ namespace BRIDATO.Util
                 if (ai != null)
                 {
                     // Frees the native list, which also runs the WSACleanup paired with the
-                    // constructor's WSAStartup.
+                    // constructor's WSAStartup; an invalid handle is never released, so its
+                    // start is cleaned up here.
+                    if (ai.IsInvalid)
+                    {
+                        WSACleanup();
+                    }
                     ai.Close();
                 }
             }
