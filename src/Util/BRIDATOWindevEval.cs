@@ -55,7 +55,7 @@ namespace BRIDATO.Util {
 			codeParams.ReferencedAssemblies.Add("System.dll");
 			// Only System.dll is referenced, so the compiled code can use no type outside it.
 			var results = CSProvider.CompileAssemblyFromSource(codeParams, codeDotNet);
-			if (results.Errors.Count > 0) {
+			if (results.Errors.HasErrors) {
                 string error = string.Empty;
                 foreach (System.CodeDom.Compiler.CompilerError err in results.Errors)
                     error += string.Format("Ligne: {0}, Numéro erreur: {1}, {2}{3}", err.Line, err.ErrorNumber, err.ErrorText, Environment.NewLine);
@@ -101,9 +101,9 @@ namespace BRIDATO.Util {
 				Parent = parent;
 				if (type == BlocType.Ligne) {
 					// Tested before the ternary pattern, so a line starting with one of these
-					// words becomes return, continue or break whatever follows; only "renvoyer"
-					// keeps its expression.
-					var m = Regex.Match(code, @"^(?:(retour\s?)|(renvoyer\s)|(continuer\s?)|(sortir\s?))(.*)?", RegexOptions.IgnoreCase);
+					// words (not an identifier beginning with them) becomes return, continue or
+					// break whatever follows; only "renvoyer" keeps its expression.
+					var m = Regex.Match(code, @"^(?:(retour\b)|(renvoyer\s)|(continuer\b)|(sortir\b))(.*)?", RegexOptions.IgnoreCase);
 					if (m.Success) {
 						if (!string.IsNullOrEmpty(m.Groups[1].Value))
 							CodeFinal = "return";
@@ -115,9 +115,9 @@ namespace BRIDATO.Util {
 							CodeFinal = "break";
 					} else {
 						//Si X=Y ? Z sinon W
-						m = Regex.Match(code, @"(.+)(?:[=])(.+)(?:[?])(.+)(?:SINON|ELSE)(.+)", RegexOptions.IgnoreCase);
+						m = Regex.Match(code, @"(.+?)(?:[=])(.+)(?:[?])(.+)(?:SINON|ELSE)(.+)", RegexOptions.IgnoreCase);
 						if (m.Success) {
-							CodeFinal = ReplaceWDOperator(m.Groups[1].Value) + " = ((" + m.Groups[2].Value.Trim()
+							CodeFinal = m.Groups[1].Value.Trim() + " = ((" + ReplaceWDOperator(m.Groups[2].Value)
 										+ ") ? (" + m.Groups[3].Value.Trim() + ") : (" + m.Groups[4].Value.Trim() + "))";
 						} else
 							CodeFinal = code;
@@ -142,8 +142,8 @@ namespace BRIDATO.Util {
 						// Convert gives "True"/"False", lowered here to the C# keywords true and
 						// false.
 						case TypeCode.Boolean: sb.Append($"{variable.Valeur};".ToLower()); break;
-						case TypeCode.Decimal: sb.Append($"{variable.Valeur}m;"); break;
-						default: sb.Append($"{variable.Valeur};"); break;
+						case TypeCode.Decimal: sb.Append(FormattableString.Invariant($"{variable.Valeur}m;")); break;
+						default: sb.Append(FormattableString.Invariant($"{variable.Valeur};")); break;
 					}
 				}
 				foreach (var bloc in Enfants) {
@@ -188,8 +188,14 @@ namespace BRIDATO.Util {
 								}else
 									sb.Append("while (true) {" + bloc.RecupererCodeDotNet() + "}");
 							} else {
-								sb.Append("for (int _wd_loop=0;_wd_loop<" + conditions[0]
-									+ ";_wd_loop++) {" + bloc.RecupererCodeDotNet() + "}");
+								// The counter is named after the number of enclosing BOUCLE blocks, so a
+								// nested counted loop does not declare the same local again.
+								int iNiveau = 0;
+								for (var parent = this; parent != null; parent = parent.Parent)
+									if (parent.Type == BlocType.Boucle) iNiveau++;
+								string sCompteur = "_wd_loop" + (iNiveau > 0 ? iNiveau.ToString() : "");
+								sb.Append("for (int " + sCompteur + "=0;" + sCompteur + "<" + conditions[0]
+									+ ";" + sCompteur + "++) {" + bloc.RecupererCodeDotNet() + "}");
 							}
 							break;
 					}
@@ -207,9 +213,8 @@ namespace BRIDATO.Util {
 						_iLine++;
 						continue;
                     }
-                    // Strips a trailing "//" comment; a "//" inside a string literal is cut as
-                    // well.
-                    lines[_iLine] = lines[_iLine].Split(new string[] { "//" }, StringSplitOptions.RemoveEmptyEntries)[0].Trim();
+                    // Strips a trailing "//" comment; a "//" inside a string literal is kept.
+                    lines[_iLine] = Regex.Replace(lines[_iLine], @"^((?:[^""/]|""[^""]*""|/(?!/))*)//.*", "$1").Trim();
                     // Order matters: declarations are tried before control keywords, and the first
                     // matcher that succeeds consumes the line and advances _iLine.
                     if (!ChercheVariable(lines) &&
@@ -220,9 +225,9 @@ namespace BRIDATO.Util {
                         !AjouterPour(lines) &&
                         !AjouterBoucle(lines) &&
                         !AjouterTantQue(lines)) {
-						// A FIN line ends this block's parse; the caller already copied it into
-						// the block text.
-						if (RegexStartsWith(lines[_iLine], @"FIN\s?"))
+						// A FIN or END line ends this block's parse; the caller already copied it
+						// into the block text.
+						if (RegexStartsWith(lines[_iLine], @"FIN\b|END\b"))
 							return;
 						AjouterLigne(lines);
 					}
@@ -270,7 +275,7 @@ namespace BRIDATO.Util {
 			/// </summary>
 			/// <returns></returns>
 			private bool AjouterTantQue(string[] lines) {
-				var m = Regex.Match(lines[_iLine], @"(?:TANTQUE\s?|WHILE\s?)(.+)", RegexOptions.IgnoreCase);
+				var m = Regex.Match(lines[_iLine], @"(?:TANTQUE\b|WHILE\b)(.+)", RegexOptions.IgnoreCase);
 				if (m.Success && m.Index == 0) {
 					_iLine++;
 					var bloc = new WDBloc(LireBloc(lines, incFin: true), BlocType.TantQue, this);//Boucle TantQue/FIN ou While/End
@@ -286,12 +291,12 @@ namespace BRIDATO.Util {
 			/// </summary>
 			/// <returns></returns>
 			private bool AjouterBoucle(string[] lines) {
-				// The trailing "(.+)?" is optional, so any line starting with BOUCLE or LOOP, even
-				// with no count, opens a loop.
-				var m = Regex.Match(lines[_iLine], @"(?:BOUCLE\s?|LOOP\s?)(.+)?", RegexOptions.IgnoreCase);
+				// The trailing "(.+)?" is optional, so any line starting with the word BOUCLE or
+				// LOOP, even with no count, opens a loop.
+				var m = Regex.Match(lines[_iLine], @"(?:BOUCLE\b|LOOP\b)(.+)?", RegexOptions.IgnoreCase);
 				if (m.Success && m.Index == 0) {
 					_iLine++;
-					var bloc = new WDBloc(LireBloc(lines, "FIN\\s?|A\\s+FAIRE\\s+TANTQUE\\s?", true), BlocType.Boucle, this);//Boucle/FIN ou A FAIRE TQ/FIN
+					var bloc = new WDBloc(LireBloc(lines, "FIN\\b|A\\s+FAIRE\\s+TANTQUE\\s?", true), BlocType.Boucle, this);//Boucle/FIN ou A FAIRE TQ/FIN
 					bloc.Condition = ReplaceWDOperator(m.Groups[1].Value).Trim('(', ')');
 					//Boucle / A faire Tantque x /Fin
 					m = Regex.Match(lines[_iLine - 1], @"(?:A\s+FAIRE\s+TANTQUE\s?|DO\s+WHILE\s?)(.+)?", RegexOptions.IgnoreCase);
@@ -314,7 +319,7 @@ namespace BRIDATO.Util {
 					_iLine++;
 					// Splits "end PAS step"; with no step the loop goes up by one. A step starting
 					// with '-' flips the test to >=.
-					var codeEnd = m.Groups[3].Value.Split(new string[] { "_PAS_", "PAS", "_TO_", "TO" }, StringSplitOptions.RemoveEmptyEntries);
+					var codeEnd = Regex.Split(m.Groups[3].Value, @"\s(?:_PAS_|PAS|_TO_|TO)\s", RegexOptions.IgnoreCase);
 					var bloc = new WDBloc(LireBloc(lines, incFin: true), BlocType.Pour, this);//For/FIN
 					// The loop variable is declared as int only if no enclosing block declares it.
 					if (!IsWDVarDeclared(this, m.Groups[1].Value.Trim()))
@@ -359,10 +364,10 @@ namespace BRIDATO.Util {
 			/// <param name="lines"></param>
 			/// <returns></returns>
 			private bool AjouterSinon(string[] lines) {
-				var m = Regex.Match(lines[_iLine], @"(?:ELSE\s??(?:\s+IF\s+)?|(?:SINON\s??(?:\s+SI\s+)?))(.+)?", RegexOptions.IgnoreCase);
+				var m = Regex.Match(lines[_iLine], @"(?:ELSE\b(?:\s+IF\s+)?|(?:SINON\b(?:\s+SI\s+)?))(.+)?", RegexOptions.IgnoreCase);
 				if (m.Success && m.Index == 0) {
 					_iLine++;
-					var bloc = new WDBloc(LireBloc(lines, "SINON\\s?|ELSE\\s?"), BlocType.Sinon, this);//Sinon/ ... / FIN ou SINON/ ...sinon .../FIN ou SINON SI X=Y /.../SINON/..../FIN
+					var bloc = new WDBloc(LireBloc(lines, "SINON\\b|ELSE\\b"), BlocType.Sinon, this);//Sinon/ ... / FIN ou SINON/ ...sinon .../FIN ou SINON SI X=Y /.../SINON/..../FIN
 					bloc.Condition = ReplaceWDOperator(m.Groups[1].Value);
 					// Sinon is added to the parent so it follows the matching Si in the generated
 					// sequence.
@@ -442,9 +447,9 @@ namespace BRIDATO.Util {
 				lines[_iLine] = lines[_iLine].Trim();
 				var curLine = lines[_iLine].ToUpper();
 				do {
-					if (RegexStartsWith(curLine, @"FIN\s?|END\s?|A\s+FAIRE\s+TANTQUE\s?"))
+					if (RegexStartsWith(curLine, @"FIN\b|END\b|A\s+FAIRE\s+TANTQUE\s?"))
 						nbBlocsComplets--; // (We decrement because it's the end of a sub block
-					if (RegexStartsWith(curLine, @"SI\s|IF\s") && !IsSiInline(lines[_iLine]) || RegexStartsWith(curLine, @"POUR\s|FOR\s|TANTQUE\s|WHILE\s|BOUCLE\s?|LOOP\s?"))
+					if (RegexStartsWith(curLine, @"SI\s|IF\s") && !IsSiInline(lines[_iLine]) || RegexStartsWith(curLine, @"POUR\s|FOR\s|TANTQUE\s|WHILE\s|BOUCLE\b|LOOP\b|SELON\s|SWITCH\s"))
 						nbBlocsComplets++; // (We increment because it's the start of a sub block
 					sb.Append(lines[_iLine] + Environment.NewLine);
 					_iLine++;
@@ -454,7 +459,7 @@ namespace BRIDATO.Util {
 						if (stopOn != null && nbBlocsComplets == 0 && RegexStartsWith(curLine, stopOn)) break;
 					}
 
-				} while (_iLine < lines.Length && (!RegexStartsWith(curLine, @"FIN\s?|END\s?") || nbBlocsComplets > 0));
+				} while (_iLine < lines.Length && (!RegexStartsWith(curLine, @"FIN\b|END\b") || nbBlocsComplets > 0));
 				// With incFin the closing FIN line is kept in the block text, where the child's
 				// Parse stops on it.
 				if (_iLine < lines.Length & incFin) {
@@ -541,14 +546,15 @@ namespace BRIDATO.Util {
 			/// <param name="value"></param>
 			public WDVar(string name, string type, bool notSigned, string value = null) {
 				Name = name;
-				// Accents are stripped so "booléen" and "booleen" both match; an unknown type
-				// leaves Type at TypeCode.Empty, the default.
-				switch (SansAccent(type.ToUpper())) {
+				// Accents and a plural "s" are stripped so "booléens" and "booleen" both match;
+				// an unknown type leaves Type at TypeCode.Empty, the default.
+				switch (SansAccent(type.ToUpper()).TrimEnd('S')) {
 					case "BOOLEEN":
 						Type = TypeCode.Boolean;
-						// Convert.ToBoolean accepts only "true" or "false" text, case-insensitive;
+						// Vrai and Faux, or "true" and "false" for Convert.ToBoolean, case-insensitive;
 						// other text throws.
-						Valeur = (!string.IsNullOrEmpty(value) && Convert.ToBoolean(value));
+						Valeur = (!string.IsNullOrEmpty(value) && string.Compare(value.Trim(), "Faux", true) != 0
+							&& (string.Compare(value.Trim(), "Vrai", true) == 0 || Convert.ToBoolean(value)));
 						break;
 					case "CHAINE":
 						Type = TypeCode.String;
@@ -565,12 +571,12 @@ namespace BRIDATO.Util {
 						break;
 					case "REEL":
 						Type = TypeCode.Double;
-						Valeur = string.IsNullOrEmpty(value) ? 0d : Convert.ToDouble(value);
+						Valeur = string.IsNullOrEmpty(value) ? 0d : Convert.ToDouble(value, CultureInfo.InvariantCulture);
 						break;
 					case "MONETAIRE":
 					case "NUMERIQUE":
 						Type = TypeCode.Decimal;
-						Valeur = string.IsNullOrEmpty(value) ? (decimal)0 : Convert.ToDecimal(value);
+						Valeur = string.IsNullOrEmpty(value) ? (decimal)0 : Convert.ToDecimal(value, CultureInfo.InvariantCulture);
 						break;
 					case "VARIANT":
 					case "BUFFER":

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using BRIDATO.Util;
 using Xunit;
 
@@ -69,6 +70,31 @@ renvoyer total";
         public void EvalWindev_MonetaireAvecDecimales()
         {
             Assert.Equal(12.5m, BRIDATOWindevEval.EvalWindev<decimal>("montantRetour est un monétaire = 12.5\nRENVOYER montantRetour", "using System; public class C {{ public static decimal F() {{ {0} }} }}", "C", "F"));
+        }
+
+        [Theory]
+        [InlineData("x est un entier\nrenvoyer 1", 1)]
+        [InlineData("t est un entier = 1\nSI t = 1 ALORS\nSELON t\nCAS 1\nt = 5\nFIN\nFIN\nt = t + 1\nrenvoyer t", 6L)]
+        [InlineData("retourX est un entier = 2\nretourX = retourX + 1\nrenvoyer retourX", 3L)]
+        [InlineData("r est un réel = 2.5\nrenvoyer r * 2", 5d)]
+        [InlineData("b est un booléen = Vrai\nc est un booléen = Faux\nrenvoyer b && !c", true)]
+        [InlineData("a, b sont des entiers = (1,2)\nrenvoyer a + b", 3L)]
+        [InlineData("t est un entier = 0\nSI t = 0 ALORS\nt = 4\nEND\nrenvoyer t", 4L)]
+        [InlineData("nbPAS est un entier = 6\nt est un entier = 0\nPOUR i = 0 a nbPAS pas 2\nt = t + i\nFIN\nrenvoyer t", 12L)]
+        [InlineData("t est un entier = 0\nBOUCLE(2)\nBOUCLE(3)\nt = t + 1\nFIN\nFIN\nrenvoyer t", 6L)]
+        [InlineData("a est un entier = 2\nt est un entier = 0\nt = a = 2 ? 7 SINON 8\nrenvoyer t", 7L)]
+        [InlineData("finale est un entier = 3\nt est un entier = 0\nSI t = 0 ALORS\nfinale = finale + 1\nt = finale\nFIN\nrenvoyer t", 4L)]
+        [InlineData("s est une chaîne\ns = \"http://x\" // adresse\nrenvoyer s", "http://x")]
+        [InlineData("boucleMax est un entier = 1\nsinonX est un entier = 2\ntantqueY est un entier = 3\nboucleMax = boucleMax + sinonX\nsinonX = 0\ntantqueY = tantqueY + boucleMax\nrenvoyer tantqueY", 6L)]
+        public void EvalWindev_DonneLeResultatEnCultureFrancaise(string codeWL, object attendu)
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+            try {
+                Assert.Equal(attendu, BRIDATOWindevEval.EvalWindev<object>(codeWL, "using System; public class C {{ public static object F() {{ {0} }} }}", "C", "F"));
+            } finally {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
