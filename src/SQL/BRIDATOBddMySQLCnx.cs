@@ -626,7 +626,7 @@ namespace BRIDATO.SQL
                         }
                     }
                     catch
-                    { }
+                    { return false; }
                     return true;
                 }
 

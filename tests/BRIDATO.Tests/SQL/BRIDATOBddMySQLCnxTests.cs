@@ -110,8 +110,9 @@ namespace BRIDATO.Tests.SQL
         [Fact]
         public void OutilsDesTables_ExistenceCopieMoteurVidageRenommageSauvegardes()
         {
-            bdd.Execute(TablesDeTest.Creation + "DROP TABLE IF EXISTS CLIENT_COPIE, CLIENT_NOMS, CLIENT_bck;" +
-                "INSERT INTO CLIENT (CLI_NOM, CLI_VILLE) VALUES ('Alice', 'Lyon'), ('Bob', 'Paris'); CREATE INDEX IDX_NOM ON CLIENT (CLI_NOM)");
+            bdd.Execute(TablesDeTest.Creation + "DROP TABLE IF EXISTS CLIENT_COPIE, CLIENT_NOMS, CLIENT_bck, CLIENTbck, CLIENT_OPTIONS; CREATE TABLE CLIENTbck (ID int);" +
+                "INSERT INTO CLIENT (CLI_NOM, CLI_VILLE) VALUES ('Alice', 'Lyon'), ('Bob', 'Paris'); CREATE INDEX IDX_NOM ON CLIENT (CLI_NOM);" +
+                "ALTER TABLE CLIENT MODIFY CLI_VILLE varchar(50) COMMENT 'ville'");
             BRIDATOBddMySQLCnx cnx = bdd.Connecte();
 
             Assert.Equal(new[] { true, false, true, false, true, false }, new[]
@@ -125,18 +126,23 @@ namespace BRIDATO.Tests.SQL
             Assert.Equal("Alice Lyon,Bob Paris", bdd.Execute("SELECT GROUP_CONCAT(CONCAT_WS(' ', CLI_NOM, CLI_VILLE) ORDER BY CLI_ID) FROM CLIENT_COPIE"));
             Assert.Equal("Alice,Bob", bdd.Execute("SELECT GROUP_CONCAT(CONCAT_WS(' ', CLI_NOM, CLI_VILLE) ORDER BY CLI_ID) FROM CLIENT_NOMS"));
             Assert.True(cnx.indexexiste("CLIENT_COPIE", "IDX_NOM", bdd.sNomBase));
+            Assert.False(cnx.copietable("CLIENT", "PAYS", new string[0]));
+            Assert.True(cnx.genererequeteCreatetable("CLIENT_OPTIONS", new[] { new BRIDATODescriptionModele.rubrique { nom = "ID", definition = "int" } }, null,
+                new[] { new BRIDATODescriptionModele.option { nom = "ENGINE", valeur = "MyISAM" }, new BRIDATODescriptionModele.option { nom = "COMMENT", valeur = "'essai'" } }));
+            Assert.Equal("MyISAM", cnx.getEngine("CLIENT_OPTIONS"));
 
             Assert.True(cnx.setEngine("CLIENT_COPIE", "MyISAM"));
             Assert.Equal("MyISAM", cnx.getEngine("CLIENT_COPIE"));
             Assert.True(cnx.ViderTable("CLIENT_COPIE"));
             Assert.Equal(0L, bdd.Execute("SELECT COUNT(*) FROM CLIENT_COPIE"));
+            Assert.Equal("ville", bdd.Execute("SELECT COLUMN_COMMENT FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = 'CLIENT_COPIE' AND COLUMN_NAME = 'CLI_VILLE'"));
 
             Assert.True(cnx.renameTable("CLIENT_NOMS", "CLIENT_bck"));
             Assert.False(cnx.tableexiste("CLIENT_NOMS"));
             Assert.True(cnx.tableexiste("CLIENT_bck"));
             cnx.supprimetableBck();
             Assert.False(cnx.tableexiste("CLIENT_bck"));
-            Assert.True(cnx.tableexiste("CLIENT_COPIE"));
+            Assert.True(cnx.tableexiste("CLIENT_COPIE") && cnx.tableexiste("CLIENTbck"));
             cnx.Deconnect();
         }
     }
