@@ -589,7 +589,7 @@ namespace BRIDATO.SQL
                         {
                             if (!string.IsNullOrEmpty(opt.valeur))
                             {
-                                szReq = szReq + opt.nom + " = " + opt.valeur;
+                                szReq = szReq + " " + opt.nom + " = " + opt.valeur;
                             }
                         }
                     }
