@@ -11,6 +11,7 @@ using System.Collections.Concurrent;
 using MySqlConnector;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 
 namespace BRIDATO.SQL
 {
@@ -798,7 +799,7 @@ namespace BRIDATO.SQL
 
                     if (!string.IsNullOrEmpty(Requete))
                     {
-                        Requete = Requete.ToUpper().Replace("CREATE TABLE `" + tablesource.ToUpper() + "`", "CREATE TABLE " + tabledestination);
+                        Requete = Regex.Replace(Requete, "CREATE TABLE `" + Regex.Escape(tablesource) + "`", m => "CREATE TABLE " + tabledestination, RegexOptions.IgnoreCase);
                         szlQuery.ExecClose(Requete);
                         return true;
                     }
