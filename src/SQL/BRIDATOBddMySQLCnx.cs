@@ -445,7 +445,7 @@ namespace BRIDATO.SQL
             {
                 using (BRIDATOBddMySQL zQuery = new BRIDATOBddMySQL(this))
                 {
-                    if (zQuery.Exec("show tables like '%_bck';"))
+                    if (zQuery.Exec("show tables like '%\\_bck';"))
                     {
                         List<string> tables = new List<string>();
                         while (zQuery.Suivant())
