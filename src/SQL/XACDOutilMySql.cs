@@ -597,7 +597,7 @@ namespace BRIDATO.SQL
                         lance = true;
                         FichCommande.WriteLine(lignecourante);
                         // Ecriture de la commande de suppression de la table et création de cette dernière
-                        while ((lignecourante = reader.ReadLine()) != "UNLOCK TABLES;")
+                        while ((lignecourante = reader.ReadLine()) != null && lignecourante != "UNLOCK TABLES;")
                             FichCommande.WriteLine(lignecourante);
 
                         FichCommande.WriteLine(lignecourante);
