@@ -460,6 +460,8 @@ namespace BRIDATO.SQL
                     BRIDATOLog.Log(BRIDATOEnumLogMetier.SQL, BRIDATOEnumLogClasse.General, "Restauration  : " + e.Data);
                 };
                 ownProcess.WaitForExit();
+                if (sErreur != "")
+                    throw new BRIDATOBddMySQLCnx.BRIDATOMySQLException("Erreur lors de la restauration : " + sErreur);
                 monfichierBatInfo.Delete();
 
                 monfichierBatInfo = new FileInfo(cheminFichErreur);
