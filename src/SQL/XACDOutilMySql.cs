@@ -358,8 +358,6 @@ namespace BRIDATO.SQL
                 ownProcess.StartInfo.FileName = monfichierInfo.FullName;
                 ownProcess.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal;
                 ownProcess.Start();
-                ownProcess.BeginOutputReadLine();
-                ownProcess.BeginErrorReadLine();
                 ownProcess.ErrorDataReceived += (sender, e) =>
                 {
                     if (e.Data != null)
@@ -371,6 +369,8 @@ namespace BRIDATO.SQL
                     }
                     BRIDATOLog.Log(BRIDATOEnumLogMetier.SQL, BRIDATOEnumLogClasse.General, "Sauvegarde : " + e.Data);
                 };
+                ownProcess.BeginOutputReadLine();
+                ownProcess.BeginErrorReadLine();
                 // The parameterless WaitForExit also waits for the asynchronous readers to finish,
                 // so sErreur is complete when it is checked.
                 ownProcess.WaitForExit();
@@ -450,8 +450,6 @@ namespace BRIDATO.SQL
                 ownProcess.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal;
                 // Démarrage du processus faisant la restauration.
                 ownProcess.Start();
-                ownProcess.BeginOutputReadLine();
-                ownProcess.BeginErrorReadLine();
                 // Unlike backup, any stderr line at all, warnings included, fails the restore.
                 ownProcess.ErrorDataReceived += (sender, e) =>
                 {
@@ -459,6 +457,8 @@ namespace BRIDATO.SQL
                         sErreur += e.Data;
                     BRIDATOLog.Log(BRIDATOEnumLogMetier.SQL, BRIDATOEnumLogClasse.General, "Restauration  : " + e.Data);
                 };
+                ownProcess.BeginOutputReadLine();
+                ownProcess.BeginErrorReadLine();
                 ownProcess.WaitForExit();
                 if (sErreur != "")
                     throw new BRIDATOBddMySQLCnx.BRIDATOMySQLException("Erreur lors de la restauration : " + sErreur);
