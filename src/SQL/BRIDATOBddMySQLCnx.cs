@@ -11,6 +11,7 @@ using System.Collections.Concurrent;
 using MySqlConnector;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 
 namespace BRIDATO.SQL
 {
@@ -444,7 +445,7 @@ namespace BRIDATO.SQL
             {
                 using (BRIDATOBddMySQL zQuery = new BRIDATOBddMySQL(this))
                 {
-                    if (zQuery.Exec("show tables like '%_bck';"))
+                    if (zQuery.Exec("show tables like '%\\_bck';"))
                     {
                         List<string> tables = new List<string>();
                         while (zQuery.Suivant())
@@ -589,7 +590,7 @@ namespace BRIDATO.SQL
                         {
                             if (!string.IsNullOrEmpty(opt.valeur))
                             {
-                                szReq = szReq + opt.nom + " = " + opt.valeur;
+                                szReq = szReq + " " + opt.nom + " = " + opt.valeur;
                             }
                         }
                     }
@@ -626,7 +627,7 @@ namespace BRIDATO.SQL
                         }
                     }
                     catch
-                    { }
+                    { return false; }
                     return true;
                 }
 
@@ -798,7 +799,7 @@ namespace BRIDATO.SQL
 
                     if (!string.IsNullOrEmpty(Requete))
                     {
-                        Requete = Requete.ToUpper().Replace("CREATE TABLE `" + tablesource.ToUpper() + "`", "CREATE TABLE " + tabledestination);
+                        Requete = Regex.Replace(Requete, "CREATE TABLE `" + Regex.Escape(tablesource) + "`", m => "CREATE TABLE " + tabledestination, RegexOptions.IgnoreCase);
                         szlQuery.ExecClose(Requete);
                         return true;
                     }

@@ -358,8 +358,6 @@ namespace BRIDATO.SQL
                 ownProcess.StartInfo.FileName = monfichierInfo.FullName;
                 ownProcess.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal;
                 ownProcess.Start();
-                ownProcess.BeginOutputReadLine();
-                ownProcess.BeginErrorReadLine();
                 ownProcess.ErrorDataReceived += (sender, e) =>
                 {
                     if (e.Data != null)
@@ -371,6 +369,8 @@ namespace BRIDATO.SQL
                     }
                     BRIDATOLog.Log(BRIDATOEnumLogMetier.SQL, BRIDATOEnumLogClasse.General, "Sauvegarde : " + e.Data);
                 };
+                ownProcess.BeginOutputReadLine();
+                ownProcess.BeginErrorReadLine();
                 // The parameterless WaitForExit also waits for the asynchronous readers to finish,
                 // so sErreur is complete when it is checked.
                 ownProcess.WaitForExit();
@@ -450,8 +450,6 @@ namespace BRIDATO.SQL
                 ownProcess.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Normal;
                 // Démarrage du processus faisant la restauration.
                 ownProcess.Start();
-                ownProcess.BeginOutputReadLine();
-                ownProcess.BeginErrorReadLine();
                 // Unlike backup, any stderr line at all, warnings included, fails the restore.
                 ownProcess.ErrorDataReceived += (sender, e) =>
                 {
@@ -459,7 +457,11 @@ namespace BRIDATO.SQL
                         sErreur += e.Data;
                     BRIDATOLog.Log(BRIDATOEnumLogMetier.SQL, BRIDATOEnumLogClasse.General, "Restauration  : " + e.Data);
                 };
+                ownProcess.BeginOutputReadLine();
+                ownProcess.BeginErrorReadLine();
                 ownProcess.WaitForExit();
+                if (sErreur != "")
+                    throw new BRIDATOBddMySQLCnx.BRIDATOMySQLException("Erreur lors de la restauration : " + sErreur);
                 monfichierBatInfo.Delete();
 
                 monfichierBatInfo = new FileInfo(cheminFichErreur);
@@ -597,7 +599,7 @@ namespace BRIDATO.SQL
                         lance = true;
                         FichCommande.WriteLine(lignecourante);
                         // Ecriture de la commande de suppression de la table et création de cette dernière
-                        while ((lignecourante = reader.ReadLine()) != "UNLOCK TABLES;")
+                        while ((lignecourante = reader.ReadLine()) != null && lignecourante != "UNLOCK TABLES;")
                             FichCommande.WriteLine(lignecourante);
 
                         FichCommande.WriteLine(lignecourante);
