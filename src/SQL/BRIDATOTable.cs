@@ -523,7 +523,7 @@ namespace BRIDATO.SQL
                 if (schemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(string))
                     SQLSelectEnregistrements(outilSQL.construitConditionIn(Tabclesprimaires.Select(a => (string)a).ToArray(), schemaAUtiliser.rubriqueClePrimaire.sNomRubrique));
                 else
-                    SQLSelectEnregistrements(outilSQL.construitConditionIn(Tabclesprimaires.Select(a => (Int64)a).ToArray(), schemaAUtiliser.rubriqueClePrimaire.sNomRubrique));
+                    SQLSelectEnregistrements(outilSQL.construitConditionIn(Tabclesprimaires.Select(a => Convert.ToInt64(a)).ToArray(), schemaAUtiliser.rubriqueClePrimaire.sNomRubrique));
                 foreach (T enr in enregistrements)
                 {
                     BRIDATOEnr eref = enr;
@@ -1234,7 +1234,7 @@ namespace BRIDATO.SQL
                     //MAJ des clés primaire des enregistrements insérés dans la BDD
                     sRequete = cnx.construitRequeteInsert(tabEnrAinserer, shema);
                     string[] tabRequetes = sRequete.Split(new[] { ";" + "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                    for (int ipos = 0; ipos < tabEnrAinserer.Length; ipos++) {
+                    for (int ipos = 0; ipos < tabRequetes.Length; ipos++) {
                         sRequete = tabRequetes[ipos];
                         clSQLRequete.ExecClose(sRequete + ";");
                     }
@@ -1242,11 +1242,11 @@ namespace BRIDATO.SQL
                     object clefprimaire = shema.rubriqueClePrimaire.property.GetValue(tabEnrAinserer[0]);
                     if (!cnx.isAzUUID(shema, clefprimaire))
                     {
-                        if (clefprimaire is long)
+                        if (clefprimaire is long || clefprimaire is int)
                         {
                             Int64 lastid = clSQLRequete.bdd.getLastInsertId();
                             foreach (T enrTemp in tabEnrAinserer) {
-                                Int64 eid = (Int64)shema.rubriqueClePrimaire.property.GetValue(enrTemp);
+                                Int64 eid = Convert.ToInt64(shema.rubriqueClePrimaire.property.GetValue(enrTemp));
                                 if (eid == 0) {
                                     object plid = Convert.ChangeType(lastid, shema.rubriqueClePrimaire.property.FieldType);
                                     //Mise à jour de la clé primaire dans l'enregistrement
@@ -1360,8 +1360,8 @@ namespace BRIDATO.SQL
                         clSQLRequete.ExecClose(sRequete);
 
                         //MAJ des clés primaire des enregistrements insérés dans la BDD
-                        if (shemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(Int64)) {
-                            if ((Int64)shemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement) == 0) {
+                        if (shemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(int) || shemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(Int64)) {
+                            if (Convert.ToInt64(shemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement)) == 0) {
                                 object lastid = Convert.ChangeType(clSQLRequete.bdd.getLastInsertId(), shema.rubriqueClePrimaire.property.FieldType);
                                 //Mise à jour de la clé primaire dans l'enregistrement
                                 shemaAUtiliser.rubriqueClePrimaire.property.SetValue(enregistrement, lastid);

@@ -146,6 +146,22 @@ namespace BRIDATO.Tests.SQL
         }
 
         [Fact]
+        public void CleInt_SynchroRenseigneLaCleEtMiseAJourParConditionDuCache()
+        {
+            ArticleEnr vis = new ArticleEnr { sNom = "Vis" };
+            Assert.Equal("1", new ArticleTable(cnx).synchronise(vis));
+            Assert.Equal(1, vis.idId);
+            ArticleEnr[] deux = { new ArticleEnr { sNom = "Clou" }, new ArticleEnr { sNom = "Boulon" } };
+            Assert.True(new ArticleTable(cnx).synchronise(deux));
+            Assert.Equal(new[] { 2, 3 }, deux.Select(a => a.idId));
+
+            ArticleTable table = new ArticleTable(cnx);
+            table.recupAll();
+            table.UpdateEnregistrements("ART_NOM", "'Écrou'", "ARTICLE.ART_ID=1");
+            Assert.Equal("Écrou", table.enregistrements[0].sNom);
+        }
+
+        [Fact]
         public void EvenementsSQL_LectureEtEcritureSignaleesAvantEtApres()
         {
             var requetes = new List<string>();

@@ -4,15 +4,16 @@ using BRIDATO.SQL;
 namespace BRIDATO.Tests.SQL
 {
     /// <summary>
-    /// Enregistrements et tables déclarés comme le ferait un appelant : CLIENT, COMMANDE (clé externe vers CLIENT), PAYS (clé chaîne)
+    /// Enregistrements et tables déclarés comme le ferait un appelant : CLIENT, COMMANDE (clé externe vers CLIENT), PAYS (clé chaîne), ARTICLE (clé int)
     /// </summary>
     public static class TablesDeTest
     {
         public const string Creation =
-            "DROP TABLE IF EXISTS COMMANDE, CLIENT, PAYS;" +
+            "DROP TABLE IF EXISTS COMMANDE, CLIENT, PAYS, ARTICLE;" +
             "CREATE TABLE CLIENT (CLI_ID bigint auto_increment PRIMARY KEY, CLI_NOM varchar(50), CLI_VILLE varchar(50));" +
             "CREATE TABLE COMMANDE (CMD_ID bigint auto_increment PRIMARY KEY, CMD_LIBELLE varchar(50), CLI_ID bigint);" +
-            "CREATE TABLE PAYS (PAYS_CODE varchar(3) PRIMARY KEY, PAYS_NOM varchar(50));";
+            "CREATE TABLE PAYS (PAYS_CODE varchar(3) PRIMARY KEY, PAYS_NOM varchar(50));" +
+            "CREATE TABLE ARTICLE (ART_ID int auto_increment PRIMARY KEY, ART_NOM varchar(50));";
     }
 
     [BRIDATOAttributTableBdd("CLIENT", false, true)]
@@ -105,5 +106,35 @@ namespace BRIDATO.Tests.SQL
         {
             return typeof(PaysEnr);
         }
+    }
+
+    [BRIDATOAttributTableBdd("ARTICLE", false, true)]
+    public class ArticleEnr : BRIDATOEnr
+    {
+        [BRIDATOAttributRubriqueBdd("ART_ID", true, null, true, false, 0, 0)]
+        public int idId;
+
+        [BRIDATOAttributRubriqueBdd("ART_NOM", false, null, true, false, 0, 0)]
+        public string sNom;
+
+        public override Type getTypeBRIDATOTable()
+        {
+            return typeof(ArticleTable);
+        }
+    }
+
+    public class ArticleTable : BRIDATOTable<ArticleEnr>
+    {
+        public ArticleTable(BRIDATOBddCnx cnx) : base(cnx)
+        {
+        }
+
+        protected override Type getTypeEnregistrement()
+        {
+            return typeof(ArticleEnr);
+        }
+
+        public string synchronise(ArticleEnr article) => SQLSynchroGestionEnregistrement(article);
+        public bool synchronise(ArticleEnr[] articles) => SQLSynchroGestionEnregistrements(articles);
     }
 }
