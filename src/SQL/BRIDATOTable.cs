@@ -478,18 +478,25 @@ namespace BRIDATO.SQL
             if (bLogRequete)
             {
                 Lock();
-                SQLSelectEnregistrements(condition);//Retrieve les enregistrements
-
-                Dictionary<string, BRIDATOEnr> HashOldRecordsPostUplate = schemaAUtiliser.enregistrements;
-                using (BRINOREL clSQLExecute = getObjetSQLPourEcritures(cnxAUtiliser))
+                Dictionary<string, BRIDATOEnr> HashOldRecordsPostUplate;
+                try
                 {
-                    //Execution de la requete
-                    string sRequete = cnx.construitRequeteUpdate(champs, valeur, condition, schemaAUtiliser,securites);
-                    clSQLExecute.ExecClose(sRequete);
-                }
+                    SQLSelectEnregistrements(condition);//Retrieve les enregistrements
+
+                    HashOldRecordsPostUplate = schemaAUtiliser.enregistrements;
+                    using (BRINOREL clSQLExecute = getObjetSQLPourEcritures(cnxAUtiliser))
+                    {
+                        //Execution de la requete
+                        string sRequete = cnx.construitRequeteUpdate(champs, valeur, condition, schemaAUtiliser,securites);
+                        clSQLExecute.ExecClose(sRequete);
+                    }
             
-                SQLSelectEnregistrements(condition);//Retrieve les enregistrements apres l'update de la base
-                UnLock();
+                    SQLSelectEnregistrements(condition);//Retrieve les enregistrements apres l'update de la base
+                }
+                finally
+                {
+                    UnLock();
+                }
                 foreach (BRIDATOEnr oNewEnr in schemaAUtiliser.enregistrements.Values)
                 {
                     BRIDATOEnr oOldEnr;
@@ -715,7 +722,7 @@ namespace BRIDATO.SQL
                 //Si l'on a pas le multiinsert sur ce SGBD on insert un à un les records.
                 if (cnx.isMultiInsert() == false) {
                     foreach (T x in enregistrements) {
-                        SQLInsertEnregistrement(x, shema, cnx, true);
+                        SQLInsertEnregistrement(x, shema, cnx, bLogRequete);
                     }
                 } else {
                     //multiple

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using BRIDATO.SQL;
+using BRIDATO.Util;
 using Xunit;
 
 namespace BRIDATO.Tests.SQL
@@ -13,6 +14,14 @@ namespace BRIDATO.Tests.SQL
         public override bool logRequetes() => true;
 
         public override long getRepId() => 42;
+    }
+
+    /// <summary>
+    /// Connexion ordinaire d'un SGBD sans insertion multiple
+    /// </summary>
+    public class CnxSansMultiInsert : BRIDATOBddMySQLCnx
+    {
+        public override bool isMultiInsert() => false;
     }
 
     [BRIDATOAttributTableBdd("CONTRAT", false, true)]
@@ -103,6 +112,25 @@ namespace BRIDATO.Tests.SQL
             string[] cles = new BRIDATOTableLogCles(cnx).enregistrements.Select(a => a.idLog + " " + a.sPrimaryVal + " " + a.idAdr + " " + a.sExoCode).ToArray();
             string cleC = c.idId + " 7 2025", cleD = d.idId + " 8 2026";
             Assert.Equal(new[] { cleC, cleD, cleC, cleC, cleC, cleC, cleD }.Select((a, i) => logs[i].idId + " " + a), cles);
+        }
+
+        [Fact]
+        public void Nomade_UpdateEnErreurDeverrouilleLesTables()
+        {
+            Assert.Throws<BRIDATOException>(() => new ContratTable(cnx).UpdateEnregistrements("CTR_LIBELLE", "'C", "CONTRAT.CTR_ID=1"));
+            Assert.Empty(new BRIDATOTableLog(cnx).enregistrements);
+        }
+
+        [Fact]
+        public void SansMultiInsert_PlusieursInsertionsNonJournalisees()
+        {
+            CnxSansMultiInsert cnxSansMulti = new CnxSansMultiInsert();
+            cnxSansMulti.Connect(MariaDBFixture.Utilisateur, MariaDBFixture.MotDePasse, MariaDBFixture.Serveur, bdd.sNomBase);
+            new ContratTable(cnxSansMulti).SauvegardeEnregistrements(new[] { new ContratEnr { sLibelle = "A" }, new ContratEnr { sLibelle = "B" } });
+            cnxSansMulti.Deconnect();
+
+            Assert.Equal(2L, bdd.Execute("SELECT COUNT(*) FROM CONTRAT"));
+            Assert.Equal(0L, bdd.Execute("SELECT COUNT(*) FROM LOG"));
         }
     }
 }
