@@ -2374,7 +2374,10 @@ namespace BRIDATO.SQL
                 BRIDATOCryptographie.BRIDATOZipCrypteDocumentGed(streamSource, tempStream);
                 //on vient crypter les données
                 tempStream.Seek(0, SeekOrigin.Begin);
-                setBlob(clePrimaire, nomRubriqueBlob, tempStream);
+                if (!setBlob(clePrimaire, nomRubriqueBlob, tempStream))
+                {
+                    throw new BRIDATOException("Erreur sur la modification du blob");
+                }
             };
 
             #endregion

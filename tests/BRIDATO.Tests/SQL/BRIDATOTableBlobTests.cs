@@ -200,6 +200,16 @@ namespace BRIDATO.Tests.SQL
         }
 
         [Fact]
+        public void DocumentCrypte_ModificationRefuseeSignalee()
+        {
+            // 64 Ko au plus dans une colonne blob : le document crypté ne tient pas
+            bdd.Execute("ALTER TABLE DOCBLOB MODIFY DOCBLOB_BLOB blob");
+            DocBlobTable table = new DocBlobTable(cnx);
+            table.ajoute(1, new byte[] { 1 });
+            Assert.Throws<BRIDATOException>(() => table.modifieCrypte(1, fichier(octets(70000, 6))));
+        }
+
+        [Fact]
         public void DocumentCrypte_BlobEnClairNonDecrypte()
         {
             DocBlobTable table = new DocBlobTable(cnx);
