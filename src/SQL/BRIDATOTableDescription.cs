@@ -27,12 +27,13 @@ namespace BRIDATO.SQL
         /// <returns></returns>
         public FileInfo getFichierIni()
         {
+            FileInfo ficIni = null;
             try
             {
                 if (premierEnregistrementExist())
                 {
                     // The caller receives a temporary file and owns it from here on.
-                    FileInfo ficIni = BRIDATOFile.getFichierTemporaire();
+                    ficIni = BRIDATOFile.getFichierTemporaire();
                     // Only the first row is read; addFichierIni always inserts a single row with
                     // id 1, so one row is expected.
                     getBlobToFile(enregistrements[0].idId, "DESC_BLOB", ficIni);
@@ -41,9 +42,14 @@ namespace BRIDATO.SQL
             }
              catch(Exception)
             {
+                // Une lecture du blob en échec remonte, son fichier temporaire supprimé
+                if (ficIni != null)
+                {
+                    ficIni.Delete();
+                    throw;
+                }
             }
-            // Reached when no first row exists and also when the blob read fails, since the empty
-            // catch above swallows that error; callers always see this one message either way.
+            // Atteint quand aucune ligne n'existe ou que la table ne peut être lue
             throw new BRIDATOException("Aucune description disponible sur la connexion courante.");
         }
 
@@ -53,6 +59,7 @@ namespace BRIDATO.SQL
         /// <param name="ficini"></param>
         public void addFichierIni(FileInfo ficini)
         {
+            FileInfo ficAncien = null;
             try
             {
                 // These checks run before the table is dropped; failing them leaves the stored
@@ -70,6 +77,10 @@ namespace BRIDATO.SQL
                     throw new BRIDATOException("Le fichier descrition n'existe pas " + ficini.FullName);
 
                 String requeteSQL;
+
+                // La description en place est gardée, pour être remise si la nouvelle ne peut être écrite
+                try { ficAncien = getFichierIni(); }
+                catch (Exception) { }
 
                 // Supprime la table
                 if (this.cnx is BRIDATOBddJetCnx)
@@ -144,9 +155,19 @@ namespace BRIDATO.SQL
             }
             catch (Exception e)
             {
+                // La description précédente est remise ; l'erreur signalée reste celle de la nouvelle
+                if (ficAncien != null && ficAncien.Exists)
+                {
+                    try { addFichierIni(ficAncien); }
+                    catch (Exception) { }
+                }
                 // Every inner error is rewrapped here with only its message kept, so the original
                 // exception type and stack trace are dropped.
                 throw new BRIDATOException(e.Message);
+            }
+            finally
+            {
+                ficAncien?.Delete();
             }
         }
 

@@ -35,6 +35,21 @@ namespace BRIDATO.Tests.SQL
         }
 
         [Fact]
+        public void FichierIni_TropGrosRefuse_AncienneDescriptionGardee()
+        {
+            File.WriteAllText(ini.FullName, "[CLIENT]\r\n");
+            new BRIDATOTableDescription(cnx).addFichierIni(ini);
+            FileInfo tropGros = BRIDATOFile.getFichierTemporaire(".ini");
+            File.WriteAllText(tropGros.FullName, new string('x', 16777217));
+
+            Assert.Throws<BRIDATOException>(() => new BRIDATOTableDescription(cnx).addFichierIni(tropGros));
+            tropGros.Delete();
+            FileInfo relu = new BRIDATOTableDescription(cnx).getFichierIni();
+            Assert.Equal("[CLIENT]\r\n", File.ReadAllText(relu.FullName));
+            relu.Delete();
+        }
+
+        [Fact]
         public void FichierIni_SansLigneNulOuAbsent_Refuse()
         {
             File.WriteAllText(ini.FullName, "[CLIENT]\r\n");
