@@ -478,18 +478,25 @@ namespace BRIDATO.SQL
             if (bLogRequete)
             {
                 Lock();
-                SQLSelectEnregistrements(condition);//Retrieve les enregistrements
-
-                Dictionary<string, BRIDATOEnr> HashOldRecordsPostUplate = schemaAUtiliser.enregistrements;
-                using (BRINOREL clSQLExecute = getObjetSQLPourEcritures(cnxAUtiliser))
+                Dictionary<string, BRIDATOEnr> HashOldRecordsPostUplate;
+                try
                 {
-                    //Execution de la requete
-                    string sRequete = cnx.construitRequeteUpdate(champs, valeur, condition, schemaAUtiliser,securites);
-                    clSQLExecute.ExecClose(sRequete);
-                }
+                    SQLSelectEnregistrements(condition);//Retrieve les enregistrements
+
+                    HashOldRecordsPostUplate = schemaAUtiliser.enregistrements;
+                    using (BRINOREL clSQLExecute = getObjetSQLPourEcritures(cnxAUtiliser))
+                    {
+                        //Execution de la requete
+                        string sRequete = cnx.construitRequeteUpdate(champs, valeur, condition, schemaAUtiliser,securites);
+                        clSQLExecute.ExecClose(sRequete);
+                    }
             
-                SQLSelectEnregistrements(condition);//Retrieve les enregistrements apres l'update de la base
-                UnLock();
+                    SQLSelectEnregistrements(condition);//Retrieve les enregistrements apres l'update de la base
+                }
+                finally
+                {
+                    UnLock();
+                }
                 foreach (BRIDATOEnr oNewEnr in schemaAUtiliser.enregistrements.Values)
                 {
                     BRIDATOEnr oOldEnr;
@@ -523,7 +530,7 @@ namespace BRIDATO.SQL
                 if (schemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(string))
                     SQLSelectEnregistrements(outilSQL.construitConditionIn(Tabclesprimaires.Select(a => (string)a).ToArray(), schemaAUtiliser.rubriqueClePrimaire.sNomRubrique));
                 else
-                    SQLSelectEnregistrements(outilSQL.construitConditionIn(Tabclesprimaires.Select(a => (Int64)a).ToArray(), schemaAUtiliser.rubriqueClePrimaire.sNomRubrique));
+                    SQLSelectEnregistrements(outilSQL.construitConditionIn(Tabclesprimaires.Select(a => Convert.ToInt64(a)).ToArray(), schemaAUtiliser.rubriqueClePrimaire.sNomRubrique));
                 foreach (T enr in enregistrements)
                 {
                     BRIDATOEnr eref = enr;
@@ -715,7 +722,7 @@ namespace BRIDATO.SQL
                 //Si l'on a pas le multiinsert sur ce SGBD on insert un à un les records.
                 if (cnx.isMultiInsert() == false) {
                     foreach (T x in enregistrements) {
-                        SQLInsertEnregistrement(x, shema, cnx, true);
+                        SQLInsertEnregistrement(x, shema, cnx, bLogRequete);
                     }
                 } else {
                     //multiple
@@ -1234,7 +1241,7 @@ namespace BRIDATO.SQL
                     //MAJ des clés primaire des enregistrements insérés dans la BDD
                     sRequete = cnx.construitRequeteInsert(tabEnrAinserer, shema);
                     string[] tabRequetes = sRequete.Split(new[] { ";" + "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                    for (int ipos = 0; ipos < tabEnrAinserer.Length; ipos++) {
+                    for (int ipos = 0; ipos < tabRequetes.Length; ipos++) {
                         sRequete = tabRequetes[ipos];
                         clSQLRequete.ExecClose(sRequete + ";");
                     }
@@ -1242,11 +1249,11 @@ namespace BRIDATO.SQL
                     object clefprimaire = shema.rubriqueClePrimaire.property.GetValue(tabEnrAinserer[0]);
                     if (!cnx.isAzUUID(shema, clefprimaire))
                     {
-                        if (clefprimaire is long)
+                        if (clefprimaire is long || clefprimaire is int)
                         {
                             Int64 lastid = clSQLRequete.bdd.getLastInsertId();
                             foreach (T enrTemp in tabEnrAinserer) {
-                                Int64 eid = (Int64)shema.rubriqueClePrimaire.property.GetValue(enrTemp);
+                                Int64 eid = Convert.ToInt64(shema.rubriqueClePrimaire.property.GetValue(enrTemp));
                                 if (eid == 0) {
                                     object plid = Convert.ChangeType(lastid, shema.rubriqueClePrimaire.property.FieldType);
                                     //Mise à jour de la clé primaire dans l'enregistrement
@@ -1360,8 +1367,8 @@ namespace BRIDATO.SQL
                         clSQLRequete.ExecClose(sRequete);
 
                         //MAJ des clés primaire des enregistrements insérés dans la BDD
-                        if (shemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(Int64)) {
-                            if ((Int64)shemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement) == 0) {
+                        if (shemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(int) || shemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(Int64)) {
+                            if (Convert.ToInt64(shemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement)) == 0) {
                                 object lastid = Convert.ChangeType(clSQLRequete.bdd.getLastInsertId(), shema.rubriqueClePrimaire.property.FieldType);
                                 //Mise à jour de la clé primaire dans l'enregistrement
                                 shemaAUtiliser.rubriqueClePrimaire.property.SetValue(enregistrement, lastid);
@@ -2367,7 +2374,10 @@ namespace BRIDATO.SQL
                 BRIDATOCryptographie.BRIDATOZipCrypteDocumentGed(streamSource, tempStream);
                 //on vient crypter les données
                 tempStream.Seek(0, SeekOrigin.Begin);
-                setBlob(clePrimaire, nomRubriqueBlob, tempStream);
+                if (!setBlob(clePrimaire, nomRubriqueBlob, tempStream))
+                {
+                    throw new BRIDATOException("Erreur sur la modification du blob");
+                }
             };
 
             #endregion
