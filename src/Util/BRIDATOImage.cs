@@ -93,6 +93,11 @@ namespace BRIDATO.Util
                 return new Bitmap(bitmapInitial);
             }
             bitmapInitial.UnlockBits(bitmapData);
+            if (rightMost < leftMost)
+            {
+                //Aucun pixel hors du blanc : rien à recadrer
+                return new Bitmap(bitmapInitial);
+            }
             var bitmapWidth = rightMost - leftMost + 1;
             var bitmapHeight = bottomMost - topMost + 1;
 

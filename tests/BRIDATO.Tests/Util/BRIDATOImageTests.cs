@@ -8,14 +8,14 @@ namespace BRIDATO.Tests.Util
 {
     public class BRIDATOImageTests
     {
-        private static byte[] Image(ImageFormat format)
+        private static byte[] Image(ImageFormat format, Brush dessin = null)
         {
             using (var bitmap = new Bitmap(300, 200))
             using (var graphics = Graphics.FromImage(bitmap))
             using (var flux = new MemoryStream())
             {
                 graphics.Clear(Color.White);
-                graphics.FillRectangle(Brushes.Black, 50, 50, 100, 50);
+                graphics.FillRectangle(dessin ?? Brushes.Black, 50, 50, 100, 50);
                 bitmap.Save(flux, format);
                 return flux.ToArray();
             }
@@ -41,6 +41,13 @@ namespace BRIDATO.Tests.Util
         {
             using (var miniature = BRIDATOImage.CreerMiniature(Image(ImageFormat.Png)))
                 Assert.Equal(300, miniature.Width);
+        }
+
+        [Fact]
+        public void CreerMiniature_ImageToutEnBlanc_GardeLImageEntiere()
+        {
+            using (var miniature = BRIDATOImage.CreerMiniature(Image(ImageFormat.Png, Brushes.White)))
+                Assert.Equal(new Size(225, 150), miniature.Size);
         }
     }
 }
