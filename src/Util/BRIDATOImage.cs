@@ -112,13 +112,11 @@ namespace BRIDATO.Util
 
         public static Image CreerMiniature(byte[] bytesImage)
         {
-            using (var ms = new MemoryStream(bytesImage))
+            //Flux non libéré : GDI+ relit une image GIF (et les images de son animation) dans son flux tant qu'elle vit
+            var bitmapInitial = new Bitmap(new MemoryStream(bytesImage));
+            if (bitmapInitial.RawFormat.Equals(ImageFormat.Gif))
             {
-                var bitmapInitial = new Bitmap(ms);
-                if (bitmapInitial.RawFormat.Equals(ImageFormat.Gif))
-                {
-                    return bitmapInitial;//Si image animée pas de redimentionnement ou de recadrage de l'image (sinon animation arretée)
-                }
+                return bitmapInitial;//Si image animée pas de redimentionnement ou de recadrage de l'image (sinon animation arretée)
             }
             using (Bitmap bitmapFinal = Recadrer(bytesImage))
             {
