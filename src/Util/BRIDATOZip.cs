@@ -120,6 +120,8 @@ namespace BRIDATO.Util
         {
             file.Refresh();
             if (!file.Exists) throw new BRIDATOException("Le fichier " + file.FullName + " est inexistant.");
+            // Le même fichier déjà en attente n'est ni renommé ni ajouté une seconde fois
+            if (newfichiers.Any(T => T.fichier.FullName == file.FullName)) return;
             List<BRIDATOZipFile> renommer;
             if (!conserveChemin) renommer = newfichiers.Where(T => T.fichier.Name == file.Name).ToList();
             else renommer = newfichiers.Where(T => T.fichier.FullName == file.FullName).ToList();

@@ -92,6 +92,20 @@ namespace BRIDATO.Tests.Util
         }
 
         [Fact]
+        public void MemeFichierAjouteDeuxFois_UneSeuleEntreeEtFichierGarde()
+        {
+            var fichierZip = new FileInfo(Path.Combine(racine.FullName, "archive.zip"));
+            var zip = new BRIDATOZip(fichierZip);
+            var a = Fichier("a.txt", "contenu a");
+            zip.addFile(a);
+            zip.addFile(a);
+            zip.saveZip();
+
+            Assert.True(File.Exists(a.FullName));
+            Assert.Equal(new[] { "a.txt" }, new BRIDATOZip(fichierZip).fichiers.Select(f => f.fichier.Name));
+        }
+
+        [Fact]
         public void EntreeSortantDuRepertoire_EstRefusee()
         {
             var fichierZip = new FileInfo(Path.Combine(racine.FullName, "piege.zip"));
