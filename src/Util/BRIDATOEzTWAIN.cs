@@ -269,14 +269,15 @@ namespace BRIDATO.Util
                 {
                     throw new BRIDATOException("Erreur lors de la conversion du fichier " + dest.Name + " en PDF.");
                 }
-                // Any failure while adding pages is rethrown as a single exception, so the
-                // multipage file stays open and EndMultipageFile is skipped.
+                // Any failure while adding pages is rethrown as a single exception, after the
+                // multipage file has been closed.
                 try
                 {
                     ajoutePage(src);
                 }
                 catch
                 {
+                    EndMultipageFile();
                     throw new BRIDATOException("Erreur lors de la conversion du fichier " + dest.Name + " en PDF.");
                 }
                 // The value returned by EndMultipageFile is cast straight to ConversionResult, so

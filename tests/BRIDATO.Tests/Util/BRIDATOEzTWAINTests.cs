@@ -48,6 +48,13 @@ namespace BRIDATO.Tests.Util
             BRIDATOLog.callbackLogParUuid.TryRemove(BRIDATOLog.UuidEnCours.Value, out _);
             Assert.Contains(journal, s => s.Contains("Le fichier absente.tif est inexistant ou inaccessible."));
 
+            // Une page illisible fait échouer la conversion, et le fichier de sortie ouvert est refermé
+            var illisible = new FileInfo(Path.Combine(_dossier.FullName, "illisible.jpg"));
+            File.WriteAllBytes(illisible.FullName, new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
+            Assert.Throws<BRIDATOException>(() => new BRIDATOEzTWAIN().Convert(illisible, dest, 80, BRIDATOEzTWAIN.ConversionType.MULTIPAGE_PDF));
+            var ls = Process.Start(new ProcessStartInfo("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd") { RedirectStandardOutput = true, UseShellExecute = false });
+            Assert.DoesNotContain(dest.FullName, ls.StandardOutput.ReadToEnd());
+
             Environment.CurrentDirectory = _dossier.FullName;
             Assert.StartsWith("La ressource 'Eztwain3.dll' est inexistante", Assert.Throws<BRIDATOException>(() => new BRIDATOEzTWAIN()).Message);
         }
