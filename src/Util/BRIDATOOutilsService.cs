@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Management;
 using System.ServiceProcess;
+using System.Text.RegularExpressions;
 
 namespace BRIDATO.Util
 {
@@ -69,20 +70,20 @@ namespace BRIDATO.Util
 			cheminExecutable = cheminExecutable.Replace("\"", "\\\"");
 
 			// sc.exe expects each "key=" to be followed by a space before its value, as in "start=
-			// auto".
-			newService.StartInfo.Arguments = "create " + nom + " DisplayName= " + nomAffichage +
+			// auto". Each value is quoted so that its spaces do not split it into several arguments.
+			newService.StartInfo.Arguments = "create " + ArgumentSC(nom) + " DisplayName= " + ArgumentSC(nomAffichage) +
 											" type= own start= auto error= normal binPath= \"" + cheminExecutable + "\"";
 
 			if (!string.IsNullOrEmpty(nomUtilisateur))
 			{
 				// When no account is given, obj= is left out and sc.exe applies its own default
 				// account.
-				newService.StartInfo.Arguments += " obj= " + nomUtilisateur;
+				newService.StartInfo.Arguments += " obj= " + ArgumentSC(nomUtilisateur);
 			}
 
 			if (!string.IsNullOrEmpty(motDePasseUtilisateur))
 			{
-				newService.StartInfo.Arguments += " password= " + motDePasseUtilisateur;
+				newService.StartInfo.Arguments += " password= " + ArgumentSC(motDePasseUtilisateur);
 			}
 
 
@@ -96,8 +97,13 @@ namespace BRIDATO.Util
 			catch (Exception ex)
 			{
 				// Only a failure to launch sc.exe reaches this catch. A non-zero exit code from
-				// sc.exe is not checked and does not throw.
+				// sc.exe is checked below.
 				throw new BRIDATOException("Le service " + nom + " n'a pas pu être créé : " + ex.Message);
+			}
+			// sc.exe signale un échec (service déjà existant, droits manquants...) par un code de sortie non nul
+			if (newService.ExitCode != 0)
+			{
+				throw new BRIDATOException("Le service " + nom + " n'a pas pu être créé : code de sortie " + newService.ExitCode);
 			}
 
 			// Ne stocker la sortie de la commande que si on l'a demandée
@@ -172,9 +178,8 @@ namespace BRIDATO.Util
 			StreamReader sortieCommande = null;
 
 			Process existingCmd = PreparerCommandeSC(useShellExecute);
-			// The name is appended unquoted, so a name containing spaces splits into several
-			// arguments.
-			existingCmd.StartInfo.Arguments = "delete " + nom;
+			// The name is quoted, so a name containing spaces stays one argument.
+			existingCmd.StartInfo.Arguments = "delete " + ArgumentSC(nom);
 
 			try
 			{
@@ -184,6 +189,10 @@ namespace BRIDATO.Util
 			catch (Exception ex)
 			{
 				throw new BRIDATOException("Le service " + nom + " n'a pas pu être supprimé : " + ex.Message);
+			}
+			if (existingCmd.ExitCode != 0)
+			{
+				throw new BRIDATOException("Le service " + nom + " n'a pas pu être supprimé : code de sortie " + existingCmd.ExitCode);
 			}
 
 			// Ne stocker la sortie de la commande que si on l'a demandée
@@ -216,6 +225,17 @@ namespace BRIDATO.Util
 			};
 
 			return scCommand;
+		}
+
+		/// <summary>
+		/// Met une valeur entre guillemets pour que sc.exe la lise comme un seul argument
+		/// </summary>
+		/// <param name="valeur">Valeur (nom, nom affiché, compte, mot de passe...)</param>
+		/// <returns>La valeur entre guillemets, ses " échappés et les \ qui les précèdent (ou qui la terminent) doublés</returns>
+		private static string ArgumentSC(string valeur)
+		{
+			string valeurEchappee = Regex.Replace(valeur, @"(\\*)""", @"$1$1\""");
+			return "\"" + Regex.Replace(valeurEchappee, @"(\\+)$", "$1$1") + "\"";
 		}
 
 	}
