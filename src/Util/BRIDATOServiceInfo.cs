@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Management;
+using System.Text.RegularExpressions;
 
 namespace BRIDATO.Util
 {
@@ -247,14 +248,15 @@ namespace BRIDATO.Util
 			// path instead.
 			if (positionFichierConfiguration > 0)
 			{
-				// The executable is everything before the marker, with spaces and quotes trimmed.
+				// The executable is everything before the marker, with spaces trimmed, up to the
+				// closing quote of a quoted path.
 				// Example: "\"C:\\m\\bin\\mysqld.exe\" --defaults-file=..." gives
 				// C:\m\bin\mysqld.exe.
-				CheminExecutable = LigneCommande.Substring(0, positionFichierConfiguration).Trim(' ', '"');
+				CheminExecutable = LigneCommande.Substring(0, positionFichierConfiguration).TrimStart(' ', '"').Split('"')[0].TrimEnd(' ');
 			}
 			else
 			{
-				CheminExecutable = LigneCommande.Trim(' ', '"');
+				CheminExecutable = LigneCommande.TrimStart(' ', '"').Split('"')[0].TrimEnd(' ');
 			}
 
 			// The base directory is the text before the first "\bin". Example: C:\m\bin\mysqld.exe
@@ -272,17 +274,23 @@ namespace BRIDATO.Util
 			// Si le nom du fichier de conf se trouve sur la ligne de commande, lire à partir de celui-ci
 			if (positionFichierConfiguration != -1)
 			{
-				// Removing "marker=" and trimming leaves the path, possibly followed by more
-				// arguments. A marker followed by a space instead of "=" is not removed.
-				string cheminNomConfig = LigneCommande.Substring(positionFichierConfiguration)
-					.Replace(nomFichierConfLigneCommande + "=", "").Trim(' ', '"');
+				// Removing "marker=" (whatever its case) and trimming leaves the path, possibly
+				// followed by more arguments. A marker followed by a space instead of "=" is not
+				// removed.
+				string valeurConfig = Regex.Replace(LigneCommande.Substring(positionFichierConfiguration),
+					Regex.Escape(nomFichierConfLigneCommande) + "=", "", RegexOptions.IgnoreCase);
+				string cheminNomConfig = valeurConfig.Trim(' ', '"');
+				// The path is quoted when its argument starts with a quote ("--defaults-file=...")
+				// or its value does (--defaults-file="...").
+				bool bEntreGuillemets = LigneCommande[LigneCommande.LastIndexOf(' ', positionFichierConfiguration) + 1] == '"'
+					|| valeurConfig.TrimStart(' ').StartsWith("\"");
 
 				CheminFichierConfig = "";
-				// The copy stops at the first quote, which cuts off any text after a quoted path.
-				// A space-separated argument that follows an unquoted path is kept.
+				// The copy stops at the closing quote of a quoted path, or at the space that ends an
+				// unquoted one, which cuts off the arguments that follow, such as the service name.
 				foreach (char c in cheminNomConfig)
 				{
-					if (c == '"')
+					if (c == '"' || (c == ' ' && !bEntreGuillemets))
 					{
 						break;
 					}
@@ -402,7 +410,7 @@ namespace BRIDATO.Util
 			string repertoireWindows = Environment.GetEnvironmentVariable("windir");
 
 			// Another DRIVE, si le fichier .ini est à la racine de C: ou des autres lecteur
-			const string disque = "C:";
+			const string disque = "C:\\";
 
 			// my.ini is searched before my.cnf, and each name is tried in Windows, then C:, then
 			// the base directory.
