@@ -184,7 +184,12 @@ namespace BRIDATO.Util
             lock (_lockFichiersEML)
             {
                 var emlAEnvoyer = new HashSet<string>();
-                _fichiersEML.Add(e.FullPath);
+                // An event raised while a batch held the lock may name a file that batch has since
+                // sent and deleted.
+                if (File.Exists(e.FullPath))
+                {
+                    _fichiersEML.Add(e.FullPath);
+                }
 
                 // Below the threshold, emlAEnvoyer stays empty and SendEmailEMLenLot returns at
                 // once. With a batch size of 10, only the tenth distinct file triggers a send of

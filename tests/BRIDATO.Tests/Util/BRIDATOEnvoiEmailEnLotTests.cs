@@ -92,6 +92,26 @@ namespace BRIDATO.Tests.Util
         }
 
         [Fact]
+        public void EmlReecritPendantSonEnvoi_NEstPasRepris()
+        {
+            using (var serveur = new ServeurSmtpTest())
+            {
+                var envoi = new BRIDATOEnvoiEmailEnLot(new BRIDATOSmtpConfig { host = "127.0.0.1", port = serveur.Port });
+                // lève un nouvel événement de changement pendant que le lot qui l'envoie tient le verrou
+                envoi.OnEnvoiEnLot += (code, message, factId, corId) => { foreach (var eml in Directory.GetFiles(_dossier, "*.eml")) File.AppendAllText(eml, "\r\n"); };
+                Demarrer(envoi, 1);
+
+                Deposer(7, 70);
+                Attendre(() => serveur.Messages.Length == 1 && Directory.GetFiles(_dossier, "*.eml").Length == 0);
+                Thread.Sleep(500);
+                envoi.ArreterEnvoiEnLot();
+
+                Assert.Equal(new[] { CodeStatut.Succes }, _retours.Select(r => r.code).ToArray());
+                Assert.Empty(Directory.GetFiles(_dossier));
+            }
+        }
+
+        [Fact]
         public void ConnexionRefuseeOuServeurInjoignable_DonneErreurSMTPSansSupprimer()
         {
             var libre = new TcpListener(IPAddress.Loopback, 0);
