@@ -100,9 +100,7 @@ namespace BRIDATO.Util
             {
                 string[] ConvertInternetAddressList(InternetAddressList list)
                 {
-                    return list.ToString()
-                            .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
-                            .Select(@is => @is.Trim())
+                    return list.Select(@is => @is.ToString())
                             .ToArray();
                 }
 
@@ -126,7 +124,7 @@ namespace BRIDATO.Util
                         "$1Windows-1252$3")
                     : mm.TextBody;
 
-                if (mm.Body is Multipart)
+                if (mm.Body is Multipart && paramEmail.bodyHTML != null)
                 {
                     var partsByCid = mm.BodyParts
                                         .OfType<MimePart>()
@@ -177,7 +175,12 @@ namespace BRIDATO.Util
                         BRIDATOPieceJointe pieceJointe = new BRIDATOPieceJointe { nom = m.ContentDisposition.FileName };
                         if (piecesJointesPath != null)
                         {
-                            string pathAbsolu = Path.Combine(piecesJointesPath, Path.GetFileName(p.FileName));
+                            string nomFichier = Path.GetFileName(p.FileName);
+                            if (string.IsNullOrEmpty(nomFichier)) nomFichier = $"PieceJointe{piecesJointes.Count + 1:000}";
+                            string pathAbsolu = Path.Combine(piecesJointesPath, nomFichier);
+                            // Deux pièces jointes de même nom : la seconde reçoit un suffixe
+                            for (int i = 2; File.Exists(pathAbsolu); i++)
+                                pathAbsolu = Path.Combine(piecesJointesPath, $"{Path.GetFileNameWithoutExtension(nomFichier)}_{i}{Path.GetExtension(nomFichier)}");
                             using (FileStream fs = File.Create(pathAbsolu))
                             {
                                 p.Content.DecodeTo(fs);
@@ -190,8 +193,9 @@ namespace BRIDATO.Util
                 paramEmail.piecesJointes = piecesJointes.ToArray();
                 return paramEmail;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                BRIDATOLog.Log($"EMAIL - Echec de la lecture de l'email {emlPath} : {e.Message}.");
                 return null;
             }
         }

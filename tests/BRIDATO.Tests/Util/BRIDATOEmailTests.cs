@@ -99,6 +99,45 @@ namespace BRIDATO.Tests.Util
         }
 
         [Fact]
+        public void DestinataireDontLeNomContientUneVirgule_ResteEntier()
+        {
+            var mm = new MimeMessage { Subject = "Facture", Body = new TextPart("plain") { Text = "Bonjour" } };
+            mm.From.Add(MailboxAddress.Parse("compta@exemple.fr"));
+            mm.To.Add(new MailboxAddress("Dupont, Jean", "jean@exemple.fr"));
+            mm.To.Add(MailboxAddress.Parse("client2@exemple.fr"));
+            string eml = Path.Combine(_dossier, "virgule.eml");
+            mm.WriteTo(eml);
+
+            Assert.Equal(new[] { "\"Dupont, Jean\" <jean@exemple.fr>", "client2@exemple.fr" }, BRIDATOEmail.RecupererEmail(eml, null).destinataires);
+        }
+
+        [Fact]
+        public void PiecesJointesSansNomOuDeMemeNom_SontToutesEnregistrees()
+        {
+            var premiere = PieceJointe("application", "pdf", "%PDF 1");
+            premiere.ContentDisposition.FileName = "facture.pdf";
+            var seconde = PieceJointe("application", "pdf", "%PDF 2");
+            seconde.ContentDisposition.FileName = "facture.pdf";
+            var mm = new MimeMessage { Body = new Multipart("mixed") { new TextPart("plain") { Text = "Bonjour" }, premiere, seconde, PieceJointe("text", "plain", "sans nom") } };
+            string eml = Path.Combine(_dossier, "doublons.eml");
+            mm.WriteTo(eml);
+
+            var pieces = BRIDATOEmail.RecupererEmail(eml, Path.Combine(_dossier, "pj")).piecesJointes;
+            Assert.Equal(new[] { "%PDF 1", "%PDF 2", "sans nom" }, Array.ConvertAll(pieces, p => File.ReadAllText(p.fichier)));
+        }
+
+        [Fact]
+        public void EmailSansCorps_EstReluAvecSaPieceJointe()
+        {
+            var facture = PieceJointe("application", "pdf", "%PDF facture");
+            facture.ContentDisposition.FileName = "facture.pdf";
+            string eml = Path.Combine(_dossier, "sans_corps.eml");
+            new MimeMessage { Body = new Multipart("mixed") { facture } }.WriteTo(eml);
+
+            Assert.Equal("facture.pdf", Assert.Single(BRIDATOEmail.RecupererEmail(eml, null).piecesJointes).nom);
+        }
+
+        [Fact]
         public void ParametresSauvegardesEnEml_SontRelusAvecImageEtPieceJointe()
         {
             string fichier = Path.Combine(_dossier, "annexe.txt");
