@@ -448,7 +448,7 @@ namespace BRIDATO.Util
         public static bool isValideIban(string sIban)
         {
             // Vérifier le format de l'IBAN avec une expression régulière
-            if (System.Text.RegularExpressions.Regex.IsMatch(sIban, "^[A-Z0-9]"))
+            if (System.Text.RegularExpressions.Regex.IsMatch(sIban, @"^[A-Z0-9]( *[A-Z0-9]){3}[A-Z0-9 ]*\z"))
             {
                 // Supprimer les espaces dans l'IBAN
                 sIban = sIban.Replace(" ", string.Empty);
@@ -500,7 +500,7 @@ namespace BRIDATO.Util
             long CalculerMod97(string number)
             {
                 long remainder = 0;
-                foreach (char c in number)
+                foreach (char c in number.Replace(".", ""))
                 {
                     remainder = (remainder * 10 + (c - '0')) % 97;
                 }

@@ -20,5 +20,18 @@ namespace BRIDATO.Tests.Util
             Assert.False(BRIDATORib.isValideRib("20041 01005 0500013M026 07"));
             Assert.False(BRIDATORib.isValideIban("FR15 2004 1010 0505 0001 3M02 606"));
         }
+
+        [Fact]
+        public void IbanAvecTiretsOuTropCourt_EstRefuse()
+        {
+            Assert.False(BRIDATORib.isValideIban("FR14-2004-1010-0505-0001-3M02-606"));
+            Assert.False(BRIDATORib.isValideIban("FR1"));
+        }
+
+        [Fact]
+        public void RibAvecPoints_DonneLaMemeCleIban()
+        {
+            Assert.Equal("FR1420041010050500013M02606", BRIDATORib.ConvertRIBToIBAN("FR00.20041.01005.0500013M026.06"));
+        }
     }
 }
