@@ -471,11 +471,13 @@ namespace BRIDATO.SQL
                 reqVal = "";
                 foreach (BRIDATOAttributRubriqueBdd rubV in shemaAUtiliser.tabRubrique)
                 {
+                    if ((this.RecupererVersionBase() != 0) && (rubV.VersionBase > this.RecupererVersionBase()))
+                        continue;
                     object valeur = rubV.property.GetValue(enregistrement);
                     if (rubV.haveDefaultValue&&!enregistrement.gestionEnr.isRubriqueModifiee(rubV.sNomRubrique))
                     {
                         valeur = rubV.ValeurSQL;
-                        if(!(rubV.ValeurSQL is BRIDATOAttributRubriqueBdd.BRINORELConst))
+                        if(!(rubV.ValeurSQL is BRIDATOAttributRubriqueBdd.BRINORELConst) && rubV.property.FieldType != typeof(DateTime) && rubV.property.FieldType != typeof(DateTime?))//blocage du changetype sur les date
                         valeur = Convert.ChangeType(valeur, rubV.property.FieldType);
                     }
                     if (valeur != null)
@@ -500,6 +502,8 @@ namespace BRIDATO.SQL
                 foreach (BRIDATOAttributTableBdd schemaTable in shemaAUtiliser.tabTables)
                 {
                     BRIDATOAttributCleExterneBdd condExt = schemaTable.conditionJointure;
+                    if ((this.RecupererVersionBase() != 0) && (condExt.VersionBase > this.RecupererVersionBase()))
+                        continue;
                     object valeur = null;
                     BRIDATOEnr enregistrementIn = (BRIDATOEnr)schemaTable.conditionJointure.property.GetValue(enregistrement);
                     if (enregistrementIn != null)

@@ -4,15 +4,17 @@ using BRIDATO.SQL;
 namespace BRIDATO.Tests.SQL
 {
     /// <summary>
-    /// Enregistrements et tables déclarés comme le ferait un appelant : CLIENT, COMMANDE (clé externe vers CLIENT), PAYS (clé chaîne)
+    /// Enregistrements et tables déclarés comme le ferait un appelant : CLIENT, COMMANDE (clé externe vers CLIENT), PAYS (clé chaîne),
+    /// RELEVE (date par défaut, montant, rubrique de la version 2.0.0 de la base)
     /// </summary>
     public static class TablesDeTest
     {
         public const string Creation =
-            "DROP TABLE IF EXISTS COMMANDE, CLIENT, PAYS;" +
+            "DROP TABLE IF EXISTS COMMANDE, CLIENT, PAYS, RELEVE;" +
             "CREATE TABLE CLIENT (CLI_ID bigint auto_increment PRIMARY KEY, CLI_NOM varchar(50), CLI_VILLE varchar(50));" +
             "CREATE TABLE COMMANDE (CMD_ID bigint auto_increment PRIMARY KEY, CMD_LIBELLE varchar(50), CLI_ID bigint);" +
-            "CREATE TABLE PAYS (PAYS_CODE varchar(3) PRIMARY KEY, PAYS_NOM varchar(50));";
+            "CREATE TABLE PAYS (PAYS_CODE varchar(3) PRIMARY KEY, PAYS_NOM varchar(50));" +
+            "CREATE TABLE RELEVE (REL_ID bigint auto_increment PRIMARY KEY, REL_DATE datetime, REL_MONTANT decimal(10,2), REL_NOTE varchar(50));";
     }
 
     [BRIDATOAttributTableBdd("CLIENT", false, true)]
@@ -104,6 +106,39 @@ namespace BRIDATO.Tests.SQL
         protected override Type getTypeEnregistrement()
         {
             return typeof(PaysEnr);
+        }
+    }
+
+    [BRIDATOAttributTableBdd("RELEVE", false, true)]
+    public class ReleveEnr : BRIDATOEnr
+    {
+        [BRIDATOAttributRubriqueBdd("REL_ID", true, null, true, false, 0, 0)]
+        public long idId;
+
+        [BRIDATOAttributRubriqueBdd("REL_DATE", false, "2000-01-01", true, true, 0, 0)]
+        public DateTime? dDate;
+
+        [BRIDATOAttributRubriqueBdd("REL_MONTANT", false, null, true, false, 0, 0)]
+        public decimal mMontant;
+
+        [BRIDATOAttributRubriqueBdd("REL_NOTE", false, null, true, false, 20000, 0)]
+        public string sNote;
+
+        public override Type getTypeBRIDATOTable()
+        {
+            return typeof(ReleveTable);
+        }
+    }
+
+    public class ReleveTable : BRIDATOTable<ReleveEnr>
+    {
+        public ReleveTable(BRIDATOBddCnx cnx) : base(cnx)
+        {
+        }
+
+        protected override Type getTypeEnregistrement()
+        {
+            return typeof(ReleveEnr);
         }
     }
 }
