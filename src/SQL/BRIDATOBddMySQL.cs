@@ -363,8 +363,9 @@ namespace BRIDATO.SQL
                 tag.Value = buffer;
 
                 cmd.CommandText = maRequeteSQL;
-                // Parameters are not cleared here, so any left on the command from an earlier call
-                // are sent as well.
+                // Parameters left on the command from an earlier call are cleared first, so @text
+                // is defined once.
+                cmd.Parameters.Clear();
                 cmd.Parameters.Add(tag);
 
                 cmd.ExecuteNonQuery();

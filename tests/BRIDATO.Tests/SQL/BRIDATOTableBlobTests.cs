@@ -206,5 +206,17 @@ namespace BRIDATO.Tests.SQL
             table.ajoute(1, Encoding.UTF8.GetBytes("Bulletin de paie en clair"));
             Assert.False(table.litDecrypte(1, fichier()));
         }
+
+        [Fact]
+        public void ExecText_DeuxFoisSurLaMemeRequete()
+        {
+            bdd.Execute("INSERT INTO DOCBLOB VALUES (1, NULL), (2, NULL)");
+            using (BRIDATOBddMySQL requete = new BRIDATOBddMySQL(cnx))
+            {
+                requete.ExecText("UPDATE DOCBLOB SET DOCBLOB_BLOB=@text WHERE DOCBLOB_ID=1", Encoding.UTF8.GetBytes("un"));
+                requete.ExecText("UPDATE DOCBLOB SET DOCBLOB_BLOB=@text WHERE DOCBLOB_ID=2", Encoding.UTF8.GetBytes("deux"));
+            }
+            Assert.Equal("un,deux", bdd.Execute("SELECT GROUP_CONCAT(CONVERT(DOCBLOB_BLOB USING utf8) ORDER BY DOCBLOB_ID) FROM DOCBLOB"));
+        }
     }
 }
