@@ -714,7 +714,7 @@ namespace BRIDATO.SQL
 
             var condUsed = condition;
             if (!string.IsNullOrEmpty(whereSecurite))
-                condUsed += " AND " + whereSecurite;
+                condUsed += (string.IsNullOrEmpty(condUsed) ? "" : " AND ") + whereSecurite;
             req += " WHERE " + transformeNomTableEnAlias(shemaAUtiliser, condUsed);
 
             return req;

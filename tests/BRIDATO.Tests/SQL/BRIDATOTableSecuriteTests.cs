@@ -89,5 +89,18 @@ namespace BRIDATO.Tests.SQL
             Assert.Equal("Erreur description type " + typeof(ClientSansSecuriteTable) + " aucun attribut BRIDATOAttributSecurite trouvé.",
                 Assert.Throws<BRIDATOException>(() => new ClientSansSecuriteTable(cnx).selectAvecSecurite()).Message);
         }
+
+        [Fact]
+        public void Securite_SuppressionSansCondition()
+        {
+            ClientEnr[] c = new ClientTable(cnx).SauvegardeEnregistrements(new[]
+            {
+                new ClientEnr { sNom = "Alice", sVille = "Lyon" }, new ClientEnr { sNom = "Bob", sVille = "Lyon" }, new ClientEnr { sNom = "Carla", sVille = "Paris" }
+            });
+            new CommandeTable(cnx).SauvegardeEnregistrements(new[] { new CommandeEnr { sLibelle = "Vélo", client = c[0] }, new CommandeEnr { sLibelle = "Selle", client = c[2] } });
+
+            new ClientLyonTable(cnx).DeleteEnregistrements("");
+            Assert.Equal(new[] { "Bob/Lyon", "Carla/Paris" }, clients());
+        }
     }
 }
