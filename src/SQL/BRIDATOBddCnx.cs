@@ -1072,8 +1072,8 @@ namespace BRIDATO.SQL
             }
             else
             {
-                if (oValeur is double)
-                    psResultat = oValeur.ToString().Replace(",", ".");
+                if (oValeur is double || oValeur is decimal || oValeur is float)
+                    psResultat = Convert.ToString(oValeur, System.Globalization.CultureInfo.InvariantCulture);
                 else if (oValeur is bool)
                 {
                     if ((bool)oValeur)
@@ -1086,7 +1086,7 @@ namespace BRIDATO.SQL
                 else if (oValeur is DateTime)
                 {
                     BRIDATOChaineSQL chs = new BRIDATOChaineSQL(this);
-                    psResultat = chs.Quote(((DateTime)oValeur).ToString("yyyy-MM-dd HH:mm:ss"));
+                    psResultat = chs.Quote(((DateTime)oValeur).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
                 }
                 else
                 {
