@@ -940,17 +940,17 @@ namespace BRIDATO.SQL
                     {
                         if (rubV.bAvecAliasDeTable)
                         {
-                            if (rubV.property.GetValue(enr).ToString().IndexOf('%') >= 0)
+                            if (Convert.ToString(rubV.property.GetValue(enr)).IndexOf('%') >= 0)
                                 psql = chs.ajouteCondition(psql, shemaAUtiliser.sNomAlias + "." + rubV.sNomRubrique + " like " + getValeurPourRq(rubV.property.GetValue(enr)), "AND");
                             else
-                                psql = chs.ajouteCondition(psql, shemaAUtiliser.sNomAlias + "." + rubV.sNomRubrique + " = " + getValeurPourRq(rubV.property.GetValue(enr)), "AND");
+                                psql = chs.ajouteCondition(psql, shemaAUtiliser.sNomAlias + "." + rubV.sNomRubrique + " = " + getValeurPourRq(rubV.property.GetValue(enr) ?? ""), "AND");
                         }
                         else
                         {
-                            if (rubV.property.GetValue(enr).ToString().IndexOf('%') >= 0)
+                            if (Convert.ToString(rubV.property.GetValue(enr)).IndexOf('%') >= 0)
                                 psql = chs.ajouteCondition(psql, string.Format(rubV.sNomRubrique, shemaAUtiliser.sNomAlias) + " like " + getValeurPourRq(rubV.property.GetValue(enr)), "AND");
                             else
-                                psql = chs.ajouteCondition(psql, string.Format(rubV.sNomRubrique, shemaAUtiliser.sNomAlias) + " = " + getValeurPourRq(rubV.property.GetValue(enr)), "AND");
+                                psql = chs.ajouteCondition(psql, string.Format(rubV.sNomRubrique, shemaAUtiliser.sNomAlias) + " = " + getValeurPourRq(rubV.property.GetValue(enr) ?? ""), "AND");
                         }
                     }
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using BRIDATO.SQL;
 using BRIDATO.Util;
@@ -78,6 +79,17 @@ namespace BRIDATO.Tests.SQL
         }
 
         [Fact]
+        public void RechercheParExemple_RubriqueRemiseANull()
+        {
+            ClientEnr filtre = new ClientTable(cnx).SelectUnEnregistrement(ajouteClients("Alice", "Lyon", "Eve", null)[0].idId);
+            filtre.sVille = null;
+            ClientTable table = new ClientTable(cnx);
+
+            Assert.Equal(1, table.SQLSelectEnregistrements(new[] { filtre }));
+            Assert.Equal("Eve", table.enregistrements.Single().sNom);
+        }
+
+        [Fact]
         public void Lecture_CleExterne_EnregistrementLieRempliParJointure()
         {
             ClientEnr alice = ajouteClients("Alice", "Lyon")[0];
@@ -123,6 +135,37 @@ namespace BRIDATO.Tests.SQL
             Assert.Equal("Une clé primaire de type chaine ne peut pas être vide.", ex.Message);
             new PaysTable(cnx).SauvegardeEnregistrement(new PaysEnr { sCode = "FR", sNom = "France" });
             Assert.Equal("France", new PaysTable(cnx).SelectUnEnregistrement("FR").sNom);
+        }
+
+        [Fact]
+        public void SauvegardePlusieurs_DateParDefautEtRubriqueDUneVersionAVenir()
+        {
+            // base en version 1.5.0 : la rubrique REL_NOTE de la version 2.0.0 n'y est pas encore
+            bdd.ChargeSchema();
+            bdd.Execute("REPLACE INTO parametre VALUES ('VERSION', 'VERSION_BASE', '10500'); ALTER TABLE RELEVE DROP REL_NOTE");
+            Assert.Equal(10500, cnx.RecupererVersionBase(true));
+
+            new ReleveTable(cnx).SauvegardeEnregistrements(new[] { new ReleveEnr { sNote = "a" }, new ReleveEnr { mMontant = 2 } });
+
+            Assert.Equal("2000-01-01 00:00:00 0.00,2000-01-01 00:00:00 2.00", bdd.Execute("SELECT GROUP_CONCAT(REL_DATE, ' ', REL_MONTANT ORDER BY REL_ID) FROM RELEVE"));
+        }
+
+        [Fact]
+        public void Sauvegarde_MontantEtDateSousLaCultureDeLUtilisateur()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+                new ReleveTable(cnx).SauvegardeEnregistrement(new ReleveEnr { mMontant = 1.5m });
+                CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+                new ReleveTable(cnx).SauvegardeEnregistrement(new ReleveEnr { dDate = new DateTime(2020, 1, 2) });
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal("1.50 2000-01-01,0.00 2020-01-02", bdd.Execute("SELECT GROUP_CONCAT(REL_MONTANT, ' ', DATE(REL_DATE) ORDER BY REL_ID) FROM RELEVE"));
         }
 
         [Fact]
