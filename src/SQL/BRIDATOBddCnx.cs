@@ -471,11 +471,13 @@ namespace BRIDATO.SQL
                 reqVal = "";
                 foreach (BRIDATOAttributRubriqueBdd rubV in shemaAUtiliser.tabRubrique)
                 {
+                    if ((this.RecupererVersionBase() != 0) && (rubV.VersionBase > this.RecupererVersionBase()))
+                        continue;
                     object valeur = rubV.property.GetValue(enregistrement);
                     if (rubV.haveDefaultValue&&!enregistrement.gestionEnr.isRubriqueModifiee(rubV.sNomRubrique))
                     {
                         valeur = rubV.ValeurSQL;
-                        if(!(rubV.ValeurSQL is BRIDATOAttributRubriqueBdd.BRINORELConst))
+                        if(!(rubV.ValeurSQL is BRIDATOAttributRubriqueBdd.BRINORELConst) && rubV.property.FieldType != typeof(DateTime) && rubV.property.FieldType != typeof(DateTime?))//blocage du changetype sur les date
                         valeur = Convert.ChangeType(valeur, rubV.property.FieldType);
                     }
                     if (valeur != null)
@@ -500,6 +502,8 @@ namespace BRIDATO.SQL
                 foreach (BRIDATOAttributTableBdd schemaTable in shemaAUtiliser.tabTables)
                 {
                     BRIDATOAttributCleExterneBdd condExt = schemaTable.conditionJointure;
+                    if ((this.RecupererVersionBase() != 0) && (condExt.VersionBase > this.RecupererVersionBase()))
+                        continue;
                     object valeur = null;
                     BRIDATOEnr enregistrementIn = (BRIDATOEnr)schemaTable.conditionJointure.property.GetValue(enregistrement);
                     if (enregistrementIn != null)
@@ -710,7 +714,7 @@ namespace BRIDATO.SQL
 
             var condUsed = condition;
             if (!string.IsNullOrEmpty(whereSecurite))
-                condUsed += " AND " + whereSecurite;
+                condUsed += (string.IsNullOrEmpty(condUsed) ? "" : " AND ") + whereSecurite;
             req += " WHERE " + transformeNomTableEnAlias(shemaAUtiliser, condUsed);
 
             return req;
@@ -936,17 +940,17 @@ namespace BRIDATO.SQL
                     {
                         if (rubV.bAvecAliasDeTable)
                         {
-                            if (rubV.property.GetValue(enr).ToString().IndexOf('%') >= 0)
+                            if (Convert.ToString(rubV.property.GetValue(enr)).IndexOf('%') >= 0)
                                 psql = chs.ajouteCondition(psql, shemaAUtiliser.sNomAlias + "." + rubV.sNomRubrique + " like " + getValeurPourRq(rubV.property.GetValue(enr)), "AND");
                             else
-                                psql = chs.ajouteCondition(psql, shemaAUtiliser.sNomAlias + "." + rubV.sNomRubrique + " = " + getValeurPourRq(rubV.property.GetValue(enr)), "AND");
+                                psql = chs.ajouteCondition(psql, shemaAUtiliser.sNomAlias + "." + rubV.sNomRubrique + " = " + getValeurPourRq(rubV.property.GetValue(enr) ?? ""), "AND");
                         }
                         else
                         {
-                            if (rubV.property.GetValue(enr).ToString().IndexOf('%') >= 0)
+                            if (Convert.ToString(rubV.property.GetValue(enr)).IndexOf('%') >= 0)
                                 psql = chs.ajouteCondition(psql, string.Format(rubV.sNomRubrique, shemaAUtiliser.sNomAlias) + " like " + getValeurPourRq(rubV.property.GetValue(enr)), "AND");
                             else
-                                psql = chs.ajouteCondition(psql, string.Format(rubV.sNomRubrique, shemaAUtiliser.sNomAlias) + " = " + getValeurPourRq(rubV.property.GetValue(enr)), "AND");
+                                psql = chs.ajouteCondition(psql, string.Format(rubV.sNomRubrique, shemaAUtiliser.sNomAlias) + " = " + getValeurPourRq(rubV.property.GetValue(enr) ?? ""), "AND");
                         }
                     }
                 }
@@ -1068,8 +1072,8 @@ namespace BRIDATO.SQL
             }
             else
             {
-                if (oValeur is double)
-                    psResultat = oValeur.ToString().Replace(",", ".");
+                if (oValeur is double || oValeur is decimal || oValeur is float)
+                    psResultat = Convert.ToString(oValeur, System.Globalization.CultureInfo.InvariantCulture);
                 else if (oValeur is bool)
                 {
                     if ((bool)oValeur)
@@ -1082,7 +1086,7 @@ namespace BRIDATO.SQL
                 else if (oValeur is DateTime)
                 {
                     BRIDATOChaineSQL chs = new BRIDATOChaineSQL(this);
-                    psResultat = chs.Quote(((DateTime)oValeur).ToString("yyyy-MM-dd HH:mm:ss"));
+                    psResultat = chs.Quote(((DateTime)oValeur).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
                 }
                 else
                 {
