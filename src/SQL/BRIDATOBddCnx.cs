@@ -180,7 +180,7 @@ namespace BRIDATO.SQL
         /// <param name="tablesource">nom de la table à copier entierement</param>
         /// <param name="tabledestination">nom de la table de desination</param>
         /// <param name="tabrubrique">rubriques a lesquelles il faut coper des valeurs</param>
-        /// <returns>vrai</returns>
+        /// <returns>vrai si la copie a réussi</returns>
         internal abstract bool copietable(string tablesource, string tabledestination, string[] tabrubrique);
         
         /// <summary>
