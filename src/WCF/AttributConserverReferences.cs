@@ -13,15 +13,15 @@ namespace BRIDATO.WCF
 
         public void ApplyClientBehavior(OperationDescription description, ClientOperation proxy)
         {
-            ACDWCFDataContractSerialiszerOperationBehavior baseBehavior
-                = new ACDWCFDataContractSerialiszerOperationBehavior(description);
+            ACDWCFDataContractSerializerOperationBehavior baseBehavior
+                = new ACDWCFDataContractSerializerOperationBehavior(description);
             ((IOperationBehavior)baseBehavior).ApplyClientBehavior(description, proxy);
         }
 
         public void ApplyDispatchBehavior(OperationDescription description, DispatchOperation dispatch)
         {
-            ACDWCFDataContractSerialiszerOperationBehavior baseBehavior
-                = new ACDWCFDataContractSerialiszerOperationBehavior(description);
+            ACDWCFDataContractSerializerOperationBehavior baseBehavior
+                = new ACDWCFDataContractSerializerOperationBehavior(description);
             ((IOperationBehavior)baseBehavior).ApplyDispatchBehavior(description, dispatch);
         }
 
@@ -31,9 +31,9 @@ namespace BRIDATO.WCF
         }
     }
 
-    public class ACDWCFDataContractSerialiszerOperationBehavior : DataContractSerializerOperationBehavior
+    public class ACDWCFDataContractSerializerOperationBehavior : DataContractSerializerOperationBehavior
     {
-        public ACDWCFDataContractSerialiszerOperationBehavior(OperationDescription operationDescription)
+        public ACDWCFDataContractSerializerOperationBehavior(OperationDescription operationDescription)
             : base(operationDescription)
         {
 

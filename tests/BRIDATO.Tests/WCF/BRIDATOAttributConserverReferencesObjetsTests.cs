@@ -46,7 +46,7 @@ namespace BRIDATO.Tests.WCF
     {
         // Sous Mono, DataContractSerializerOperationBehavior.ApplyDispatchBehavior/ApplyClientBehavior prennent le sérialiseur
         // du comportement inscrit dans OperationDescription.Behaviors et non celui de l'instance appelée : CreateSerializer
-        // de ACDWCFDataContractSerialiszerOperationBehavior n'est jamais appelé et le cycle échoue comme sans l'attribut
+        // de ACDWCFDataContractSerializerOperationBehavior n'est jamais appelé et le cycle échoue comme sans l'attribut
         [Fact(Skip = "Mono : le DataContractSerializer de l'attribut n'est pas utilisé (voir le commentaire)")]
         public void Graphe_GardeCycleEtObjetPartage_EchoueSansLAttribut()
         {
