@@ -181,7 +181,7 @@ namespace BRIDATO.Util {
         /// <returns></returns>
         public static string ReelToString(double duree, FormatDuree format = FormatDuree.Heures) {
             var ptime = ReelToTimeSpan(duree, format);
-            List<string> lstpeinture = new List<string>();
+            List<string> lstParties = new List<string>();
             Func<int, string> plurielText = (p) => p > 1 ? "s" : string.Empty;
             int joursCount = ptime.Days;
             int heuresCount = ptime.Hours;
@@ -189,13 +189,13 @@ namespace BRIDATO.Util {
             int secondesCount = ptime.Seconds;
             // Zero parts are skipped, so a zero duration gives an empty string; only counts over 1
             // take the plural "s".
-            if (joursCount > 0) { lstpeinture.Add($"{joursCount} jour{plurielText(joursCount)}"); }
-            if (heuresCount > 0) { lstpeinture.Add($"{heuresCount} heure{plurielText(heuresCount)}"); }
-            if (minutesCount > 0) { lstpeinture.Add($"{minutesCount} minute{plurielText(minutesCount)}"); }
+            if (joursCount > 0) { lstParties.Add($"{joursCount} jour{plurielText(joursCount)}"); }
+            if (heuresCount > 0) { lstParties.Add($"{heuresCount} heure{plurielText(heuresCount)}"); }
+            if (minutesCount > 0) { lstParties.Add($"{minutesCount} minute{plurielText(minutesCount)}"); }
             // Milliseconds are dropped, and a negative duration gives negative parts that are all
             // skipped, returning an empty string.
-            if (secondesCount > 0) { lstpeinture.Add($"{secondesCount} seconde{plurielText(secondesCount)}"); }
-            return string.Join(" ", lstpeinture.ToArray());
+            if (secondesCount > 0) { lstParties.Add($"{secondesCount} seconde{plurielText(secondesCount)}"); }
+            return string.Join(" ", lstParties.ToArray());
         }
         /// <summary>
         /// Numéro de format pour convertir HHmm en timespan
