@@ -20,7 +20,7 @@ namespace BRIDATO.Util
             // Stocker le résultats
             double[] pourcentages = new double[nbtexts];
 
-            Dictionary<string, int>[] mesCrones = new Dictionary<string, int>[nbtexts];
+            Dictionary<string, int>[] dicoTextes = new Dictionary<string, int>[nbtexts];
             int nbMotref = 0;
             double Pourcent = 0;
             int motsmanquants = 0;
@@ -32,15 +32,15 @@ namespace BRIDATO.Util
             for (int a = 0; a < nbtexts; a++)
             {
                 string[] tabwords = texts[a].Replace("\r\n", " ").ToUpper().Split(' ').ToArray();
-                mesCrones[a] = tabwords.GroupBy(X => X).ToDictionary(key => key.Key, val => val.Count());
+                dicoTextes[a] = tabwords.GroupBy(X => X).ToDictionary(key => key.Key, val => val.Count());
 
                 motsmanquants = 0;
                 Pourcent = 0;
                 foreach (KeyValuePair<string, int> element in dicoTRef)
                 {
-                    if (mesCrones[a].Keys.Contains(element.Key))
+                    if (dicoTextes[a].Keys.Contains(element.Key))
                     {
-                        motsmanquants = motsmanquants + Math.Abs(mesCrones[a][element.Key] - dicoTRef[element.Key]);
+                        motsmanquants = motsmanquants + Math.Abs(dicoTextes[a][element.Key] - dicoTRef[element.Key]);
                     }
                     else
                     {
