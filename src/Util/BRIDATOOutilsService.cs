@@ -21,7 +21,7 @@ namespace BRIDATO.Util
 		/// <returns></returns>
 		public ICollection<T> RecupererServices<T>(string nomExe = null) where T : BRIDATOServiceInfo, new()
 		{
-			List<T> serviceDlls = new List<T>();
+			List<T> services = new List<T>();
 
 			string requeteSQL = "SELECT * FROM Win32_Service";
 
@@ -43,10 +43,10 @@ namespace BRIDATO.Util
 				// WMI object.
 				T serviceInfo = new T();
 				serviceInfo.RecupererServiceInfo(serviceObj);
-				serviceDlls.Add(serviceInfo);
+				services.Add(serviceInfo);
 			}
 
-			return serviceDlls;
+			return services;
 		}
 
 		/// <summary>
