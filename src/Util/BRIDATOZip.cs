@@ -408,8 +408,8 @@ namespace BRIDATO.Util
                     if (entry.IsFile)
                     {
                         string fileCheminRelatif = conserveChemin ? entry.Name : Path.GetFileName(entry.Name);
-                        string dossierDecompresse = cheminDansRepertoire(repertoire, fileCheminRelatif);
-                        string dossierDecompresseParent = Path.GetDirectoryName(dossierDecompresse);
+                        string cheminDecompresse = cheminDansRepertoire(repertoire, fileCheminRelatif);
+                        string dossierDecompresseParent = Path.GetDirectoryName(cheminDecompresse);
                         if (!Directory.Exists(dossierDecompresseParent)) Directory.CreateDirectory(dossierDecompresseParent);
 
                         // Décompresser
@@ -417,7 +417,7 @@ namespace BRIDATO.Util
                         using (Stream zipStream = zipData.GetInputStream(entry))
                         {
                             // An existing file of the same name is overwritten.
-                            using (FileStream newFs = File.Create(dossierDecompresse)) // Output stream.
+                            using (FileStream newFs = File.Create(cheminDecompresse)) // Output stream.
                             {
                                 StreamUtils.Copy(zipStream, newFs, buffer);
                             }
@@ -452,14 +452,14 @@ namespace BRIDATO.Util
                         if (zipEntry.IsFile)
                         {
                             callbackFichierEnCours?.Invoke(zipEntry.Name);
-                            string dossierDecompresse = cheminDansRepertoire(directory, zipEntry.Name);
-                            string dossierDecompresseRepertoire = Path.GetDirectoryName(dossierDecompresse);
+                            string cheminDecompresse = cheminDansRepertoire(directory, zipEntry.Name);
+                            string dossierDecompresseRepertoire = Path.GetDirectoryName(cheminDecompresse);
                             if (!Directory.Exists(dossierDecompresseRepertoire)) Directory.CreateDirectory(dossierDecompresseRepertoire);
 
                             // Décompresser
                             using (Stream zipStream = zipData.GetInputStream(zipEntry))
                             {
-                                using (var outStream = File.Create(dossierDecompresse))
+                                using (var outStream = File.Create(cheminDecompresse))
                                 {
                                     long totalBytes = zipEntry.Size;
                                     StreamUtils.Copy(zipStream, outStream, buffer, (sender, e) =>
