@@ -396,7 +396,7 @@ namespace BRIDATO.Util
         // Décompression d'un fichier
         public void decompresseFichier(int indice, DirectoryInfo repertoire, bool conserveChemin = true)
         {
-            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant."); ;
+            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant.");
             using (FileStream fs = File.OpenRead(zipFile.FullName))
             {
                 using (ICSharpCode.SharpZipLib.Zip.ZipFile zipData = new ICSharpCode.SharpZipLib.Zip.ZipFile(fs))
@@ -429,7 +429,7 @@ namespace BRIDATO.Util
         }
         public void decompresseAll(DirectoryInfo directory)
         {
-            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant."); ;
+            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant.");
             directory.Refresh();
             if (!directory.Exists) directory.Create();
             ificencours = 0;
@@ -481,7 +481,7 @@ namespace BRIDATO.Util
         // Récupérer le commentaire
         public string getCommentaire()
         {
-            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant."); ;
+            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant.");
             using (FileStream fs = File.OpenRead(zipFile.FullName))
             {
                 using (ICSharpCode.SharpZipLib.Zip.ZipFile zipData = new ICSharpCode.SharpZipLib.Zip.ZipFile(fs))
@@ -494,7 +494,7 @@ namespace BRIDATO.Util
         // Le fichier zip est protégé par un password
         public bool isPassworded()
         {
-            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant."); ;
+            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant.");
             using (FileStream fs = File.OpenRead(zipFile.FullName))
             {
                 using (ICSharpCode.SharpZipLib.Zip.ZipFile zipData = new ICSharpCode.SharpZipLib.Zip.ZipFile(fs))
