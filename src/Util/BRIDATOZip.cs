@@ -142,15 +142,15 @@ namespace BRIDATO.Util
                     return null;
                 };
                 int i = 0;
-                FileInfo newFilename = null;
+                FileInfo fichierRenomme = null;
                 do
                 {
-                    newFilename = nomNouveau(++i);
+                    fichierRenomme = nomNouveau(++i);
 
-                } while (newFilename == null);
-                File.Move(file.FullName, newFilename.FullName);
+                } while (fichierRenomme == null);
+                File.Move(file.FullName, fichierRenomme.FullName);
                 file.Delete();
-                file = newFilename;
+                file = fichierRenomme;
                 file.Refresh();
             }
             // indice is the count of entries read from the archive, not a position in the new
