@@ -307,14 +307,14 @@ namespace BRIDATO.Util
 
                 if (paramEmail.piecesJointes != null && paramEmail.piecesJointes.Length > 0)
                 {
-                    foreach (var piecesJointe in paramEmail.piecesJointes)
+                    foreach (var pieceJointe in paramEmail.piecesJointes)
                     {
-                        if (!string.IsNullOrWhiteSpace(piecesJointe.nom))
+                        if (!string.IsNullOrWhiteSpace(pieceJointe.nom))
                         {
-                            if (File.Exists(piecesJointe.fichier))
+                            if (File.Exists(pieceJointe.fichier))
                             {
-                                using (var stream = File.OpenRead(piecesJointe.fichier))
-                                    builder.Attachments.Add(piecesJointe.nom, stream);
+                                using (var stream = File.OpenRead(pieceJointe.fichier))
+                                    builder.Attachments.Add(pieceJointe.nom, stream);
                             }
                         }
                     }
