@@ -100,7 +100,7 @@ namespace BRIDATO.Util
             {
                 string[] ConvertInternetAddressList(InternetAddressList list)
                 {
-                    return list.Select(@is => @is.ToString())
+                    return list.Select(adresse => adresse.ToString())
                             .ToArray();
                 }
 
