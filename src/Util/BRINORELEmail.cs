@@ -414,16 +414,16 @@ namespace BRIDATO.Util
             C = stringBuilder.ToString();
 
             // Calculer la clé RIB
-            string n1 = C.Substring(0, 6); // Numéro de compte
+            string debutCompte = C.Substring(0, 6); // Numéro de compte
             C = C.Substring(6, 5); // Numéro de compte
-            int B3 = int.Parse(B);
-            int G3 = int.Parse(G);
-            int n13 = int.Parse(n1);
-            int C3 = int.Parse(C);
-            int K2 = int.Parse(K);
-            int cle = 97 - ((89 * B3 + 15 * G3 + 76 * n13 + 3 * C3) % 97);
+            int iBanque = int.Parse(B);
+            int iGuichet = int.Parse(G);
+            int iDebutCompte = int.Parse(debutCompte);
+            int iFinCompte = int.Parse(C);
+            int iCleRib = int.Parse(K);
+            int cle = 97 - ((89 * iBanque + 15 * iGuichet + 76 * iDebutCompte + 3 * iFinCompte) % 97);
 
-            return K2 == cle;
+            return iCleRib == cle;
         }
 
         public static char RibLetterToDigit(char letter)
