@@ -426,8 +426,8 @@ namespace BRIDATO.Util {
 					var namevars = m.Groups[1].Value.Split(new char[] { ',', '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
 					var values = m.Groups[6].Value.Trim('(', ')').Split(new char[] { ',' });
 					for (int i = 0; i < namevars.Length; i++) {
-						var var = new WDVar(namevars[i], m.Groups[2].Value, m.Groups[3].Success, values.Length == namevars.Length ? values[i] : null);
-						Variables.Add(var);
+						var variable = new WDVar(namevars[i], m.Groups[2].Value, m.Groups[3].Success, values.Length == namevars.Length ? values[i] : null);
+						Variables.Add(variable);
 					}
 					_iLine++;
 					return true;
