@@ -74,7 +74,7 @@ namespace BRIDATO.Util {
 
 		private class WDBloc {
 			/// <summary>
-			/// Tyoe de bloc de code
+			/// Type de bloc de code
 			/// </summary>
 			public enum BlocType {
 				Methode,
