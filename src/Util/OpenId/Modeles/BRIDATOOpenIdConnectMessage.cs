@@ -62,12 +62,11 @@ namespace BRIDATO.Util.OpenId.Modeles
             return Base64UrlEncoder.Encode(bytes);
         }
 
-        public static string GenerateRandomState(int entropyBytes = 128)
+        public static string GenerateRandomState(int entropyBits = 128)
         {
-            // The parameter is treated as bits here: the default 128 gives 16 bytes, written as 32
-            // hex characters.
-            var entropyBits = entropyBytes / 8;
-            var bytes = new byte[entropyBits];
+            // The default 128 bits give 16 bytes, written as 32 hex characters.
+            var byteCount = entropyBits / 8;
+            var bytes = new byte[byteCount];
 
             using (var random = RandomNumberGenerator.Create())
             {
