@@ -123,9 +123,7 @@ namespace BRIDATO.Util.OpenId.Client
             
             // Lecture de la réponse
             BRIDATOOpenIdConnectMessage refreshReponse = new BRIDATOOpenIdConnectMessage(reponse);
-            var tokens = await ValiderReponseRefresh(config, refreshReponse);
-            var idToken = tokens.idToken;
-            var accessToken = tokens.accessToken;
+            var (idToken, accessToken) = await ValiderReponseRefresh(config, refreshReponse);
             #endregion
             
             return new BRIDATOOpenIdResult { Success = true, Reponse = refreshReponse, AccessToken = accessToken, IdToken = idToken };
@@ -184,9 +182,7 @@ namespace BRIDATO.Util.OpenId.Client
 
             // Lecture de la réponse
             BRIDATOOpenIdConnectMessage tokenReponse = new BRIDATOOpenIdConnectMessage(reponse);
-            var tokens = await ValiderReponseToken(config, authentificationMessage, tokenReponse);
-            var idToken = tokens.idToken;
-            var accessToken = tokens.accessToken;
+            var (idToken, accessToken) = await ValiderReponseToken(config, authentificationMessage, tokenReponse);
             #endregion
             
             return new BRIDATOOpenIdResult { Success = true, Reponse = tokenReponse, AccessToken = accessToken, IdToken = idToken };
