@@ -123,14 +123,14 @@ namespace BRIDATO.Util.OIDC.Client
 
             // The body is read before the status check so that an error response becomes the
             // error message.
-            string respoonseStr = await httpResponse.Content.ReadAsStringAsync();
+            string responseStr = await httpResponse.Content.ReadAsStringAsync();
 
             if (!httpResponse.IsSuccessStatusCode)
-                return new BRIDATOOpenIdResult() { Success = false, ErrorMessage = respoonseStr };
+                return new BRIDATOOpenIdResult() { Success = false, ErrorMessage = responseStr };
 
 
             // On success the body is the token endpoint JSON, parsed as a message for validation.
-            BRIDATOOpenIdConnectMessage tokenMessage = new BRIDATOOpenIdConnectMessage(respoonseStr);
+            BRIDATOOpenIdConnectMessage tokenMessage = new BRIDATOOpenIdConnectMessage(responseStr);
 
             //On valide la réponse et on renvoi un jeton 
             BRIDATOOpenIdToken bridatoToken = await ValiderReponseRefresh(config, tokenMessage, refreshToken);
@@ -171,13 +171,13 @@ namespace BRIDATO.Util.OIDC.Client
             //On envoie le message de récupération du Code
             HttpResponseMessage httpResponse = await httpClient.PostAsync(config.TokenEndpoint, GenererPostDataToken(messageReponse.Code, codeVerifier), cancellationToken);
 
-            string respoonseStr = await httpResponse.Content.ReadAsStringAsync();
+            string responseStr = await httpResponse.Content.ReadAsStringAsync();
 
             if (!httpResponse.IsSuccessStatusCode)
-                throw new Exception(respoonseStr);
+                throw new Exception(responseStr);
 
 
-            BRIDATOOpenIdConnectMessage tokenMessage = new BRIDATOOpenIdConnectMessage(respoonseStr);
+            BRIDATOOpenIdConnectMessage tokenMessage = new BRIDATOOpenIdConnectMessage(responseStr);
             
             //On valide la réponse et on renvoi le message
             BRIDATOOpenIdToken bridatoToken = await ValiderReponseToken(config, authentificationMessage,tokenMessage);
