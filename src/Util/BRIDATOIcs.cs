@@ -45,7 +45,7 @@ namespace BRIDATO.Util
 		public class Calendar
 		{
 			private int iversion;
-			private string calandar;
+			private string calendar;
 			private string name;
 			private string description;
 			private string timezone;
