@@ -31,18 +31,18 @@ namespace BRIDATO.Util
         public BRIDATOXml(string sxml, bool UTF8 = true)
         {
             retour = new ExpandoObject();
-            MemoryStream m_ms;
+            MemoryStream ms;
             if (UTF8)
             {
-                m_ms = new MemoryStream(UTF8Encoding.UTF8.GetBytes(sxml));
+                ms = new MemoryStream(UTF8Encoding.UTF8.GetBytes(sxml));
             }
             else
             {
-                m_ms = new MemoryStream(System.Text.Encoding.Default.GetBytes(sxml));
+                ms = new MemoryStream(System.Text.Encoding.Default.GetBytes(sxml));
             }
             // DTDs are parsed but XmlResolver is null, so external entities and DTD files are
             // never fetched.
-            docNav = new XPathDocument(XmlReader.Create(m_ms, new XmlReaderSettings { DtdProcessing = DtdProcessing.Parse, XmlResolver = null }));
+            docNav = new XPathDocument(XmlReader.Create(ms, new XmlReaderSettings { DtdProcessing = DtdProcessing.Parse, XmlResolver = null }));
             nav = docNav.CreateNavigator();
             docXML = new XmlDocument();
             // Set before LoadXml so the load itself cannot resolve external resources.
