@@ -57,13 +57,13 @@ namespace BRIDATO.Util
 		/// <param name="cheminExecutable">Chemin vers l'exe du service</param>
 		/// <param name="nomUtilisateur">Nom d'utilisateur ("nt authority\system" pour utilisateur système local)/</param>
 		/// <param name="motDePasseUtilisateur">Mot de passe pour l'utilisateur</param>
-		/// <returns>Le StreamReader pour lire la sortie de la commande si useShellExecute est à true, null si non</returns>
+		/// <returns>Le StreamReader pour lire la sortie de la commande si redirigerSortie est à true, null si non</returns>
 		public StreamReader CreerService(string nom, string nomAffichage, string cheminExecutable, 
-			string nomUtilisateur = null, string motDePasseUtilisateur = null, bool useShellExecute = false)
+			string nomUtilisateur = null, string motDePasseUtilisateur = null, bool redirigerSortie = false)
 		{
 			StreamReader sortieCommande = null;
 
-			Process newService = PreparerCommandeSC(useShellExecute);
+			Process newService = PreparerCommandeSC(redirigerSortie);
 
 			// Embedded double quotes are backslash-escaped so the whole binPath stays one quoted
 			// argument for sc.exe.
@@ -107,7 +107,7 @@ namespace BRIDATO.Util
 			}
 
 			// Ne stocker la sortie de la commande que si on l'a demandée
-			if (useShellExecute)
+			if (redirigerSortie)
 			{ 
 				// Ne pas closer le processus sinon la valeur retournée sera null
 				sortieCommande = newService.StandardOutput;
@@ -172,12 +172,12 @@ namespace BRIDATO.Util
 		/// Supprime un service Windows
 		/// </summary>
 		/// <param name="nom">Nom du service à supprimer</param>
-		/// <returns>Le StreamReader pour lire la sortie de la commande si useShellExecute est à true, null si non</returns>
-		public StreamReader SupprimerService(string nom, bool useShellExecute = false)
+		/// <returns>Le StreamReader pour lire la sortie de la commande si redirigerSortie est à true, null si non</returns>
+		public StreamReader SupprimerService(string nom, bool redirigerSortie = false)
 		{
 			StreamReader sortieCommande = null;
 
-			Process existingCmd = PreparerCommandeSC(useShellExecute);
+			Process existingCmd = PreparerCommandeSC(redirigerSortie);
 			// The name is quoted, so a name containing spaces stays one argument.
 			existingCmd.StartInfo.Arguments = "delete " + ArgumentSC(nom);
 
@@ -196,7 +196,7 @@ namespace BRIDATO.Util
 			}
 
 			// Ne stocker la sortie de la commande que si on l'a demandée
-			if (useShellExecute)
+			if (redirigerSortie)
 			{
 				// Ne pas closer le processus sinon la valeur retournée sera null
 				sortieCommande = existingCmd.StandardOutput;
@@ -210,17 +210,17 @@ namespace BRIDATO.Util
 		/// <summary>
 		/// Prépare le processus sc.exe en vue de la création, suppression etc... d'un service Windows
 		/// </summary>
-		/// <param name="useShellExecute">True pour rediriger la sortie de la commande sinon false</param>
+		/// <param name="redirigerSortie">True pour rediriger la sortie de la commande sinon false</param>
 		/// <param name="windowStyle">Style de la fenêtre de commande (caché ou intégré)</param>
 		/// <returns></returns>
-		private Process PreparerCommandeSC(bool useShellExecute = false, ProcessWindowStyle windowStyle = ProcessWindowStyle.Hidden)
+		private Process PreparerCommandeSC(bool redirigerSortie = false, ProcessWindowStyle windowStyle = ProcessWindowStyle.Hidden)
 		{
 			Process scCommand = new Process();
 			scCommand.StartInfo = new ProcessStartInfo
 			{
 				FileName = "sc.exe",
 				UseShellExecute = false,
-				RedirectStandardOutput = useShellExecute,
+				RedirectStandardOutput = redirigerSortie,
 				WindowStyle = windowStyle
 			};
 
