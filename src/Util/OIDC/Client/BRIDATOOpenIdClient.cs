@@ -28,8 +28,7 @@ namespace BRIDATO.Util.OIDC.Client
         /// </summary>
         public virtual async Task<BRIDATOOpenIdBrowser.Result> ExecuterRequeteAffichageIdentification(string url, CancellationToken cancellationToken)
         {
-           BRIDATOOpenIdBrowser.Result result =  await Task.FromResult(new BRIDATOOpenIdBrowser.Result() { ResultType = BRIDATOOpenIdBrowser.ResultType.UserCancel } );
-           return result;
+           return await Task.FromResult(new BRIDATOOpenIdBrowser.Result() { ResultType = BRIDATOOpenIdBrowser.ResultType.UserCancel } );
         }
 
 
