@@ -142,15 +142,15 @@ namespace BRIDATO.Util
                     return null;
                 };
                 int i = 0;
-                FileInfo newFilename = null;
+                FileInfo fichierRenomme = null;
                 do
                 {
-                    newFilename = nomNouveau(++i);
+                    fichierRenomme = nomNouveau(++i);
 
-                } while (newFilename == null);
-                File.Move(file.FullName, newFilename.FullName);
+                } while (fichierRenomme == null);
+                File.Move(file.FullName, fichierRenomme.FullName);
                 file.Delete();
-                file = newFilename;
+                file = fichierRenomme;
                 file.Refresh();
             }
             // indice is the count of entries read from the archive, not a position in the new
@@ -396,7 +396,7 @@ namespace BRIDATO.Util
         // Décompression d'un fichier
         public void decompresseFichier(int indice, DirectoryInfo repertoire, bool conserveChemin = true)
         {
-            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant."); ;
+            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant.");
             using (FileStream fs = File.OpenRead(zipFile.FullName))
             {
                 using (ICSharpCode.SharpZipLib.Zip.ZipFile zipData = new ICSharpCode.SharpZipLib.Zip.ZipFile(fs))
@@ -408,8 +408,8 @@ namespace BRIDATO.Util
                     if (entry.IsFile)
                     {
                         string fileCheminRelatif = conserveChemin ? entry.Name : Path.GetFileName(entry.Name);
-                        string dossierDecompresse = cheminDansRepertoire(repertoire, fileCheminRelatif);
-                        string dossierDecompresseParent = Path.GetDirectoryName(dossierDecompresse);
+                        string cheminDecompresse = cheminDansRepertoire(repertoire, fileCheminRelatif);
+                        string dossierDecompresseParent = Path.GetDirectoryName(cheminDecompresse);
                         if (!Directory.Exists(dossierDecompresseParent)) Directory.CreateDirectory(dossierDecompresseParent);
 
                         // Décompresser
@@ -417,7 +417,7 @@ namespace BRIDATO.Util
                         using (Stream zipStream = zipData.GetInputStream(entry))
                         {
                             // An existing file of the same name is overwritten.
-                            using (FileStream newFs = File.Create(dossierDecompresse)) // Output stream.
+                            using (FileStream newFs = File.Create(cheminDecompresse)) // Output stream.
                             {
                                 StreamUtils.Copy(zipStream, newFs, buffer);
                             }
@@ -429,7 +429,7 @@ namespace BRIDATO.Util
         }
         public void decompresseAll(DirectoryInfo directory)
         {
-            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant."); ;
+            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant.");
             directory.Refresh();
             if (!directory.Exists) directory.Create();
             ificencours = 0;
@@ -452,14 +452,14 @@ namespace BRIDATO.Util
                         if (zipEntry.IsFile)
                         {
                             callbackFichierEnCours?.Invoke(zipEntry.Name);
-                            string dossierDecompresse = cheminDansRepertoire(directory, zipEntry.Name);
-                            string dossierDecompresseRepertoire = Path.GetDirectoryName(dossierDecompresse);
+                            string cheminDecompresse = cheminDansRepertoire(directory, zipEntry.Name);
+                            string dossierDecompresseRepertoire = Path.GetDirectoryName(cheminDecompresse);
                             if (!Directory.Exists(dossierDecompresseRepertoire)) Directory.CreateDirectory(dossierDecompresseRepertoire);
 
                             // Décompresser
                             using (Stream zipStream = zipData.GetInputStream(zipEntry))
                             {
-                                using (var outStream = File.Create(dossierDecompresse))
+                                using (var outStream = File.Create(cheminDecompresse))
                                 {
                                     long totalBytes = zipEntry.Size;
                                     StreamUtils.Copy(zipStream, outStream, buffer, (sender, e) =>
@@ -481,7 +481,7 @@ namespace BRIDATO.Util
         // Récupérer le commentaire
         public string getCommentaire()
         {
-            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant."); ;
+            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant.");
             using (FileStream fs = File.OpenRead(zipFile.FullName))
             {
                 using (ICSharpCode.SharpZipLib.Zip.ZipFile zipData = new ICSharpCode.SharpZipLib.Zip.ZipFile(fs))
@@ -494,7 +494,7 @@ namespace BRIDATO.Util
         // Le fichier zip est protégé par un password
         public bool isPassworded()
         {
-            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant."); ;
+            if (zipFile == null || !zipFile.Exists) throw new BRIDATOException("Le fichier zip n'est pas spécifié ou est inexistant.");
             using (FileStream fs = File.OpenRead(zipFile.FullName))
             {
                 using (ICSharpCode.SharpZipLib.Zip.ZipFile zipData = new ICSharpCode.SharpZipLib.Zip.ZipFile(fs))
