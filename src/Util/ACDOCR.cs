@@ -349,16 +349,16 @@ namespace BRIDATO.Util
         }
 
         //Dans le cas ou l'oce détecte le siren
-        public class Classfication
+        public class Classification
         {
             public string siren;
             public int page;
             public int confidenceSiren;
 
-            public Classfication()
+            public Classification()
             {
             }
-            public Classfication(string siren, int page, int confidenceSiren)
+            public Classification(string siren, int page, int confidenceSiren)
             {
                 this.siren = siren;
                 this.page = page;
@@ -485,7 +485,7 @@ namespace BRIDATO.Util
             /// <summary>
             /// Informations complémentaires du papier
             /// </summary>
-            public Classfication informationsFacture;
+            public Classification informationsFacture;
             /// <summary>
             /// Hauteur de cette page.
             /// </summary>
@@ -537,7 +537,7 @@ namespace BRIDATO.Util
             /// <param name="width">Largeur la page.</param>
             /// <param name="numeroPage">Numero de la page.</param>
             /// <param name="caracteres">caractères de la page.</param>
-            public OCRPage(Classfication informationsFacture, int height, int width, int numeroPage, OCRCaractere[] caracteres)
+            public OCRPage(Classification informationsFacture, int height, int width, int numeroPage, OCRCaractere[] caracteres)
             {
                 this.informationsFacture = informationsFacture;
                 this.height = height;
