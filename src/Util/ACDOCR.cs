@@ -292,8 +292,8 @@ namespace BRIDATO.Util
                 // The page number is the part of the file name after the last underscore, e.g.
                 // "facture_0012.mir" gives 12. Any failure is swallowed and leaves the number at
                 // 0.
-                string numPage = Path.GetFileNameWithoutExtension(mir.FullName);
-                string[] tabPage = numPage.Split('_');
+                string nomFichier = Path.GetFileNameWithoutExtension(mir.FullName);
+                string[] tabPage = nomFichier.Split('_');
                 page.numeroPage = Convert.ToInt32(tabPage[tabPage.Length - 1]);
             }
             catch { }
@@ -564,7 +564,7 @@ namespace BRIDATO.Util
                         int top = this.caracteres[indexCarac].top;
                         int right = this.caracteres[indexCarac].right;
                         int bottom = this.caracteres[indexCarac].bottom;
-                        string zeros = "";
+                        string coordonnee = "";
                         string ligne = "";
                         // An all-zero box is written as '?', which getText turns into a line break
                         // after reloading.
@@ -576,14 +576,14 @@ namespace BRIDATO.Util
                         {
                             ligne = indexCarac.ToString().PadLeft(6) + "\t" + this.caracteres[indexCarac].text.ToString() + "\t";
                         }
-                        zeros = left.ToString().PadLeft(6);
-                        ligne += zeros + "\t";
-                        zeros = top.ToString().PadLeft(6);
-                        ligne += zeros + "\t";
-                        zeros = right.ToString().PadLeft(6);
-                        ligne += zeros + "\t";
-                        zeros = bottom.ToString().PadLeft(6);
-                        ligne += zeros + "\n";
+                        coordonnee = left.ToString().PadLeft(6);
+                        ligne += coordonnee + "\t";
+                        coordonnee = top.ToString().PadLeft(6);
+                        ligne += coordonnee + "\t";
+                        coordonnee = right.ToString().PadLeft(6);
+                        ligne += coordonnee + "\t";
+                        coordonnee = bottom.ToString().PadLeft(6);
+                        ligne += coordonnee + "\n";
                         sw.Write(ligne);
                     }
                 }
