@@ -59,8 +59,7 @@ namespace BRIDATO.Util
                 // true.
                 if(d.documentModifié && Out != null)
                 {
-                    Byte[] bits;
-                    bits = System.Convert.FromBase64String(fileBase64);
+                    Byte[] bits = System.Convert.FromBase64String(fileBase64);
 
                     FileStream s = Out.Open(FileMode.Create);
 
@@ -155,8 +154,7 @@ namespace BRIDATO.Util
             // .mir files.
             if (!pathRepMir.Exists)
                 throw new BRIDATOException("Le repertoire " + pathRepMir + " est inexistant.");
-            OCRDocument doc = null;
-            doc=ACDOCR.OCRDocument.loadFromXML(new FileInfo(Path.Combine(pathRepMir.FullName, NomFichierXML)));
+            OCRDocument doc = ACDOCR.OCRDocument.loadFromXML(new FileInfo(Path.Combine(pathRepMir.FullName, NomFichierXML)));
             if(doc!=null)
             {
                 doc.file = filePDF.FullName;
