@@ -384,7 +384,7 @@ namespace BRIDATO.Util
         public static int DateversJour(DateTime date)
         {
             // Monday is 1 and Sunday, which DayOfWeek numbers 0, becomes 7.
-            if ((int)date.DayOfWeek == 0)
+            if (date.DayOfWeek == DayOfWeek.Sunday)
                 return 7;
             else
                 return (int)date.DayOfWeek;
