@@ -160,9 +160,9 @@ namespace BRIDATO.Util
 
             // Relies on _watcher.Path, so this only works after DemarrerEnvoiEnLot has set the
             // folder.
-            var errorMessages = new List<string>(Directory.GetFiles(_watcher.Path, "*.err"));
+            var fichiersErreur = new List<string>(Directory.GetFiles(_watcher.Path, "*.err"));
 
-            foreach (var fileName in errorMessages)
+            foreach (var fileName in fichiersErreur)
             {
                 RecupererIdsDansNomDeFichier(fileName, out long factId, out long correspId);
 
@@ -423,19 +423,19 @@ namespace BRIDATO.Util
         /// Expects names like "123_456.eml", giving factId 123 and corId 456. A part that does not
         /// parse gives 0, and a name with no '_' or '.' gives 0 for both.
         /// </summary>
-        private void RecupererIdsDansNomDeFichier(string nomDefichier, out long id1, out long id2)
+        private void RecupererIdsDansNomDeFichier(string nomDeFichier, out long factId, out long correspId)
         {
-            var ids = Path.GetFileName(nomDefichier).Split(new char[] { '_', '.' });
+            var ids = Path.GetFileName(nomDeFichier).Split(new char[] { '_', '.' });
 
             if (ids.Length > 1)
             {
-                long.TryParse(ids[0], out id1);
-                long.TryParse(ids[1], out id2);
+                long.TryParse(ids[0], out factId);
+                long.TryParse(ids[1], out correspId);
             }
             else
             {
-                id1 = 0;
-                id2 = 0;
+                factId = 0;
+                correspId = 0;
             }
         }
     }
