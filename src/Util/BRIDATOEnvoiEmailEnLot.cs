@@ -10,7 +10,6 @@ using System.Security.Authentication;
 using System.Text;
 using System.Threading.Tasks;
 using System.Threading;
-using static BRIDATO.Util.BRIDATOEnvoiEmailEnLot;
 using BRIDATO.Log;
 
 namespace BRIDATO.Util

@@ -7,7 +7,6 @@ using System.Text.Json.Serialization;
 using BRIDATO.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static BRIDATO.Util.BRIDATOEspaceClient;
 
 namespace BRIDATO.Util
 {
