@@ -29,7 +29,7 @@ namespace BRIDATO.Util
 
         public async Task EnvoyerErreurInattendue(BRIDATOModelErreurInattendue erreurInattendue)
         {
-            string content = JsonConvert.SerializeObject((object)erreurInattendue);
+            string content = JsonConvert.SerializeObject(erreurInattendue);
             // The encrypted payload is sent as a JSON string literal by wrapping it in quotes.
             content = "\"" + BRIDATO.Util.BRIDATOCryptographie.CryptageAES128(content) + "\"";
             using (HttpClient client = new HttpClient())
@@ -44,13 +44,13 @@ namespace BRIDATO.Util
                         // A new content object per attempt, since content may be disposed after a
                         // send.
                         StringContent httpContent = new StringContent(content, Encoding.UTF8, "application/json");
-                        if ((await client.PostAsync(this._urlServeur + URL_API, (HttpContent)httpContent)).IsSuccessStatusCode)
+                        if ((await client.PostAsync(this._urlServeur + URL_API, httpContent)).IsSuccessStatusCode)
                             return;
                     }
                     catch
                     {
                     }
-                    checked { ++i; }
+                    i++;
                 }
             }
         }
@@ -69,7 +69,7 @@ namespace BRIDATO.Util
             {
                 using (FileStream baseOutputStream = new FileStream(path, FileMode.Create, FileAccess.Write))
                 {
-                    using (ZipOutputStream zipOutputStream = new ZipOutputStream((Stream)baseOutputStream))
+                    using (ZipOutputStream zipOutputStream = new ZipOutputStream(baseOutputStream))
                     {
                         zipOutputStream.SetLevel(5);
                         ZipEntry entry = new ZipEntry(nom + ".txt")
@@ -79,7 +79,7 @@ namespace BRIDATO.Util
                         zipOutputStream.PutNextEntry(entry);
                         // leaveOpen is true so disposing the writer does not close the zip stream
                         // before its entry and central directory are written.
-                        using (StreamWriter streamWriter = new StreamWriter((Stream)zipOutputStream, Encoding.UTF8, 1024, true))
+                        using (StreamWriter streamWriter = new StreamWriter(zipOutputStream, Encoding.UTF8, 1024, true))
                         {
                             streamWriter.Write(erreur);
                             streamWriter.Flush();
