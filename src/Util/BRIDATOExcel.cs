@@ -13,12 +13,12 @@ namespace BRIDATO.Util
         }
         public bool PossedeMacro(FileInfo file)
         {
-            var excelApps = _excelApp.Workbooks;
-            var workBook = excelApps.Open(file.FullName);
+            var workbooks = _excelApp.Workbooks;
+            var workBook = workbooks.Open(file.FullName);
             var hasVba = workBook.HasVBProject;
-            excelApps.Close();
+            workbooks.Close();
             Marshal.ReleaseComObject(workBook);
-            Marshal.ReleaseComObject(excelApps);
+            Marshal.ReleaseComObject(workbooks);
             return hasVba;
         }
         public bool Quit()
