@@ -185,11 +185,11 @@ namespace BRIDATO.Util
             // the process.
             String sDir = Path.Combine(Environment.CurrentDirectory, IntPtr.Size == 8 ? "win-x64" : "win-x86");
             String sFile = Path.Combine(sDir, EZ_DLL);
-            Boolean isWin64 = true;
+            Boolean isDllDansSousDossier = true;
 
             if (!File.Exists(sFile))
             {
-                isWin64 = false;
+                isDllDansSousDossier = false;
                 // Fallback: the main DLL is looked up by its relative name in the current
                 // directory, and its companion libraries are then left for the system search order
                 // to find.
@@ -199,10 +199,10 @@ namespace BRIDATO.Util
                 }
             }
 
-            // Despite its name, the flag is true whenever the arch subfolder holds the main DLL,
+            // The flag is true whenever the arch subfolder holds the main DLL,
             // for either bitness; only then are the companion DLLs preloaded by full path, so
             // later calls by plain name resolve to these already-loaded modules.
-            if (isWin64)
+            if (isDllDansSousDossier)
             {
                 // The main DLL is loaded first because every later P/Invoke names it; a failure on
                 // any DLL throws at once, leaving the handles already added to be released only by
@@ -298,9 +298,9 @@ namespace BRIDATO.Util
         {
             // Pages are indexed from 0; a count of zero or a negative count skips the loop, so no
             // page is written.
-            Int32 iResult = DIB_FilePageCount(page.FullName);
+            Int32 iNbPages = DIB_FilePageCount(page.FullName);
 
-            for (Int32 i = 0; i < iResult; i++)
+            for (Int32 i = 0; i < iNbPages; i++)
             {
                 // The page must be selected before each load, because DIB_LoadFromFilename reads
                 // whichever page was last selected.
