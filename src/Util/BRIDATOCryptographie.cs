@@ -21,11 +21,11 @@ namespace BRIDATO.Util
 
         public static bool ComparerMotDePasse(string cryptee, string valeur) => BRIDATOCrypto.ComparerMotDePasse(cryptee, valeur);
 
-        public static string BRIDATODecrypte(string psChaineADecryter, bool pbadmin = false)
+        public static string BRIDATODecrypte(string psChaineADecrypter, bool pbadmin = false)
         {
-            string res = BRIDATOCrypto.BRIDATODecrypte(psChaineADecryter, pbadmin);
+            string res = BRIDATOCrypto.BRIDATODecrypte(psChaineADecrypter, pbadmin);
 
-            if (res == psChaineADecryter)
+            if (res == psChaineADecrypter)
             {
                 return MDPERRONE;
             }
@@ -33,11 +33,11 @@ namespace BRIDATO.Util
             return res;
         }
 
-        public static string BRIDATOCrypte(string psChaineAcryter, bool pbadmin = false) => BRIDATOCrypto.BRIDATOCrypte(psChaineAcryter, pbadmin);
+        public static string BRIDATOCrypte(string psChaineACrypter, bool pbadmin = false) => BRIDATOCrypto.BRIDATOCrypte(psChaineACrypter, pbadmin);
 
-        public static string BRIDATOCrypteWD(string psChaineAcryter, bool pbadmin = false) => Crypto.BRIDATOCrypte(psChaineAcryter);
+        public static string BRIDATOCrypteWD(string psChaineACrypter, bool pbadmin = false) => Crypto.BRIDATOCrypte(psChaineACrypter);
 
-        public static string BRIDATODeCrypteWD(string psChaineAcryter, bool pbadmin = false) => Crypto.BRIDATODecrypte(psChaineAcryter);
+        public static string BRIDATODeCrypteWD(string psChaineADecrypter, bool pbadmin = false) => Crypto.BRIDATODecrypte(psChaineADecrypter);
 
 		/// <summary>
 		/// Méthode uniquement utilisée pour l'export d'écriture comptable dont la méthode de cryptage est très mauvaise
@@ -47,7 +47,7 @@ namespace BRIDATO.Util
 		/// <summary>
 		/// Méthode uniquement utilisée pour l'import d'écriture comptable dont la méthode de cryptage est très mauvaise
 		/// </summary>
-		public static string AZDecrypte55(string psChaineADecryter) => Crypto.AZDecrypte55(psChaineADecryter);
+		public static string AZDecrypte55(string psChaineADecrypter) => Crypto.AZDecrypte55(psChaineADecrypter);
 
         /// <summary>
         /// Méthode utilisée pour crypter et compresser un document depuis un stream vers un stream
