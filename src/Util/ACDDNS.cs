@@ -20,10 +20,10 @@ namespace BRIDATO.Util
         internal static IPEndPoint IPEndPoint_Any = new IPEndPoint(IPAddress.Any, 0);
         internal static IPEndPoint IPEndPoint_IPv6Any = new IPEndPoint(IPAddress.IPv6Any, 0);
         
-        [DllImport("ws2_32.dll", SetLastError = true, CharSet = CharSet.Ansi, BestFitMapping = false, ThrowOnUnmappableChar = true)]
+        [DllImport(WS2_32, SetLastError = true, CharSet = CharSet.Ansi, BestFitMapping = false, ThrowOnUnmappableChar = true)]
         internal static extern SocketError WSAStartup([In] short wVersionRequested, out WSAData lpWSAData);
 
-        [DllImport("ws2_32.dll", SetLastError = true)]
+        [DllImport(WS2_32, SetLastError = true)]
         internal static extern SocketError WSACleanup();
 
         public static string GetIpv4ByName(string hostName)
@@ -238,14 +238,14 @@ namespace BRIDATO.Util
         [SuppressUnmanagedCodeSecurity]
         internal static class SafeNetHandlesXPOrLater
         {
-            [DllImport("ws2_32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true, BestFitMapping = false, ThrowOnUnmappableChar = true)]
+            [DllImport(WS2_32, CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true, BestFitMapping = false, ThrowOnUnmappableChar = true)]
             internal static extern int GetAddrInfoW(
                 [In]string nodename,
                 [In]string servicename,
                 [In]ref AddressInfo hints,
                 out SafeFreeAddrInfo handle);
 
-            [DllImport("ws2_32.dll", ExactSpelling = true, SetLastError = true)]
+            [DllImport(WS2_32, ExactSpelling = true, SetLastError = true)]
             [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
             internal static extern void freeaddrinfo([In]IntPtr info);
 
