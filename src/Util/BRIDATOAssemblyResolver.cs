@@ -55,7 +55,7 @@ namespace BRIDATO.Util
 		private static Assembly CustomResolve(object sender, ResolveEventArgs args)
 		{
 			AssemblyName assemblyName = new AssemblyName(args.Name);
-			if (_notFound.TryGetValue(assemblyName.Name, out bool found))
+			if (_notFound.TryGetValue(assemblyName.Name, out _))
 			{ 
 				// Déjà demandée mais non trouvée
 				return null;
