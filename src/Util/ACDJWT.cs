@@ -39,13 +39,12 @@ namespace BRIDATO.Util
 
             //Recupération des clefs fournisseur
             using var httpClient = new HttpClient();
-            HttpRequestMessage request = null;
             if (parametres.GetType() == typeof(ParametresValidationJetonMicrosoft))
             {
                 var tenantId = Uri.EscapeDataString($"{payload["tid"]}");
                 parametres.UrlClef = $"{parametres.UrlClef}{tenantId}/discovery/v2.0/keys";
             }
-            request = new HttpRequestMessage(HttpMethod.Get, parametres.UrlClef);
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, parametres.UrlClef);
             var response = httpClient.SendAsync(request).Result;
             using (var httpContent = response.Content)
             {
