@@ -109,8 +109,8 @@ namespace BRIDATO.Util
                                 break;
                         }
                         logs += "Validation du jeton;";
-                        var IdentitePersonne = new JsonWebTokenHandler().ValidateTokenAsync(parametres.Token, tokenValidationParameters).Result;
-                        if (!IdentitePersonne.IsValid)
+                        var resultatValidation = new JsonWebTokenHandler().ValidateTokenAsync(parametres.Token, tokenValidationParameters).Result;
+                        if (!resultatValidation.IsValid)
                         {
                             logs += "Jeton invalide;";
                             return false;
