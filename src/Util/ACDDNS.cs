@@ -184,9 +184,8 @@ namespace BRIDATO.Util
             {
                 //On appelle WSAStartup meme si le sockets ne sont pas utilisés directement 
                 //(Utilisé dans l'api getaddrinfo)
-                var wsaData = new WSAData();
                 // 0x0202 requests Winsock version 2.2; the returned status is not checked.
-                WSAStartup(0x0202, out wsaData);
+                WSAStartup(0x0202, out _);
             }
 
             internal static int GetAddrInfo(string nodename, string servicename, ref AddressInfo hints,
