@@ -299,9 +299,9 @@ namespace BRIDATO.Util
             // Read with the system ANSI code page, the same encoding writeMirFile uses.
             string[] tabMir = File.ReadAllText(mir.FullName, Encoding.Default).Split('\n');
             bool isHeader = true;
-            foreach (string S in tabMir)
+            foreach (string ligne in tabMir)
             {
-                String[] tabMirKey = S.Split('\t');
+                String[] tabMirKey = ligne.Split('\t');
                 // The first line is the header written by writeMirFile, e.g. "Width :
                 // 1240\tHeight :   1754". The value after the colon keeps its leading spaces,
                 // which Convert.ToInt32 accepts. A malformed header throws, because this part is
