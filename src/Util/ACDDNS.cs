@@ -20,10 +20,10 @@ namespace BRIDATO.Util
         internal static IPEndPoint IPEndPoint_Any = new IPEndPoint(IPAddress.Any, 0);
         internal static IPEndPoint IPEndPoint_IPv6Any = new IPEndPoint(IPAddress.IPv6Any, 0);
         
-        [DllImport("ws2_32.dll", SetLastError = true, CharSet = CharSet.Ansi, BestFitMapping = false, ThrowOnUnmappableChar = true)]
+        [DllImport(WS2_32, SetLastError = true, CharSet = CharSet.Ansi, BestFitMapping = false, ThrowOnUnmappableChar = true)]
         internal static extern SocketError WSAStartup([In] short wVersionRequested, out WSAData lpWSAData);
 
-        [DllImport("ws2_32.dll", SetLastError = true)]
+        [DllImport(WS2_32, SetLastError = true)]
         internal static extern SocketError WSACleanup();
 
         public static string GetIpv4ByName(string hostName)
@@ -184,9 +184,8 @@ namespace BRIDATO.Util
             {
                 //On appelle WSAStartup meme si le sockets ne sont pas utilisés directement 
                 //(Utilisé dans l'api getaddrinfo)
-                var wsaData = new WSAData();
                 // 0x0202 requests Winsock version 2.2; the returned status is not checked.
-                WSAStartup(0x0202, out wsaData);
+                WSAStartup(0x0202, out _);
             }
 
             internal static int GetAddrInfo(string nodename, string servicename, ref AddressInfo hints,
@@ -238,14 +237,14 @@ namespace BRIDATO.Util
         [SuppressUnmanagedCodeSecurity]
         internal static class SafeNetHandlesXPOrLater
         {
-            [DllImport("ws2_32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true, BestFitMapping = false, ThrowOnUnmappableChar = true)]
+            [DllImport(WS2_32, CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true, BestFitMapping = false, ThrowOnUnmappableChar = true)]
             internal static extern int GetAddrInfoW(
                 [In]string nodename,
                 [In]string servicename,
                 [In]ref AddressInfo hints,
                 out SafeFreeAddrInfo handle);
 
-            [DllImport("ws2_32.dll", ExactSpelling = true, SetLastError = true)]
+            [DllImport(WS2_32, ExactSpelling = true, SetLastError = true)]
             [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
             internal static extern void freeaddrinfo([In]IntPtr info);
 

@@ -59,8 +59,7 @@ namespace BRIDATO.Util
                 // true.
                 if(d.documentModifié && Out != null)
                 {
-                    Byte[] bits;
-                    bits = System.Convert.FromBase64String(fileBase64);
+                    Byte[] bits = System.Convert.FromBase64String(fileBase64);
 
                     FileStream s = Out.Open(FileMode.Create);
 
@@ -155,8 +154,7 @@ namespace BRIDATO.Util
             // .mir files.
             if (!pathRepMir.Exists)
                 throw new BRIDATOException("Le repertoire " + pathRepMir + " est inexistant.");
-            OCRDocument doc = null;
-            doc=ACDOCR.OCRDocument.loadFromXML(new FileInfo(Path.Combine(pathRepMir.FullName, NomFichierXML)));
+            OCRDocument doc = ACDOCR.OCRDocument.loadFromXML(new FileInfo(Path.Combine(pathRepMir.FullName, NomFichierXML)));
             if(doc!=null)
             {
                 doc.file = filePDF.FullName;
@@ -292,8 +290,8 @@ namespace BRIDATO.Util
                 // The page number is the part of the file name after the last underscore, e.g.
                 // "facture_0012.mir" gives 12. Any failure is swallowed and leaves the number at
                 // 0.
-                string numPage = Path.GetFileNameWithoutExtension(mir.FullName);
-                string[] tabPage = numPage.Split('_');
+                string nomFichier = Path.GetFileNameWithoutExtension(mir.FullName);
+                string[] tabPage = nomFichier.Split('_');
                 page.numeroPage = Convert.ToInt32(tabPage[tabPage.Length - 1]);
             }
             catch { }
@@ -301,9 +299,9 @@ namespace BRIDATO.Util
             // Read with the system ANSI code page, the same encoding writeMirFile uses.
             string[] tabMir = File.ReadAllText(mir.FullName, Encoding.Default).Split('\n');
             bool isHeader = true;
-            foreach (string S in tabMir)
+            foreach (string ligne in tabMir)
             {
-                String[] tabMirKey = S.Split('\t');
+                String[] tabMirKey = ligne.Split('\t');
                 // The first line is the header written by writeMirFile, e.g. "Width :
                 // 1240\tHeight :   1754". The value after the colon keeps its leading spaces,
                 // which Convert.ToInt32 accepts. A malformed header throws, because this part is
@@ -349,16 +347,16 @@ namespace BRIDATO.Util
         }
 
         //Dans le cas ou l'oce détecte le siren
-        public class Classfication
+        public class Classification
         {
             public string siren;
             public int page;
             public int confidenceSiren;
 
-            public Classfication()
+            public Classification()
             {
             }
-            public Classfication(string siren, int page, int confidenceSiren)
+            public Classification(string siren, int page, int confidenceSiren)
             {
                 this.siren = siren;
                 this.page = page;
@@ -485,7 +483,7 @@ namespace BRIDATO.Util
             /// <summary>
             /// Informations complémentaires du papier
             /// </summary>
-            public Classfication informationsFacture;
+            public Classification informationsFacture;
             /// <summary>
             /// Hauteur de cette page.
             /// </summary>
@@ -537,7 +535,7 @@ namespace BRIDATO.Util
             /// <param name="width">Largeur la page.</param>
             /// <param name="numeroPage">Numero de la page.</param>
             /// <param name="caracteres">caractères de la page.</param>
-            public OCRPage(Classfication informationsFacture, int height, int width, int numeroPage, OCRCaractere[] caracteres)
+            public OCRPage(Classification informationsFacture, int height, int width, int numeroPage, OCRCaractere[] caracteres)
             {
                 this.informationsFacture = informationsFacture;
                 this.height = height;
@@ -564,7 +562,7 @@ namespace BRIDATO.Util
                         int top = this.caracteres[indexCarac].top;
                         int right = this.caracteres[indexCarac].right;
                         int bottom = this.caracteres[indexCarac].bottom;
-                        string zeros = "";
+                        string coordonnee = "";
                         string ligne = "";
                         // An all-zero box is written as '?', which getText turns into a line break
                         // after reloading.
@@ -576,14 +574,14 @@ namespace BRIDATO.Util
                         {
                             ligne = indexCarac.ToString().PadLeft(6) + "\t" + this.caracteres[indexCarac].text.ToString() + "\t";
                         }
-                        zeros = left.ToString().PadLeft(6);
-                        ligne += zeros + "\t";
-                        zeros = top.ToString().PadLeft(6);
-                        ligne += zeros + "\t";
-                        zeros = right.ToString().PadLeft(6);
-                        ligne += zeros + "\t";
-                        zeros = bottom.ToString().PadLeft(6);
-                        ligne += zeros + "\n";
+                        coordonnee = left.ToString().PadLeft(6);
+                        ligne += coordonnee + "\t";
+                        coordonnee = top.ToString().PadLeft(6);
+                        ligne += coordonnee + "\t";
+                        coordonnee = right.ToString().PadLeft(6);
+                        ligne += coordonnee + "\t";
+                        coordonnee = bottom.ToString().PadLeft(6);
+                        ligne += coordonnee + "\n";
                         sw.Write(ligne);
                     }
                 }
