@@ -1444,7 +1444,7 @@ namespace BRIDATO.SQL
 			if (attrTabl.Count() == 0) {
 				throw new BRIDATOException("Erreur description type " + typeT + " aucun attribut BRIDATOTableBdd trouvé.");
 			}
-			//Récupération de l'attribut BRIDATOTableBdd rattaché au Type (aucun intêret avoir plusieurs car on ne peut pas avoir le même gap classe pour 2 nom de tables différents)
+			//Récupération de l'attribut BRIDATOTableBdd rattaché au Type (aucun intêret avoir plusieurs car on ne peut pas avoir la même classe pour 2 nom de tables différents)
 			BRIDATOAttributTableBdd attrTableBdd = attrTabl[0];
 			if (barchive) {
 				attrTableBdd.setModeArchive();
