@@ -118,7 +118,7 @@ namespace BRIDATO.SQL
                 lsClesExternesAjoutees.Add(cle);
         }
 
-        public void delencheBRIDATOException()
+        public void declencheBRIDATOException()
         {
             throw new BRIDATOException("L'enregistrement " + (enregistrement == null ? "" : enregistrement.GetType().Name + " " + enregistrement.ToString() + " ") + "n'est pas valide.");
         }

@@ -626,7 +626,7 @@ namespace BRIDATO.SQL
                     }
                     if (!rec.isValide())
                     {
-                        rec.gestionEnr.delencheBRIDATOException();
+                        rec.gestionEnr.declencheBRIDATOException();
                     }
                     remplieValeursCleEtrangereEntite(rec, shema, cnx);
                 }
@@ -663,7 +663,7 @@ namespace BRIDATO.SQL
             //Verification si l'objet est valide au moment de la sauvegarde
             if (!enregistrement.isValide())
             {
-                enregistrement.gestionEnr.delencheBRIDATOException();
+                enregistrement.gestionEnr.declencheBRIDATOException();
             }
             using (BRINOREL clSQLExecute = getObjetSQLPourEcritures(cnxAUtiliser))
             {
@@ -714,7 +714,7 @@ namespace BRIDATO.SQL
                 remplieValeursCleEtrangereEntite(rec, schemaAUtiliser, cnx);
                 if (!rec.isValide())
                 {
-                    rec.gestionEnr.delencheBRIDATOException();
+                    rec.gestionEnr.declencheBRIDATOException();
                 }
             }
             using (BRINOREL clSQLExecute = getObjetSQLPourEcritures(cnx))
@@ -781,7 +781,7 @@ namespace BRIDATO.SQL
 
             if (!enregistrement.isValide())
             {
-                enregistrement.gestionEnr.delencheBRIDATOException();
+                enregistrement.gestionEnr.declencheBRIDATOException();
             }
             using (BRINOREL clSQLExecute = getObjetSQLPourEcritures(cnxAUtiliser))
             {
@@ -1215,7 +1215,7 @@ namespace BRIDATO.SQL
                 if (!enrTemp.gestionEnr.bSQLDelete) {
                     //Verification si l'objet est valide au moment de la sauvegarde
                     if (!enrTemp.isValide()) {
-                        enrTemp.gestionEnr.delencheBRIDATOException();
+                        enrTemp.gestionEnr.declencheBRIDATOException();
                     }
                 }
             }
@@ -1345,7 +1345,7 @@ namespace BRIDATO.SQL
                     //Verification si l'objet est valide au moment de la sauvegarde
                     if (!enregistrement.isValide())
                     {
-                        enregistrement.gestionEnr.delencheBRIDATOException();
+                        enregistrement.gestionEnr.declencheBRIDATOException();
                     }
 
                     //recherche s'il n'a pas été déjà modifé par un insert update (utile quand l'on a des synchro en cascade)
