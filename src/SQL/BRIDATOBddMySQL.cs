@@ -241,7 +241,7 @@ namespace BRIDATO.SQL
             }
         }
 
-        public override bool ExecRecupererBlob(string requeteSQL, Dictionary<string, object> parametres, out Stream streamResultat, out FileInfo fichierResultat, int limiteMemoire = 16777216)
+        public override bool ExecRecupererBlob(string requeteSQL, Dictionary<string, object> parametres, out Stream streamResultat, out FileInfo fichierResultat, int limiteMemoire = LimiteMemoireBlob)
         {
             streamResultat = null;
             fichierResultat = null;

@@ -2181,7 +2181,7 @@ namespace BRIDATO.SQL
             }
             return bRetour;
         }
-        protected bool getBlobToMemoryOrFile(object clePrimaire, string nomRubriqueBlob,out Stream streamResultat,out FileInfo fichierResultat, int limiteMemoire = 16777216)
+        protected bool getBlobToMemoryOrFile(object clePrimaire, string nomRubriqueBlob,out Stream streamResultat,out FileInfo fichierResultat, int limiteMemoire = BRIDATOBdd.LimiteMemoireBlob)
         {
             bool bRetour;
 
@@ -2236,7 +2236,7 @@ namespace BRIDATO.SQL
             {
                 //on commence par récupérer le blob plus précisametn le stream car le blob est trop grand le clksql il va le mettre dans un fichier temporaire dont on connaît le nom dans ce cas il n'est plus nécessaire de le remettre sur le d=dd
                 //par contre il faut le nettoyer à la fin.
-                if (!getBlobToMemoryOrFile(clePrimaire, nomRubriqueBlob, out stream, out fichier, 16777216))
+                if (!getBlobToMemoryOrFile(clePrimaire, nomRubriqueBlob, out stream, out fichier, BRIDATOBdd.LimiteMemoireBlob))
                 {
                     return false;
                 }
@@ -2311,7 +2311,7 @@ namespace BRIDATO.SQL
             try
             {
                 //La limite à 16 Mo
-                if (streamSource.Length > 16777216)
+                if (streamSource.Length > BRIDATOBdd.LimiteMemoireBlob)
                 {
                     FileInfo fichier = BRIDATOFile.getFichierTemporaire();
                     try
@@ -2385,7 +2385,7 @@ namespace BRIDATO.SQL
             try
             {
                 //La limite à 16 Mo
-                if ( streamSource.Length > 16777216)
+                if ( streamSource.Length > BRIDATOBdd.LimiteMemoireBlob)
                 {
                     FileInfo fichier = BRIDATOFile.getFichierTemporaire();
                     try
