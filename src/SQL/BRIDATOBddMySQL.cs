@@ -221,8 +221,8 @@ namespace BRIDATO.SQL
                         dataReader.Close();
                     }
 
-                    // Moves to the next chunk; with pas = 1048576 the offsets are 1, 1048577,
-                    // 2097153 and so on.
+                    // Moves to the next chunk; with pas = 16777216 the offsets are 1, 16777217,
+                    // 33554433 and so on.
                     debut += pas;
                 }
 
@@ -257,9 +257,9 @@ namespace BRIDATO.SQL
 
                 int pas = LimiteMemoireBlob;
                 int debut = 1;
-                // The limit can never exceed the chunk size, so with a step of 4 MB and the
-                // default 16 MB, any first chunk of 4 MB or more sends the result to a temporary
-                // file.
+                // The limit can never exceed the chunk size, so with a step of 16 MB a larger
+                // limit acts as 16 MB: any first chunk of 16 MB or more sends the result to a
+                // temporary file.
                 limiteMemoire = Math.Min(pas, limiteMemoire);
                 cmd.Parameters.AddWithValue("@begin", debut);
                 cmd.Parameters.AddWithValue("@size", pas);
