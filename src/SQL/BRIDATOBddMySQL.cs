@@ -95,7 +95,7 @@ namespace BRIDATO.SQL
                     throw new BRIDATOException("Type inconnu du paramètre @file de la requête blob.");
                 }
 
-                long tailleAutorisee = Convert.ToInt64(((BRIDATOBddMySQLCnx)cnx).getVariable("max_allowed_packet"));
+                long tailleAutorisee = Convert.ToInt64(cnx.getVariable("max_allowed_packet"));
                 // A value of zero or less for max_allowed_packet disables the check; otherwise a
                 // file larger than the server packet limit is refused before any data is sent.
                 if ((tailleAutorisee > 0) && (tailleAutorisee < taille))
@@ -189,7 +189,7 @@ namespace BRIDATO.SQL
 
                 while (true)
                 {
-                    ((MySqlParameter)cmd.Parameters["@begin"]).Value = debut;
+                    cmd.Parameters["@begin"].Value = debut;
 
                     dataReader = cmd.ExecuteReader();
                     // No row means the record was not found; bytes already copied to outStream by
@@ -275,7 +275,7 @@ namespace BRIDATO.SQL
 
                 while (true)
                 {
-                    ((MySqlParameter)cmd.Parameters["@begin"]).Value = debut;
+                    cmd.Parameters["@begin"].Value = debut;
 
                     dataReader = cmd.ExecuteReader();
                     if (!dataReader.HasRows)
@@ -456,7 +456,7 @@ namespace BRIDATO.SQL
 
         public override long getLastInsertId()
         {
-            return (long)cmd.LastInsertedId;
+            return cmd.LastInsertedId;
         }
 
         public override object readDataReader(int iindex)

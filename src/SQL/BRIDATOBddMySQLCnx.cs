@@ -188,7 +188,7 @@ namespace BRIDATO.SQL
                 if (mex.InnerException != null)
                 {
                     MySqlException odbcx = mex.InnerException as MySqlException;
-                    if ((object)odbcx != null)
+                    if (odbcx != null)
                         erreur = odbcx.Number;
                 }
 
