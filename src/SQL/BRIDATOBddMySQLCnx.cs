@@ -199,7 +199,7 @@ namespace BRIDATO.SQL
                         BRIDATOLog.Log(BRIDATOEnumLogMetier.SQL, BRIDATOEnumLogClasse.General, "MYSQL : Connexion MySQL Ko : Base inexistante : " + mex.Message);
                         throw new BRIDATOMySQLException("Connexion impossible, base inexistante, vérifier le nom de la base.", erreur);
 
-                    case 0x7d3: //2003:
+                    case 2003:
                         BRIDATOLog.Log(BRIDATOEnumLogMetier.SQL, BRIDATOEnumLogClasse.General, "MYSQL : Connexion MySQL Ko : impossible de se connecter : " + mex.Message);
                         throw new BRIDATOMySQLServeurIndisponible("Connexion impossible, le serveur de base de données est momentanément indisponible.", erreur);
 
@@ -207,16 +207,16 @@ namespace BRIDATO.SQL
                         BRIDATOLog.Log(BRIDATOEnumLogMetier.SQL, BRIDATOEnumLogClasse.General, "MYSQL : Connexion MySQL Ko : impossible de se connecter : " + mex.Message);
                         throw new BRIDATOMySQLServeurIndisponible("Connexion impossible, le serveur de base de données est momentanément injoignable.", erreur);
 
-                    case 0x7d5: //2005:
+                    case 2005:
                         BRIDATOLog.Log(BRIDATOEnumLogMetier.SQL, BRIDATOEnumLogClasse.General, "MYSQL : Connexion MySQL Ko : impossible de se connecter : " + mex.Message);
                         throw new BRIDATOMySQLException("Connexion impossible, vérifier le nom du serveur et vos paramètres réseau.", erreur);
 
-                    case 0x410: //1040
+                    case 1040:
                         BRIDATOLog.Log(BRIDATOEnumLogMetier.SQL, BRIDATOEnumLogClasse.General, "MYSQL : Connexion MySQL Ko : TooManyConnections : " + mex.Message);
                         throw new BRIDATOMySQLTooManyConnectionsException($"Connexion impossible, trop de connexions sur le serveur de base de données.", erreur);
 
                     case 1045:
-                    case 0x414: //1044:
+                    case 1044:
                         BRIDATOLog.Log(BRIDATOEnumLogMetier.SQL, BRIDATOEnumLogClasse.General, "MYSQL : Connexion MySQL Ko : User/Password Invalide : " + mex.Message);
                         throw new BRIDATOMySQLAuthentificationException("Connexion impossible, authentification invalide.", erreur);
 
