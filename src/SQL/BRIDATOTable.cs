@@ -184,7 +184,7 @@ namespace BRIDATO.SQL
 			if (premierEnregistrementExist() == false) {
 				return null;
 			}
-			return enregistrements[(0)];
+			return enregistrements[0];
 		}
 
 		/// <summary>
@@ -197,7 +197,7 @@ namespace BRIDATO.SQL
 		{
 			enr = default(T);
 			if (premierEnregistrementExist()) {
-				enr = enregistrements[(0)];
+				enr = enregistrements[0];
 			}
 			return enr != null;
 		}
@@ -249,7 +249,7 @@ namespace BRIDATO.SQL
 					return schemaPosTableLink.enregistrements.Values.Cast<BRIDATOEnr>().ToArray();
 				}
 			}
-			return (BRIDATOEnr[])null;
+			return null;
 		}
 		/// <summary>
 		/// Complète le tableau contenant l'ensemble des records d'une table liée.
@@ -1839,17 +1839,17 @@ namespace BRIDATO.SQL
                 rubrique.property.SetValue(enregistrementReference, rubrique.property.GetValue(enregistrement));
             foreach (PropertyInfo pinfo in enregistrementReference.GetType().GetProperties().Where(a => a.GetSetMethod() != null))
             {
-                object oelement = pinfo.GetValue((object)enregistrement, null);
+                object oelement = pinfo.GetValue(enregistrement, null);
                 if (oelement == null)
                 {
-                    oelement = pinfo.GetValue((object)enregistrementReference, null);
+                    oelement = pinfo.GetValue(enregistrementReference, null);
                     if (oelement is BRIDATOEnr)
                     {
                         for (int ipos = 0; ipos < schemaEnregistrement.tabTables.Count(); ipos++)
                         {
 
-                            BRIDATOAttributTableBdd ereftable = (BRIDATOAttributTableBdd)schemaReferenceAUtiliser.tabTables[ipos];
-                            BRIDATOAttributTableBdd eenrtable = (BRIDATOAttributTableBdd)schemaEnregistrement.tabTables[ipos];
+                            BRIDATOAttributTableBdd ereftable = schemaReferenceAUtiliser.tabTables[ipos];
+                            BRIDATOAttributTableBdd eenrtable = schemaEnregistrement.tabTables[ipos];
 
                             bool blag = false;
                             foreach (BRIDATOAttributCleExterneBdd cle in enregistrement.gestionEnr.tabClesExternesModifies)
@@ -1868,14 +1868,14 @@ namespace BRIDATO.SQL
                     }
                     else
                     {
-                        pinfo.SetValue((object)enregistrementReference, null, null);
+                        pinfo.SetValue(enregistrementReference, null, null);
                     }
                 }
                 else
                 {
                     if (!(oelement is BRIDATOEnr))
                     {
-                        pinfo.SetValue((object)enregistrementReference, oelement, null);
+                        pinfo.SetValue(enregistrementReference, oelement, null);
                     }
                 }
             }
@@ -1884,8 +1884,8 @@ namespace BRIDATO.SQL
             //on met à jour les champs liés et le smodifications éventuels
             for (int ipos = 0; ipos < schemaEnregistrement.tabTables.Count(); ipos++)
             {
-                BRIDATOAttributTableBdd ereftable = (BRIDATOAttributTableBdd)schemaReferenceAUtiliser.tabTables[ipos];
-                BRIDATOAttributTableBdd eenrtable = (BRIDATOAttributTableBdd)schemaEnregistrement.tabTables[ipos];
+                BRIDATOAttributTableBdd ereftable = schemaReferenceAUtiliser.tabTables[ipos];
+                BRIDATOAttributTableBdd eenrtable = schemaEnregistrement.tabTables[ipos];
                 BRIDATOEnr enrintertrouve = (BRIDATOEnr)eenrtable.conditionJointure.property.GetValue(enregistrement);
 
                 BRIDATOEnr eref = (BRIDATOEnr)ereftable.conditionJointure.property.GetValue(enregistrementReference);
@@ -1958,9 +1958,8 @@ namespace BRIDATO.SQL
             string sCondition = "";
             foreach (T obj in enrsFiltre)
             {
-                BRIDATOEnr oenr = obj as BRIDATOEnr;
                 sCondition = outilSQL.ajouteCondition(sCondition, "(" +
-                    cnx.construitConditionFiltre(shema, oenr) + ")", "OR");
+                    cnx.construitConditionFiltre(shema, obj) + ")", "OR");
             }
             return SQLSelectEnregistrements(sCondition, psOrderBy,psLimit);
         }
@@ -1990,7 +1989,7 @@ namespace BRIDATO.SQL
                 int iPosCle = schemaAUtiliser.rubriqueClePrimaire != null ? clSQLRequete.getIndexColonne(schemaAUtiliser.rubriqueClePrimaire.sNomRubrique) : 1;
                 while (clSQLRequete.Suivant())
                 {
-                    string sCle = clSQLRequete.Col(iPosCle).ToString();
+                    string sCle = clSQLRequete.Col(iPosCle);
                     BRIDATOEnr oEnregistrement;
                     if (htcEnregistrements.ContainsKey(sCle) && sCle != "")
                     {
