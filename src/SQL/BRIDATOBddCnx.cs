@@ -763,7 +763,7 @@ namespace BRIDATO.SQL
             }
             else if (shemaAUtiliser.rubriqueClePrimaire!=null)//pour ne pas générer d'erreur si chargement par service
             {
-                if (shemaAUtiliser.rubriqueClePrimaire.bAvecAliasDeTable == true)
+                if (shemaAUtiliser.rubriqueClePrimaire.bAvecAliasDeTable)
                     requete.AppendFormat(" ORDER BY {0}.{1}", shemaAUtiliser.sNomAlias, shemaAUtiliser.rubriqueClePrimaire.sNomRubrique);
                 else
                     requete.AppendFormat(" ORDER BY {0}", shemaAUtiliser.rubriqueClePrimaire.sNomRubrique);
@@ -902,7 +902,7 @@ namespace BRIDATO.SQL
             {
                 if ((this.RecupererVersionBase() == 0) || (rubrique.VersionBase <= this.RecupererVersionBase()))
                 {
-                    if (rubrique.bAvecAliasDeTable == true)
+                    if (rubrique.bAvecAliasDeTable)
                         psql.AppendFormat(",{0}.{1}", schema.sNomAlias, rubrique.sNomRubrique);
                     else
                         psql.AppendFormat(",{0}", rubrique.sNomRubrique);
@@ -934,7 +934,7 @@ namespace BRIDATO.SQL
             BRIDATOChaineSQL chs = new BRIDATOChaineSQL(this);
             foreach (BRIDATOAttributRubriqueBdd rubV in shemaAUtiliser.tabRubrique)
             {
-                if (enr.gestionEnr.isRubriqueModifiee(rubV.sNomRubrique) == true)
+                if (enr.gestionEnr.isRubriqueModifiee(rubV.sNomRubrique))
                 {
                     if ((RecupererVersionBase() == 0) || (rubV.VersionBase <= RecupererVersionBase()))
                     {

@@ -181,7 +181,7 @@ namespace BRIDATO.SQL
 		/// </summary>
 		public T PremierEnregistrementOuNull()
 		{
-			if (premierEnregistrementExist() == false) {
+			if (!premierEnregistrementExist()) {
 				return null;
 			}
 			return enregistrements[0];
@@ -594,7 +594,7 @@ namespace BRIDATO.SQL
             {
                 foreach (T rec in enregistrementsASauvegarder)
                 {
-                    if (rec.gestionEnr.bFromBDD == false)
+                    if (!rec.gestionEnr.bFromBDD)
                     {
                         if (this.shema.rubriqueClePrimaire.property.FieldType == typeof(string))
                         {
@@ -612,7 +612,7 @@ namespace BRIDATO.SQL
             else
             {
                 //Séparation des enregistrements
-                T[] tabEnregistrementsAInserer = enregistrementsASauvegarder.Where(a => a.gestionEnr.bSQLInsert || a.gestionEnr.bFromBDD == false).ToArray();
+                T[] tabEnregistrementsAInserer = enregistrementsASauvegarder.Where(a => a.gestionEnr.bSQLInsert || !a.gestionEnr.bFromBDD).ToArray();
                 T[] tabEnregistrementsAModifier = enregistrementsASauvegarder.Where(a => a.gestionEnr.bSQLUpdate).ToArray();
 
                 //On filtre les rec pour verifier si il faut vraiment les insérer ou faire un update.
@@ -720,7 +720,7 @@ namespace BRIDATO.SQL
             using (BRINOREL clSQLExecute = getObjetSQLPourEcritures(cnx))
             {
                 //Si l'on a pas le multiinsert sur ce SGBD on insert un à un les records.
-                if (cnx.isMultiInsert() == false) {
+                if (!cnx.isMultiInsert()) {
                     foreach (T x in enregistrements) {
                         SQLInsertEnregistrement(x, shema, cnx, bLogRequete);
                     }
@@ -1017,7 +1017,7 @@ namespace BRIDATO.SQL
             if (securite == null)
                 securite = possedeSecurite(false);
             IACDAttributSecurite[] securites = null;
-            if (securite.Value == true)
+            if (securite.Value)
                 securites = (IACDAttributSecurite[])this.GetType().
                     GetCustomAttributes(typeof(IACDAttributSecurite), true);
             
@@ -1349,7 +1349,7 @@ namespace BRIDATO.SQL
                     }
 
                     //recherche s'il n'a pas été déjà modifé par un insert update (utile quand l'on a des synchro en cascade)
-                    if (bUpdate == true)
+                    if (bUpdate)
                     {
                         //Exécution de la requete de mise à jour de la ligne dans la base               
                         string sRequete = cnx.construitRequeteUpdate(enregistrement, shemaAUtiliser);
@@ -1360,7 +1360,7 @@ namespace BRIDATO.SQL
                             cnx.getObjectSynchro().Sync(sRequete, BRIDATOSync.BRIDATOSyncTypeRq.REQ_UPDATE, enregistrement);
                         }
                     }
-                    if (bInsert == true)
+                    if (bInsert)
                     {
                         //Execution de la requete
                         string sRequete = cnx.construitRequeteInsert(enregistrement, shemaAUtiliser);
@@ -1478,7 +1478,7 @@ namespace BRIDATO.SQL
 						aBRIDATOAttributRubriqueBdd.iPos = ipocelibre;
 						ipocelibre+=1;
 						lsRubrique.Add(aBRIDATOAttributRubriqueBdd);
-						if (aBRIDATOAttributRubriqueBdd.bClePrimaire == true) {
+						if (aBRIDATOAttributRubriqueBdd.bClePrimaire) {
 							attrTableBdd.rubriqueClePrimaire = aBRIDATOAttributRubriqueBdd;
 						}
 					}
@@ -1936,7 +1936,7 @@ namespace BRIDATO.SQL
                 }
 
                 //Recursivité
-                if (enrintertrouve != null && enrintertrouve.gestionEnr != null && enrintertrouve.gestionEnr.bAnalyseSynchroBddEffectue == false)
+                if (enrintertrouve != null && enrintertrouve.gestionEnr != null && !enrintertrouve.gestionEnr.bAnalyseSynchroBddEffectue)
                 {
                     try
                     {
@@ -2133,7 +2133,7 @@ namespace BRIDATO.SQL
                 return false;
             }
 
-            if (bRetour == false)
+            if (!bRetour)
             {
                 fichierResultat.Delete();
                 fichierResultat.Refresh();
@@ -2523,7 +2523,7 @@ namespace BRIDATO.SQL
                     bExiste = clSQLRequete.Col(0) == "1";
                 }
             }
-            if (bExiste == true)
+            if (bExiste)
             {
                 return System.Text.Encoding.UTF8.GetString(getBlob(clePrimare, nomRubriqueBlob));
             }
