@@ -80,10 +80,10 @@ namespace BRIDATO.SQL
                     aSupprimer = false;
                     flux = stream;
                 }
-                else if (parametres["@file"] is FileInfo fileIndo)
+                else if (parametres["@file"] is FileInfo fichierInfo)
                 {
-                    taille = fileIndo.Length;
-                    flux = new FileStream(fileIndo.FullName, FileMode.Open, FileAccess.Read);
+                    taille = fichierInfo.Length;
+                    flux = new FileStream(fichierInfo.FullName, FileMode.Open, FileAccess.Read);
                 }
                 else if (parametres["@file"] is byte[] fichier)
                 {
@@ -334,14 +334,14 @@ namespace BRIDATO.SQL
             {
                 // Releases the partial stream and deletes any temporary file so a failed read
                 // leaves nothing behind.
-                dm(ref streamResultat, ref fichierResultat);
+                supprimeResultat(ref streamResultat, ref fichierResultat);
 
                 err_DernierMsgErreur = "Erreur dépassement mémoire lors de la récupération du document.";
                 throw new BRIDATOException(err_DernierMsgErreur);
             }
             catch (Exception ex)
             {
-                dm(ref streamResultat, ref fichierResultat);
+                supprimeResultat(ref streamResultat, ref fichierResultat);
 
                 Console.WriteLine(ex.ToString());
                 err_DernierMsgErreur = ex.Message;
@@ -359,14 +359,14 @@ namespace BRIDATO.SQL
             {
                 // The byte buffer is sent as a TEXT parameter sized to the buffer, so the query
                 // must refer to @text.
-                var tag = new MySqlParameter("@text", MySqlDbType.Text, buffer.Length);
-                tag.Value = buffer;
+                var parametreTexte = new MySqlParameter("@text", MySqlDbType.Text, buffer.Length);
+                parametreTexte.Value = buffer;
 
                 cmd.CommandText = maRequeteSQL;
                 // Parameters left on the command from an earlier call are cleared first, so @text
                 // is defined once.
                 cmd.Parameters.Clear();
-                cmd.Parameters.Add(tag);
+                cmd.Parameters.Add(parametreTexte);
 
                 cmd.ExecuteNonQuery();
 
@@ -411,10 +411,10 @@ namespace BRIDATO.SQL
 
             // The reader closes itself after the last row, so callers that loop until false need
             // not call FermerRequete.
-            bool section = dataReader.Read();
-            if (!section)
+            bool bLigneLue = dataReader.Read();
+            if (!bLigneLue)
                 dataReader.Close();
-            return section;
+            return bLigneLue;
         }
 
         public override void FermerRequete()
@@ -526,7 +526,7 @@ namespace BRIDATO.SQL
         /// Disposes the stream before deleting the file, since the open handle would otherwise
         /// block the delete; Refresh updates Exists in case the file was never created.
         /// </summary>
-        internal static void dm(ref Stream stream, ref FileInfo fichier)
+        internal static void supprimeResultat(ref Stream stream, ref FileInfo fichier)
         {
 
             stream?.Dispose();
