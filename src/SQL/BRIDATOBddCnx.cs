@@ -644,12 +644,12 @@ namespace BRIDATO.SQL
             string req = "DELETE FROM " + shemaAUtiliser.sNomTable + " WHERE ";
 
             string rubPrimaire = shemaAUtiliser.rubriqueClePrimaire.sNomRubrique;
-            object valPrimiare = shemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement);
+            object valPrimaire = shemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement);
 
             if (shemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(string))
-                req += rubPrimaire + "=" + chs.Quote(valPrimiare.ToString());
+                req += rubPrimaire + "=" + chs.Quote(valPrimaire.ToString());
             else
-                req += rubPrimaire + "=" + valPrimiare.ToString();
+                req += rubPrimaire + "=" + valPrimaire.ToString();
 
             return req;
         }
@@ -672,11 +672,11 @@ namespace BRIDATO.SQL
             for (int i = 0; i < enregistrements.Count(); i++)
             {
                 var enregistrement = enregistrements[i];
-                object valPrimiare = shemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement);
+                object valPrimaire = shemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement);
                 if (shemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(string))
-                    req += chs.Quote(valPrimiare.ToString());
+                    req += chs.Quote(valPrimaire.ToString());
                 else
-                    req += valPrimiare.ToString();
+                    req += valPrimaire.ToString();
                 if (i<enregistrements.Count()-1)
                 { req += ","; }
             }

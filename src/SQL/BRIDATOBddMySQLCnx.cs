@@ -187,9 +187,9 @@ namespace BRIDATO.SQL
                 int erreur = mex.Number;
                 if (mex.InnerException != null)
                 {
-                    MySqlException odbcx = mex.InnerException as MySqlException;
-                    if (odbcx != null)
-                        erreur = odbcx.Number;
+                    MySqlException mexInterne = mex.InnerException as MySqlException;
+                    if (mexInterne != null)
+                        erreur = mexInterne.Number;
                 }
 
                 err_DernierMsgErreur = mex.Message;
@@ -819,7 +819,7 @@ namespace BRIDATO.SQL
                 {
                     while (szlQuery.Suivant())
                     {
-                        string scuurdate = szlQuery.Col(0);
+                        string scurdate = szlQuery.Col(0);
                         string scurtime = szlQuery.Col(1);
 
                         scurtime = scurtime.Split('.')[0];
@@ -827,7 +827,7 @@ namespace BRIDATO.SQL
                         {
                             scurtime = "0" + scurtime;
                         }
-                        retour = BRIDATODate.DateChaineVersDateTime(scuurdate + scurtime, BRIDATODate.Format.AAAAMMJJHHMMSS);
+                        retour = BRIDATODate.DateChaineVersDateTime(scurdate + scurtime, BRIDATODate.Format.AAAAMMJJHHMMSS);
                     }
                 }
             }
