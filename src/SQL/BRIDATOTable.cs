@@ -438,14 +438,14 @@ namespace BRIDATO.SQL
         {
             List<BRIDATOBddCnx.TableLock> lsTblLockAnte = new List<BRIDATOBddCnx.TableLock>();
             if (shemaAUtiliser.tabTables != null)
-                foreach (BRIDATOAttributTableBdd y in shemaAUtiliser.tabTables)
+                foreach (BRIDATOAttributTableBdd tableLiee in shemaAUtiliser.tabTables)
                 {
                     BRIDATOBddCnx.TableLock tblLockNew = new BRIDATOBddCnx.TableLock();
-                    tblLockNew.snomTable = y.sNomTable;
-                    tblLockNew.snomAlias = y.sNomAlias;
+                    tblLockNew.snomTable = tableLiee.sNomTable;
+                    tblLockNew.snomAlias = tableLiee.sNomAlias;
                     tblLockNew.write = write;
                     lsTblLockAnte.Add(tblLockNew);
-                    lsTblLockAnte.AddRange(Lockshema(y,write));
+                    lsTblLockAnte.AddRange(Lockshema(tableLiee,write));
                 }
             return lsTblLockAnte.ToArray();
         }
@@ -453,13 +453,13 @@ namespace BRIDATO.SQL
         {
             List<BRIDATOBddCnx.TableLock> lsTblLockAnte = new List<BRIDATOBddCnx.TableLock>();
             if (shemaAUtiliser.tabTables != null)
-                foreach (BRIDATOAttributTableBdd y in shemaAUtiliser.tabTables)
+                foreach (BRIDATOAttributTableBdd tableLiee in shemaAUtiliser.tabTables)
                 {
                     BRIDATOBddCnx.TableLock tblLockNew = new BRIDATOBddCnx.TableLock();
-                    tblLockNew.snomTable = y.sNomTable;
-                    tblLockNew.snomAlias = y.sNomAlias;
+                    tblLockNew.snomTable = tableLiee.sNomTable;
+                    tblLockNew.snomAlias = tableLiee.sNomAlias;
                     lsTblLockAnte.Add(tblLockNew);
-                    lsTblLockAnte.AddRange(UnLockshema(y));
+                    lsTblLockAnte.AddRange(UnLockshema(tableLiee));
                 }
             return lsTblLockAnte.ToArray();
         }
@@ -1694,8 +1694,8 @@ namespace BRIDATO.SQL
                 foreach (BRIDATOAttributTableBdd SubTableN1 in schemaAUtiliser.tabTables)
                 {
                     object objEncours;
-                    int iPosCourance = (SubTableN1.positionClePrimaire + ipos);
-                    object temp = clsql.bdd.readDataReader(iPosCourance);
+                    int iPosCourante = (SubTableN1.positionClePrimaire + ipos);
+                    object temp = clsql.bdd.readDataReader(iPosCourante);
                     bool bAvancePompt = true;
                     if (temp != null)
                     {
@@ -1851,14 +1851,14 @@ namespace BRIDATO.SQL
                             BRIDATOAttributTableBdd ereftable = schemaReferenceAUtiliser.tabTables[ipos];
                             BRIDATOAttributTableBdd eenrtable = schemaEnregistrement.tabTables[ipos];
 
-                            bool blag = false;
+                            bool bCleModifiee = false;
                             foreach (BRIDATOAttributCleExterneBdd cle in enregistrement.gestionEnr.tabClesExternesModifies)
                             {
-                                blag = eenrtable.conditionJointure.property == cle.property;
-                                if (blag)
+                                bCleModifiee = eenrtable.conditionJointure.property == cle.property;
+                                if (bCleModifiee)
                                     break;
                             }
-                            if (!blag && (BRIDATOEnr)ereftable.conditionJointure.property.GetValue(enregistrementReference) == oelement)
+                            if (!bCleModifiee && (BRIDATOEnr)ereftable.conditionJointure.property.GetValue(enregistrementReference) == oelement)
                             {
                                 eenrtable.conditionJointure.property.SetValue(enregistrement, oelement);
                                 break;
@@ -2331,9 +2331,9 @@ namespace BRIDATO.SQL
                 }
                 else
                 {
-                    using (MemoryStream Stream = new MemoryStream())
+                    using (MemoryStream memoire = new MemoryStream())
                     {
-                        TraiterFlux(Stream);
+                        TraiterFlux(memoire);
                     }
                 }
             }
@@ -2405,9 +2405,9 @@ namespace BRIDATO.SQL
                 }
                 else
                 {
-                    using (MemoryStream Stream = new MemoryStream())
+                    using (MemoryStream memoire = new MemoryStream())
                     {
-                        TraiterFlux(Stream);
+                        TraiterFlux(memoire);
                     }
                 }
             }
@@ -2507,10 +2507,10 @@ namespace BRIDATO.SQL
         /// <summary>
         /// Permet de récupérer le code de délocalisation d'un blob.
         /// </summary>
-        /// <param name="clePrimare">La clé primaire de l'enregistrement à mettre à jour.</param>
+        /// <param name="clePrimaire">La clé primaire de l'enregistrement à mettre à jour.</param>
         /// <param name="nomRubriqueBlob">Le nom de la rubrique dans laquelle est le blob.</param>
         /// <returns>Renvoi le code de délocalisation s'il existe, string.empty sinon.</returns>
-        protected string getCodeDeloc(Int64 clePrimare, string nomRubriqueBlob)
+        protected string getCodeDeloc(Int64 clePrimaire, string nomRubriqueBlob)
         {
             bool bExiste = false;
             //paramètres
@@ -2518,14 +2518,14 @@ namespace BRIDATO.SQL
             {
                 string sRequete = string.Format("SELECT (left({0},10)={1}) FROM {2} WHERE {3}={4}",
                 nomRubriqueBlob.ToUpper(), nomRubriqueBlob,
-                shema.sNomTable, shema.rubriqueClePrimaire.sNomRubrique, clePrimare);
+                shema.sNomTable, shema.rubriqueClePrimaire.sNomRubrique, clePrimaire);
                 if (clSQLRequete.Exec(sRequete) && clSQLRequete.Suivant()) {
                     bExiste = clSQLRequete.Col(0) == "1";
                 }
             }
             if (bExiste)
             {
-                return System.Text.Encoding.UTF8.GetString(getBlob(clePrimare, nomRubriqueBlob));
+                return System.Text.Encoding.UTF8.GetString(getBlob(clePrimaire, nomRubriqueBlob));
             }
             return string.Empty;
         }
