@@ -478,12 +478,12 @@ namespace BRIDATO.SQL
             if (bLogRequete)
             {
                 Lock();
-                Dictionary<string, BRIDATOEnr> HashOldRecordsPostUplate;
+                Dictionary<string, BRIDATOEnr> HashOldRecordsPostUpdate;
                 try
                 {
                     SQLSelectEnregistrements(condition);//Retrieve les enregistrements
 
-                    HashOldRecordsPostUplate = schemaAUtiliser.enregistrements;
+                    HashOldRecordsPostUpdate = schemaAUtiliser.enregistrements;
                     using (BRINOREL clSQLExecute = getObjetSQLPourEcritures(cnxAUtiliser))
                     {
                         //Execution de la requete
@@ -500,13 +500,13 @@ namespace BRIDATO.SQL
                 foreach (BRIDATOEnr oNewEnr in schemaAUtiliser.enregistrements.Values)
                 {
                     BRIDATOEnr oOldEnr;
-                    if (HashOldRecordsPostUplate.TryGetValue(oNewEnr.ToString(), out oOldEnr))
+                    if (HashOldRecordsPostUpdate.TryGetValue(oNewEnr.ToString(), out oOldEnr))
                     {
                         //MAJ des MODIFS
                         copieEnrToEnr(oOldEnr, shema, oNewEnr, shema, cnx);
                     }
                 }
-                BRIDATOEnr[] EnsSelectionA = HashOldRecordsPostUplate.Values.Where(a => a.gestionEnr.bSQLUpdate).ToArray();
+                BRIDATOEnr[] EnsSelectionA = HashOldRecordsPostUpdate.Values.Where(a => a.gestionEnr.bSQLUpdate).ToArray();
                 foreach (BRIDATOEnr eref in EnsSelectionA)
                 {
                     string sRequete = cnx.construitRequeteUpdate(eref, shema);
@@ -672,11 +672,11 @@ namespace BRIDATO.SQL
                 clSQLExecute.ExecClose(sRequete);
 
                 int iempty = 0;
-                long iempty2 = 0;//Cast en long necessaire
+                long lempty = 0;//Cast en long necessaire
                 //MAJ des clés primaire des enregistrements insérés dans la BDD
                 if (schemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(int) || schemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(Int64))
                 {
-                    if (iempty.Equals(schemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement)) || iempty2.Equals(schemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement)))
+                    if (iempty.Equals(schemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement)) || lempty.Equals(schemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement)))
                     {
                         object lastid = Convert.ChangeType(clSQLExecute.bdd.getLastInsertId(), shema.rubriqueClePrimaire.property.FieldType);
                         //Mise à jour de la clé primaire dans l'enregistrement
