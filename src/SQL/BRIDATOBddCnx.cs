@@ -890,8 +890,7 @@ namespace BRIDATO.SQL
                 presult = " WHERE " + psCondition;
             else
                 presult = "";
-            presult = transformeNomTableEnAlias(shemaAUtiliser, presult);
-            return presult;
+            return transformeNomTableEnAlias(shemaAUtiliser, presult);
         }
 
         // Récupère une string contenant la liste des rubriques en fonction du schéma passé en paramètre
@@ -1021,9 +1020,7 @@ namespace BRIDATO.SQL
 /// <returns>la phrase SQL avec le nom des tables remplacés par l'alias</returns>
         internal static string transformeNomTableEnAlias(BRIDATOAttributTableBdd shemaAUtiliser, string p)
         {
-            string resultat = p;
-
-            resultat = shemaAUtiliser.replaceTable(resultat);
+            string resultat = shemaAUtiliser.replaceTable(p);
             foreach (BRIDATOAttributTableBdd nextSchema in shemaAUtiliser.tabTables)
             {
                 resultat = transformeNomTableEnAlias(nextSchema, resultat);
