@@ -768,11 +768,11 @@ namespace BRIDATO.SQL
             // it after the update.
             if (sql == null)
                 using (sql = new BRIDATOBddMySQL(_cnx))
-                    dp();
+                    mettreAJourHotes();
             else
-                dp();
+                mettreAJourHotes();
 
-            void dp()
+            void mettreAJourHotes()
             {
                 // Only accounts on these four hosts are updated. Rows for other hosts keep their
                 // password.
