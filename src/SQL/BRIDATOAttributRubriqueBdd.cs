@@ -38,7 +38,7 @@ namespace BRIDATO.SQL
         public int VersionBase;
 
         /// <summary>
-        /// Dernière valeur de l'attribut ; rien ne la lit encore
+        /// Taille de la rubrique ; rien ne la lit encore
         /// </summary>
         public int iTaille;
 
