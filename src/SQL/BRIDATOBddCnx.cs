@@ -644,12 +644,12 @@ namespace BRIDATO.SQL
             string req = "DELETE FROM " + shemaAUtiliser.sNomTable + " WHERE ";
 
             string rubPrimaire = shemaAUtiliser.rubriqueClePrimaire.sNomRubrique;
-            object valPrimiare = shemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement);
+            object valPrimaire = shemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement);
 
             if (shemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(string))
-                req += rubPrimaire + "=" + chs.Quote(valPrimiare.ToString());
+                req += rubPrimaire + "=" + chs.Quote(valPrimaire.ToString());
             else
-                req += rubPrimaire + "=" + valPrimiare.ToString();
+                req += rubPrimaire + "=" + valPrimaire.ToString();
 
             return req;
         }
@@ -672,11 +672,11 @@ namespace BRIDATO.SQL
             for (int i = 0; i < enregistrements.Count(); i++)
             {
                 var enregistrement = enregistrements[i];
-                object valPrimiare = shemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement);
+                object valPrimaire = shemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement);
                 if (shemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(string))
-                    req += chs.Quote(valPrimiare.ToString());
+                    req += chs.Quote(valPrimaire.ToString());
                 else
-                    req += valPrimiare.ToString();
+                    req += valPrimaire.ToString();
                 if (i<enregistrements.Count()-1)
                 { req += ","; }
             }
@@ -763,7 +763,7 @@ namespace BRIDATO.SQL
             }
             else if (shemaAUtiliser.rubriqueClePrimaire!=null)//pour ne pas générer d'erreur si chargement par service
             {
-                if (shemaAUtiliser.rubriqueClePrimaire.bAvecAliasDeTable == true)
+                if (shemaAUtiliser.rubriqueClePrimaire.bAvecAliasDeTable)
                     requete.AppendFormat(" ORDER BY {0}.{1}", shemaAUtiliser.sNomAlias, shemaAUtiliser.rubriqueClePrimaire.sNomRubrique);
                 else
                     requete.AppendFormat(" ORDER BY {0}", shemaAUtiliser.rubriqueClePrimaire.sNomRubrique);
@@ -890,8 +890,7 @@ namespace BRIDATO.SQL
                 presult = " WHERE " + psCondition;
             else
                 presult = "";
-            presult = transformeNomTableEnAlias(shemaAUtiliser, presult);
-            return presult;
+            return transformeNomTableEnAlias(shemaAUtiliser, presult);
         }
 
         // Récupère une string contenant la liste des rubriques en fonction du schéma passé en paramètre
@@ -902,7 +901,7 @@ namespace BRIDATO.SQL
             {
                 if ((this.RecupererVersionBase() == 0) || (rubrique.VersionBase <= this.RecupererVersionBase()))
                 {
-                    if (rubrique.bAvecAliasDeTable == true)
+                    if (rubrique.bAvecAliasDeTable)
                         psql.AppendFormat(",{0}.{1}", schema.sNomAlias, rubrique.sNomRubrique);
                     else
                         psql.AppendFormat(",{0}", rubrique.sNomRubrique);
@@ -934,7 +933,7 @@ namespace BRIDATO.SQL
             BRIDATOChaineSQL chs = new BRIDATOChaineSQL(this);
             foreach (BRIDATOAttributRubriqueBdd rubV in shemaAUtiliser.tabRubrique)
             {
-                if (enr.gestionEnr.isRubriqueModifiee(rubV.sNomRubrique) == true)
+                if (enr.gestionEnr.isRubriqueModifiee(rubV.sNomRubrique))
                 {
                     if ((RecupererVersionBase() == 0) || (rubV.VersionBase <= RecupererVersionBase()))
                     {
@@ -1021,9 +1020,7 @@ namespace BRIDATO.SQL
 /// <returns>la phrase SQL avec le nom des tables remplacés par l'alias</returns>
         internal static string transformeNomTableEnAlias(BRIDATOAttributTableBdd shemaAUtiliser, string p)
         {
-            string resultat = p;
-
-            resultat = shemaAUtiliser.replaceTable(resultat);
+            string resultat = shemaAUtiliser.replaceTable(p);
             foreach (BRIDATOAttributTableBdd nextSchema in shemaAUtiliser.tabTables)
             {
                 resultat = transformeNomTableEnAlias(nextSchema, resultat);

@@ -80,10 +80,10 @@ namespace BRIDATO.SQL
                     aSupprimer = false;
                     flux = stream;
                 }
-                else if (parametres["@file"] is FileInfo fileIndo)
+                else if (parametres["@file"] is FileInfo fichierInfo)
                 {
-                    taille = fileIndo.Length;
-                    flux = new FileStream(fileIndo.FullName, FileMode.Open, FileAccess.Read);
+                    taille = fichierInfo.Length;
+                    flux = new FileStream(fichierInfo.FullName, FileMode.Open, FileAccess.Read);
                 }
                 else if (parametres["@file"] is byte[] fichier)
                 {
@@ -95,7 +95,7 @@ namespace BRIDATO.SQL
                     throw new BRIDATOException("Type inconnu du paramètre @file de la requête blob.");
                 }
 
-                long tailleAutorisee = Convert.ToInt64(((BRIDATOBddMySQLCnx)cnx).getVariable("max_allowed_packet"));
+                long tailleAutorisee = Convert.ToInt64(cnx.getVariable("max_allowed_packet"));
                 // A value of zero or less for max_allowed_packet disables the check; otherwise a
                 // file larger than the server packet limit is refused before any data is sent.
                 if ((tailleAutorisee > 0) && (tailleAutorisee < taille))
@@ -189,7 +189,7 @@ namespace BRIDATO.SQL
 
                 while (true)
                 {
-                    ((MySqlParameter)cmd.Parameters["@begin"]).Value = debut;
+                    cmd.Parameters["@begin"].Value = debut;
 
                     dataReader = cmd.ExecuteReader();
                     // No row means the record was not found; bytes already copied to outStream by
@@ -221,8 +221,8 @@ namespace BRIDATO.SQL
                         dataReader.Close();
                     }
 
-                    // Moves to the next chunk; with pas = 1048576 the offsets are 1, 1048577,
-                    // 2097153 and so on.
+                    // Moves to the next chunk; with pas = 16777216 the offsets are 1, 16777217,
+                    // 33554433 and so on.
                     debut += pas;
                 }
 
@@ -241,7 +241,7 @@ namespace BRIDATO.SQL
             }
         }
 
-        public override bool ExecRecupererBlob(string requeteSQL, Dictionary<string, object> parametres, out Stream streamResultat, out FileInfo fichierResultat, int limiteMemoire = 16777216)
+        public override bool ExecRecupererBlob(string requeteSQL, Dictionary<string, object> parametres, out Stream streamResultat, out FileInfo fichierResultat, int limiteMemoire = LimiteMemoireBlob)
         {
             streamResultat = null;
             fichierResultat = null;
@@ -257,9 +257,9 @@ namespace BRIDATO.SQL
 
                 int pas = LimiteMemoireBlob;
                 int debut = 1;
-                // The limit can never exceed the chunk size, so with a step of 4 MB and the
-                // default 16 MB, any first chunk of 4 MB or more sends the result to a temporary
-                // file.
+                // The limit can never exceed the chunk size, so with a step of 16 MB a larger
+                // limit acts as 16 MB: any first chunk of 16 MB or more sends the result to a
+                // temporary file.
                 limiteMemoire = Math.Min(pas, limiteMemoire);
                 cmd.Parameters.AddWithValue("@begin", debut);
                 cmd.Parameters.AddWithValue("@size", pas);
@@ -275,7 +275,7 @@ namespace BRIDATO.SQL
 
                 while (true)
                 {
-                    ((MySqlParameter)cmd.Parameters["@begin"]).Value = debut;
+                    cmd.Parameters["@begin"].Value = debut;
 
                     dataReader = cmd.ExecuteReader();
                     if (!dataReader.HasRows)
@@ -334,14 +334,14 @@ namespace BRIDATO.SQL
             {
                 // Releases the partial stream and deletes any temporary file so a failed read
                 // leaves nothing behind.
-                dm(ref streamResultat, ref fichierResultat);
+                supprimeResultat(ref streamResultat, ref fichierResultat);
 
                 err_DernierMsgErreur = "Erreur dépassement mémoire lors de la récupération du document.";
                 throw new BRIDATOException(err_DernierMsgErreur);
             }
             catch (Exception ex)
             {
-                dm(ref streamResultat, ref fichierResultat);
+                supprimeResultat(ref streamResultat, ref fichierResultat);
 
                 Console.WriteLine(ex.ToString());
                 err_DernierMsgErreur = ex.Message;
@@ -359,14 +359,14 @@ namespace BRIDATO.SQL
             {
                 // The byte buffer is sent as a TEXT parameter sized to the buffer, so the query
                 // must refer to @text.
-                var tag = new MySqlParameter("@text", MySqlDbType.Text, buffer.Length);
-                tag.Value = buffer;
+                var parametreTexte = new MySqlParameter("@text", MySqlDbType.Text, buffer.Length);
+                parametreTexte.Value = buffer;
 
                 cmd.CommandText = maRequeteSQL;
                 // Parameters left on the command from an earlier call are cleared first, so @text
                 // is defined once.
                 cmd.Parameters.Clear();
-                cmd.Parameters.Add(tag);
+                cmd.Parameters.Add(parametreTexte);
 
                 cmd.ExecuteNonQuery();
 
@@ -411,10 +411,10 @@ namespace BRIDATO.SQL
 
             // The reader closes itself after the last row, so callers that loop until false need
             // not call FermerRequete.
-            bool section = dataReader.Read();
-            if (!section)
+            bool bLigneLue = dataReader.Read();
+            if (!bLigneLue)
                 dataReader.Close();
-            return section;
+            return bLigneLue;
         }
 
         public override void FermerRequete()
@@ -456,7 +456,7 @@ namespace BRIDATO.SQL
 
         public override long getLastInsertId()
         {
-            return (long)cmd.LastInsertedId;
+            return cmd.LastInsertedId;
         }
 
         public override object readDataReader(int iindex)
@@ -526,7 +526,7 @@ namespace BRIDATO.SQL
         /// Disposes the stream before deleting the file, since the open handle would otherwise
         /// block the delete; Refresh updates Exists in case the file was never created.
         /// </summary>
-        internal static void dm(ref Stream stream, ref FileInfo fichier)
+        internal static void supprimeResultat(ref Stream stream, ref FileInfo fichier)
         {
 
             stream?.Dispose();

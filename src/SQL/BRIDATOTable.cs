@@ -181,10 +181,10 @@ namespace BRIDATO.SQL
 		/// </summary>
 		public T PremierEnregistrementOuNull()
 		{
-			if (premierEnregistrementExist() == false) {
+			if (!premierEnregistrementExist()) {
 				return null;
 			}
-			return enregistrements[(0)];
+			return enregistrements[0];
 		}
 
 		/// <summary>
@@ -197,7 +197,7 @@ namespace BRIDATO.SQL
 		{
 			enr = default(T);
 			if (premierEnregistrementExist()) {
-				enr = enregistrements[(0)];
+				enr = enregistrements[0];
 			}
 			return enr != null;
 		}
@@ -249,7 +249,7 @@ namespace BRIDATO.SQL
 					return schemaPosTableLink.enregistrements.Values.Cast<BRIDATOEnr>().ToArray();
 				}
 			}
-			return (BRIDATOEnr[])null;
+			return null;
 		}
 		/// <summary>
 		/// Complète le tableau contenant l'ensemble des records d'une table liée.
@@ -438,14 +438,14 @@ namespace BRIDATO.SQL
         {
             List<BRIDATOBddCnx.TableLock> lsTblLockAnte = new List<BRIDATOBddCnx.TableLock>();
             if (shemaAUtiliser.tabTables != null)
-                foreach (BRIDATOAttributTableBdd y in shemaAUtiliser.tabTables)
+                foreach (BRIDATOAttributTableBdd tableLiee in shemaAUtiliser.tabTables)
                 {
                     BRIDATOBddCnx.TableLock tblLockNew = new BRIDATOBddCnx.TableLock();
-                    tblLockNew.snomTable = y.sNomTable;
-                    tblLockNew.snomAlias = y.sNomAlias;
+                    tblLockNew.snomTable = tableLiee.sNomTable;
+                    tblLockNew.snomAlias = tableLiee.sNomAlias;
                     tblLockNew.write = write;
                     lsTblLockAnte.Add(tblLockNew);
-                    lsTblLockAnte.AddRange(Lockshema(y,write));
+                    lsTblLockAnte.AddRange(Lockshema(tableLiee,write));
                 }
             return lsTblLockAnte.ToArray();
         }
@@ -453,13 +453,13 @@ namespace BRIDATO.SQL
         {
             List<BRIDATOBddCnx.TableLock> lsTblLockAnte = new List<BRIDATOBddCnx.TableLock>();
             if (shemaAUtiliser.tabTables != null)
-                foreach (BRIDATOAttributTableBdd y in shemaAUtiliser.tabTables)
+                foreach (BRIDATOAttributTableBdd tableLiee in shemaAUtiliser.tabTables)
                 {
                     BRIDATOBddCnx.TableLock tblLockNew = new BRIDATOBddCnx.TableLock();
-                    tblLockNew.snomTable = y.sNomTable;
-                    tblLockNew.snomAlias = y.sNomAlias;
+                    tblLockNew.snomTable = tableLiee.sNomTable;
+                    tblLockNew.snomAlias = tableLiee.sNomAlias;
                     lsTblLockAnte.Add(tblLockNew);
-                    lsTblLockAnte.AddRange(UnLockshema(y));
+                    lsTblLockAnte.AddRange(UnLockshema(tableLiee));
                 }
             return lsTblLockAnte.ToArray();
         }
@@ -478,12 +478,12 @@ namespace BRIDATO.SQL
             if (bLogRequete)
             {
                 Lock();
-                Dictionary<string, BRIDATOEnr> HashOldRecordsPostUplate;
+                Dictionary<string, BRIDATOEnr> HashOldRecordsPostUpdate;
                 try
                 {
                     SQLSelectEnregistrements(condition);//Retrieve les enregistrements
 
-                    HashOldRecordsPostUplate = schemaAUtiliser.enregistrements;
+                    HashOldRecordsPostUpdate = schemaAUtiliser.enregistrements;
                     using (BRINOREL clSQLExecute = getObjetSQLPourEcritures(cnxAUtiliser))
                     {
                         //Execution de la requete
@@ -500,13 +500,13 @@ namespace BRIDATO.SQL
                 foreach (BRIDATOEnr oNewEnr in schemaAUtiliser.enregistrements.Values)
                 {
                     BRIDATOEnr oOldEnr;
-                    if (HashOldRecordsPostUplate.TryGetValue(oNewEnr.ToString(), out oOldEnr))
+                    if (HashOldRecordsPostUpdate.TryGetValue(oNewEnr.ToString(), out oOldEnr))
                     {
                         //MAJ des MODIFS
                         copieEnrToEnr(oOldEnr, shema, oNewEnr, shema, cnx);
                     }
                 }
-                BRIDATOEnr[] EnsSelectionA = HashOldRecordsPostUplate.Values.Where(a => a.gestionEnr.bSQLUpdate).ToArray();
+                BRIDATOEnr[] EnsSelectionA = HashOldRecordsPostUpdate.Values.Where(a => a.gestionEnr.bSQLUpdate).ToArray();
                 foreach (BRIDATOEnr eref in EnsSelectionA)
                 {
                     string sRequete = cnx.construitRequeteUpdate(eref, shema);
@@ -594,7 +594,7 @@ namespace BRIDATO.SQL
             {
                 foreach (T rec in enregistrementsASauvegarder)
                 {
-                    if (rec.gestionEnr.bFromBDD == false)
+                    if (!rec.gestionEnr.bFromBDD)
                     {
                         if (this.shema.rubriqueClePrimaire.property.FieldType == typeof(string))
                         {
@@ -612,7 +612,7 @@ namespace BRIDATO.SQL
             else
             {
                 //Séparation des enregistrements
-                T[] tabEnregistrementsAInserer = enregistrementsASauvegarder.Where(a => a.gestionEnr.bSQLInsert || a.gestionEnr.bFromBDD == false).ToArray();
+                T[] tabEnregistrementsAInserer = enregistrementsASauvegarder.Where(a => a.gestionEnr.bSQLInsert || !a.gestionEnr.bFromBDD).ToArray();
                 T[] tabEnregistrementsAModifier = enregistrementsASauvegarder.Where(a => a.gestionEnr.bSQLUpdate).ToArray();
 
                 //On filtre les rec pour verifier si il faut vraiment les insérer ou faire un update.
@@ -626,7 +626,7 @@ namespace BRIDATO.SQL
                     }
                     if (!rec.isValide())
                     {
-                        rec.gestionEnr.delencheBRIDATOException();
+                        rec.gestionEnr.declencheBRIDATOException();
                     }
                     remplieValeursCleEtrangereEntite(rec, shema, cnx);
                 }
@@ -663,7 +663,7 @@ namespace BRIDATO.SQL
             //Verification si l'objet est valide au moment de la sauvegarde
             if (!enregistrement.isValide())
             {
-                enregistrement.gestionEnr.delencheBRIDATOException();
+                enregistrement.gestionEnr.declencheBRIDATOException();
             }
             using (BRINOREL clSQLExecute = getObjetSQLPourEcritures(cnxAUtiliser))
             {
@@ -672,11 +672,11 @@ namespace BRIDATO.SQL
                 clSQLExecute.ExecClose(sRequete);
 
                 int iempty = 0;
-                long iempty2 = 0;//Cast en long necessaire
+                long lempty = 0;//Cast en long necessaire
                 //MAJ des clés primaire des enregistrements insérés dans la BDD
                 if (schemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(int) || schemaAUtiliser.rubriqueClePrimaire.property.FieldType == typeof(Int64))
                 {
-                    if (iempty.Equals(schemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement)) || iempty2.Equals(schemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement)))
+                    if (iempty.Equals(schemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement)) || lempty.Equals(schemaAUtiliser.rubriqueClePrimaire.property.GetValue(enregistrement)))
                     {
                         object lastid = Convert.ChangeType(clSQLExecute.bdd.getLastInsertId(), shema.rubriqueClePrimaire.property.FieldType);
                         //Mise à jour de la clé primaire dans l'enregistrement
@@ -714,13 +714,13 @@ namespace BRIDATO.SQL
                 remplieValeursCleEtrangereEntite(rec, schemaAUtiliser, cnx);
                 if (!rec.isValide())
                 {
-                    rec.gestionEnr.delencheBRIDATOException();
+                    rec.gestionEnr.declencheBRIDATOException();
                 }
             }
             using (BRINOREL clSQLExecute = getObjetSQLPourEcritures(cnx))
             {
                 //Si l'on a pas le multiinsert sur ce SGBD on insert un à un les records.
-                if (cnx.isMultiInsert() == false) {
+                if (!cnx.isMultiInsert()) {
                     foreach (T x in enregistrements) {
                         SQLInsertEnregistrement(x, shema, cnx, bLogRequete);
                     }
@@ -781,7 +781,7 @@ namespace BRIDATO.SQL
 
             if (!enregistrement.isValide())
             {
-                enregistrement.gestionEnr.delencheBRIDATOException();
+                enregistrement.gestionEnr.declencheBRIDATOException();
             }
             using (BRINOREL clSQLExecute = getObjetSQLPourEcritures(cnxAUtiliser))
             {
@@ -1017,7 +1017,7 @@ namespace BRIDATO.SQL
             if (securite == null)
                 securite = possedeSecurite(false);
             IACDAttributSecurite[] securites = null;
-            if (securite.Value == true)
+            if (securite.Value)
                 securites = (IACDAttributSecurite[])this.GetType().
                     GetCustomAttributes(typeof(IACDAttributSecurite), true);
             
@@ -1215,7 +1215,7 @@ namespace BRIDATO.SQL
                 if (!enrTemp.gestionEnr.bSQLDelete) {
                     //Verification si l'objet est valide au moment de la sauvegarde
                     if (!enrTemp.isValide()) {
-                        enrTemp.gestionEnr.delencheBRIDATOException();
+                        enrTemp.gestionEnr.declencheBRIDATOException();
                     }
                 }
             }
@@ -1345,11 +1345,11 @@ namespace BRIDATO.SQL
                     //Verification si l'objet est valide au moment de la sauvegarde
                     if (!enregistrement.isValide())
                     {
-                        enregistrement.gestionEnr.delencheBRIDATOException();
+                        enregistrement.gestionEnr.declencheBRIDATOException();
                     }
 
                     //recherche s'il n'a pas été déjà modifé par un insert update (utile quand l'on a des synchro en cascade)
-                    if (bUpdate == true)
+                    if (bUpdate)
                     {
                         //Exécution de la requete de mise à jour de la ligne dans la base               
                         string sRequete = cnx.construitRequeteUpdate(enregistrement, shemaAUtiliser);
@@ -1360,7 +1360,7 @@ namespace BRIDATO.SQL
                             cnx.getObjectSynchro().Sync(sRequete, BRIDATOSync.BRIDATOSyncTypeRq.REQ_UPDATE, enregistrement);
                         }
                     }
-                    if (bInsert == true)
+                    if (bInsert)
                     {
                         //Execution de la requete
                         string sRequete = cnx.construitRequeteInsert(enregistrement, shemaAUtiliser);
@@ -1444,7 +1444,7 @@ namespace BRIDATO.SQL
 			if (attrTabl.Count() == 0) {
 				throw new BRIDATOException("Erreur description type " + typeT + " aucun attribut BRIDATOTableBdd trouvé.");
 			}
-			//Récupération de l'attribut BRIDATOTableBdd rattaché au Type (aucun intêret avoir plusieurs car on ne peut pas avoir le même gap classe pour 2 nom de tables différents)
+			//Récupération de l'attribut BRIDATOTableBdd rattaché au Type (aucun intêret avoir plusieurs car on ne peut pas avoir la même classe pour 2 nom de tables différents)
 			BRIDATOAttributTableBdd attrTableBdd = attrTabl[0];
 			if (barchive) {
 				attrTableBdd.setModeArchive();
@@ -1478,7 +1478,7 @@ namespace BRIDATO.SQL
 						aBRIDATOAttributRubriqueBdd.iPos = ipocelibre;
 						ipocelibre+=1;
 						lsRubrique.Add(aBRIDATOAttributRubriqueBdd);
-						if (aBRIDATOAttributRubriqueBdd.bClePrimaire == true) {
+						if (aBRIDATOAttributRubriqueBdd.bClePrimaire) {
 							attrTableBdd.rubriqueClePrimaire = aBRIDATOAttributRubriqueBdd;
 						}
 					}
@@ -1694,8 +1694,8 @@ namespace BRIDATO.SQL
                 foreach (BRIDATOAttributTableBdd SubTableN1 in schemaAUtiliser.tabTables)
                 {
                     object objEncours;
-                    int iPosCourance = (SubTableN1.positionClePrimaire + ipos);
-                    object temp = clsql.bdd.readDataReader(iPosCourance);
+                    int iPosCourante = (SubTableN1.positionClePrimaire + ipos);
+                    object temp = clsql.bdd.readDataReader(iPosCourante);
                     bool bAvancePompt = true;
                     if (temp != null)
                     {
@@ -1839,26 +1839,26 @@ namespace BRIDATO.SQL
                 rubrique.property.SetValue(enregistrementReference, rubrique.property.GetValue(enregistrement));
             foreach (PropertyInfo pinfo in enregistrementReference.GetType().GetProperties().Where(a => a.GetSetMethod() != null))
             {
-                object oelement = pinfo.GetValue((object)enregistrement, null);
+                object oelement = pinfo.GetValue(enregistrement, null);
                 if (oelement == null)
                 {
-                    oelement = pinfo.GetValue((object)enregistrementReference, null);
+                    oelement = pinfo.GetValue(enregistrementReference, null);
                     if (oelement is BRIDATOEnr)
                     {
                         for (int ipos = 0; ipos < schemaEnregistrement.tabTables.Count(); ipos++)
                         {
 
-                            BRIDATOAttributTableBdd ereftable = (BRIDATOAttributTableBdd)schemaReferenceAUtiliser.tabTables[ipos];
-                            BRIDATOAttributTableBdd eenrtable = (BRIDATOAttributTableBdd)schemaEnregistrement.tabTables[ipos];
+                            BRIDATOAttributTableBdd ereftable = schemaReferenceAUtiliser.tabTables[ipos];
+                            BRIDATOAttributTableBdd eenrtable = schemaEnregistrement.tabTables[ipos];
 
-                            bool blag = false;
+                            bool bCleModifiee = false;
                             foreach (BRIDATOAttributCleExterneBdd cle in enregistrement.gestionEnr.tabClesExternesModifies)
                             {
-                                blag = eenrtable.conditionJointure.property == cle.property;
-                                if (blag)
+                                bCleModifiee = eenrtable.conditionJointure.property == cle.property;
+                                if (bCleModifiee)
                                     break;
                             }
-                            if (!blag && (BRIDATOEnr)ereftable.conditionJointure.property.GetValue(enregistrementReference) == oelement)
+                            if (!bCleModifiee && (BRIDATOEnr)ereftable.conditionJointure.property.GetValue(enregistrementReference) == oelement)
                             {
                                 eenrtable.conditionJointure.property.SetValue(enregistrement, oelement);
                                 break;
@@ -1868,14 +1868,14 @@ namespace BRIDATO.SQL
                     }
                     else
                     {
-                        pinfo.SetValue((object)enregistrementReference, null, null);
+                        pinfo.SetValue(enregistrementReference, null, null);
                     }
                 }
                 else
                 {
                     if (!(oelement is BRIDATOEnr))
                     {
-                        pinfo.SetValue((object)enregistrementReference, oelement, null);
+                        pinfo.SetValue(enregistrementReference, oelement, null);
                     }
                 }
             }
@@ -1884,8 +1884,8 @@ namespace BRIDATO.SQL
             //on met à jour les champs liés et le smodifications éventuels
             for (int ipos = 0; ipos < schemaEnregistrement.tabTables.Count(); ipos++)
             {
-                BRIDATOAttributTableBdd ereftable = (BRIDATOAttributTableBdd)schemaReferenceAUtiliser.tabTables[ipos];
-                BRIDATOAttributTableBdd eenrtable = (BRIDATOAttributTableBdd)schemaEnregistrement.tabTables[ipos];
+                BRIDATOAttributTableBdd ereftable = schemaReferenceAUtiliser.tabTables[ipos];
+                BRIDATOAttributTableBdd eenrtable = schemaEnregistrement.tabTables[ipos];
                 BRIDATOEnr enrintertrouve = (BRIDATOEnr)eenrtable.conditionJointure.property.GetValue(enregistrement);
 
                 BRIDATOEnr eref = (BRIDATOEnr)ereftable.conditionJointure.property.GetValue(enregistrementReference);
@@ -1936,7 +1936,7 @@ namespace BRIDATO.SQL
                 }
 
                 //Recursivité
-                if (enrintertrouve != null && enrintertrouve.gestionEnr != null && enrintertrouve.gestionEnr.bAnalyseSynchroBddEffectue == false)
+                if (enrintertrouve != null && enrintertrouve.gestionEnr != null && !enrintertrouve.gestionEnr.bAnalyseSynchroBddEffectue)
                 {
                     try
                     {
@@ -1958,9 +1958,8 @@ namespace BRIDATO.SQL
             string sCondition = "";
             foreach (T obj in enrsFiltre)
             {
-                BRIDATOEnr oenr = obj as BRIDATOEnr;
                 sCondition = outilSQL.ajouteCondition(sCondition, "(" +
-                    cnx.construitConditionFiltre(shema, oenr) + ")", "OR");
+                    cnx.construitConditionFiltre(shema, obj) + ")", "OR");
             }
             return SQLSelectEnregistrements(sCondition, psOrderBy,psLimit);
         }
@@ -1990,7 +1989,7 @@ namespace BRIDATO.SQL
                 int iPosCle = schemaAUtiliser.rubriqueClePrimaire != null ? clSQLRequete.getIndexColonne(schemaAUtiliser.rubriqueClePrimaire.sNomRubrique) : 1;
                 while (clSQLRequete.Suivant())
                 {
-                    string sCle = clSQLRequete.Col(iPosCle).ToString();
+                    string sCle = clSQLRequete.Col(iPosCle);
                     BRIDATOEnr oEnregistrement;
                     if (htcEnregistrements.ContainsKey(sCle) && sCle != "")
                     {
@@ -2134,7 +2133,7 @@ namespace BRIDATO.SQL
                 return false;
             }
 
-            if (bRetour == false)
+            if (!bRetour)
             {
                 fichierResultat.Delete();
                 fichierResultat.Refresh();
@@ -2181,7 +2180,7 @@ namespace BRIDATO.SQL
             }
             return bRetour;
         }
-        protected bool getBlobToMemoryOrFile(object clePrimaire, string nomRubriqueBlob,out Stream streamResultat,out FileInfo fichierResultat, int limiteMemoire = 16777216)
+        protected bool getBlobToMemoryOrFile(object clePrimaire, string nomRubriqueBlob,out Stream streamResultat,out FileInfo fichierResultat, int limiteMemoire = BRIDATOBdd.LimiteMemoireBlob)
         {
             bool bRetour;
 
@@ -2236,7 +2235,7 @@ namespace BRIDATO.SQL
             {
                 //on commence par récupérer le blob plus précisametn le stream car le blob est trop grand le clksql il va le mettre dans un fichier temporaire dont on connaît le nom dans ce cas il n'est plus nécessaire de le remettre sur le d=dd
                 //par contre il faut le nettoyer à la fin.
-                if (!getBlobToMemoryOrFile(clePrimaire, nomRubriqueBlob, out stream, out fichier, 16777216))
+                if (!getBlobToMemoryOrFile(clePrimaire, nomRubriqueBlob, out stream, out fichier, BRIDATOBdd.LimiteMemoireBlob))
                 {
                     return false;
                 }
@@ -2311,7 +2310,7 @@ namespace BRIDATO.SQL
             try
             {
                 //La limite à 16 Mo
-                if (streamSource.Length > 16777216)
+                if (streamSource.Length > BRIDATOBdd.LimiteMemoireBlob)
                 {
                     FileInfo fichier = BRIDATOFile.getFichierTemporaire();
                     try
@@ -2332,9 +2331,9 @@ namespace BRIDATO.SQL
                 }
                 else
                 {
-                    using (MemoryStream Stream = new MemoryStream())
+                    using (MemoryStream memoire = new MemoryStream())
                     {
-                        TraiterFlux(Stream);
+                        TraiterFlux(memoire);
                     }
                 }
             }
@@ -2385,7 +2384,7 @@ namespace BRIDATO.SQL
             try
             {
                 //La limite à 16 Mo
-                if ( streamSource.Length > 16777216)
+                if ( streamSource.Length > BRIDATOBdd.LimiteMemoireBlob)
                 {
                     FileInfo fichier = BRIDATOFile.getFichierTemporaire();
                     try
@@ -2406,9 +2405,9 @@ namespace BRIDATO.SQL
                 }
                 else
                 {
-                    using (MemoryStream Stream = new MemoryStream())
+                    using (MemoryStream memoire = new MemoryStream())
                     {
-                        TraiterFlux(Stream);
+                        TraiterFlux(memoire);
                     }
                 }
             }
@@ -2508,10 +2507,10 @@ namespace BRIDATO.SQL
         /// <summary>
         /// Permet de récupérer le code de délocalisation d'un blob.
         /// </summary>
-        /// <param name="clePrimare">La clé primaire de l'enregistrement à mettre à jour.</param>
+        /// <param name="clePrimaire">La clé primaire de l'enregistrement à mettre à jour.</param>
         /// <param name="nomRubriqueBlob">Le nom de la rubrique dans laquelle est le blob.</param>
         /// <returns>Renvoi le code de délocalisation s'il existe, string.empty sinon.</returns>
-        protected string getCodeDeloc(Int64 clePrimare, string nomRubriqueBlob)
+        protected string getCodeDeloc(Int64 clePrimaire, string nomRubriqueBlob)
         {
             bool bExiste = false;
             //paramètres
@@ -2519,14 +2518,14 @@ namespace BRIDATO.SQL
             {
                 string sRequete = string.Format("SELECT (left({0},10)={1}) FROM {2} WHERE {3}={4}",
                 nomRubriqueBlob.ToUpper(), nomRubriqueBlob,
-                shema.sNomTable, shema.rubriqueClePrimaire.sNomRubrique, clePrimare);
+                shema.sNomTable, shema.rubriqueClePrimaire.sNomRubrique, clePrimaire);
                 if (clSQLRequete.Exec(sRequete) && clSQLRequete.Suivant()) {
                     bExiste = clSQLRequete.Col(0) == "1";
                 }
             }
-            if (bExiste == true)
+            if (bExiste)
             {
-                return System.Text.Encoding.UTF8.GetString(getBlob(clePrimare, nomRubriqueBlob));
+                return System.Text.Encoding.UTF8.GetString(getBlob(clePrimaire, nomRubriqueBlob));
             }
             return string.Empty;
         }
